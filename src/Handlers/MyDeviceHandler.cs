@@ -1,0 +1,14 @@
+using GarneMex.Devices;
+
+
+namespace PeldaTro.Handlers
+{
+    public class MyDeviceHandler : DeviceHandler
+    {
+
+        public override void InitAbstract()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Android.Net;
+using GarneMex.Messages;
+
+namespace PeldaTro.Handlers
+{
+    public class MyMessageHandler : MessageHandler
+    {
+
+        public override void InitAbstract()
+        {
+           
+        }
+    }
+}

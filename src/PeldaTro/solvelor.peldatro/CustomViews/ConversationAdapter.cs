@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Views;
+using Android.Widget;
+using Android.App;
+
+
+using GarneMex.Messages;
+using PeldaTro.CustomViews.Implementations;
+namespace PeldaTro.CustomViews
+{
+	public class ConversationAdapter : BaseAdapter<object>
+	{
+
+		View header;
+		View footer;
+		Activity context;
+		public List<Conversation> items = new List<Conversation>();
+		Dictionary<string, Conversation> itemsMap = new Dictionary<string, Conversation>();
+
+		public ConversationAdapter(Activity context)
+			: base()
+		{
+
+			this.context = context;
+		}
+		public void AddItem(Conversation c)
+		{
+			items.Add(c);
+			itemsMap.Add(c.UniqueId, c);
+			NotifyDataSetChanged();
+		}
+		public void AddItem(Conversation c, int index)
+		{
+			if (itemsMap.ContainsKey(c.UniqueId))
+				return;
+			items.Insert(index, c);
+			itemsMap.Add(c.UniqueId, c);
+			NotifyDataSetChanged();
+		}
+		public void RemoveItem(string id)
+		{
+			Conversation c = null;
+			if (itemsMap.TryGetValue(id, out c))
+			{
+				items.Remove(c);
+				itemsMap.Remove(id);
+				NotifyDataSetChanged();
+			}
+		}
+		public void ClearItems()
+		{
+			items.Clear();
+			itemsMap.Clear();
+			NotifyDataSetChanged();
+		}
+		public void SetHeader(View view)
+		{
+			header = view;
+			NotifyDataSetChanged();
+		}
+		public void SetFooter(View view)
+		{
+			footer = view;
+			NotifyDataSetChanged();
+		}
+		public override long GetItemId(int position)
+		{
+			return position;
+		}
+		public override Java.Lang.Object GetItem(int position)
+		{
+			return null;
+		}
+		public override object this[int position]
+		{
+			get { return getObject(position); }
+		}
+		private int getListPos(int position)
+		{
+			if (header != null)
+			{
+				return position - 1;
+			}
+			return position;
+		}
+		private object getObject(int position)
+		{
+			int pos = getListPos(position);
+
+			if (pos < 0)
+			{
+				return header;
+			}
+			else if (pos >= items.Count)
+			{
+				return footer;
+			}
+			else {
+				return items[pos];
+			}
+		}
+		public override int Count
+		{
+			get
+			{
+				int c = items.Count;
+				if (header != null)
+				{
+					++c;
+				}
+				if (footer != null)
+				{
+					++c;
+				}
+				return c;
+			}
+		}
+
+		public override int GetItemViewType(int position)
+		{
+			var _position = getListPos(position);
+			if (_position < 0 || _position >= items.Count)
+			{
+				return 1;
+			}
+
+			return 0;
+
+		}
+		public override int ViewTypeCount
+		{
+			get
+			{
+				return 2;
+			}
+		}
+
+		public override void NotifyDataSetChanged()
+		{
+
+			base.NotifyDataSetChanged();
+		}
+		public override void NotifyDataSetInvalidated()
+		{
+			base.NotifyDataSetInvalidated();
+		}
+
+		public override View GetView(int position, View convertView, ViewGroup parent)
+		{
+			View view = null;
+			if (GetItemViewType(position) == 0)
+			{
+				Conversation c = (Conversation)getObject(position);
+
+				if (convertView == null)
+					view = new ConversationCell(context, c);
+				else {
+					view = convertView;
+					((ConversationCell)view).Update(c, this);
+				}
+			}
+			else {
+
+				if (position == 0)
+					view = header;
+				else {
+					view = footer;
+				}
+				view.Invalidate();
+			}
+
+			return view;
+
+		}
+	}
+}

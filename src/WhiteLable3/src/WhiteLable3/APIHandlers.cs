@@ -1,0 +1,7 @@
+using System.Json;
+
+namespace GarneMex
+{
+
+    public delegate void ApiEventDelegate(JsonValue jsonValue);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace GarneMex.Pages
+{
+    public delegate void DateTimeReturnDelegate(DateTime dateTime);
+}

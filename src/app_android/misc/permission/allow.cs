@@ -1,0 +1,4 @@
+namespace PeldaTro.misc.permission
+{
+    public delegate void Callback(bool allowed = true);
+}

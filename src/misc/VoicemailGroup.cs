@@ -1,0 +1,11 @@
+using GarneMex.SoftphoneManager;
+
+namespace PeldaTro.misc
+{
+    public class VoicemailGroup
+    {
+        public VoicemailGroup()
+        {
+        }
+    }
+}

@@ -1,0 +1,340 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Linq;
+
+namespace GarneMex
+{
+    public class ThreadHandler
+    {
+        bool reloadScheduled = false;
+        bool unauthorizedScheduled = false;
+        bool extensionChangedScheduled = false;
+        bool resetWithReload = false;
+        bool queueToEventsScheduled = false;
+
+        public Thread ReloadLocalContacts;
+        
+        List<Thread> threads;
+        List<Action> mainActionQueue;
+
+        Thread monitor;
+        Thread main;
+        bool showLoadingScreen = true;
+        private Thread systemChecker;
+
+        public readonly Object threadsLocker = new Object();
+        public readonly Object mainLocker = new Object();
+        public delegate void SystemCheckerDelegate(Object arg);
+        public event SystemCheckerDelegate DayChanged;
+
+        public ThreadHandler()
+        {
+            threads = new List<Thread>();
+            mainActionQueue = new List<Action>();
+            systemChecker = new Thread(() =>
+            {
+                string lastDay = null;
+
+                while (true)
+                {
+                    try
+                    {
+                        string ThisDay = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString() + System.DateTime.Now.Day.ToString();
+
+                        if (lastDay == null)
+                        {
+                            lastDay = ThisDay;
+                        }
+                         else if (ThisDay != lastDay)
+                        {
+                            System.Console.WriteLine("Day changed from " + lastDay + " to " + ThisDay);
+                            lastDay = ThisDay;
+                            QueueAction(() =>
+                            {
+                                if (DayChanged != null) DayChanged(System.DateTime.Now);
+                            });
+
+                        }
+
+                        System.Threading.Thread.Sleep(1000);
+                    }
+                    catch (Exception e)
+                    {
+                        ProgramManager.ReportException("systemCheckerThread", e, true);
+                    }
+                }
+            });
+            systemChecker.Start();
+        }
+
+        public void ClearThreads()
+        {
+            try
+            {
+                Monitor.Enter(threadsLocker);
+                threads.Clear();
+            }
+            catch (Exception e)
+            {
+                ProgramManager.ReportException("ClearThreads", e, true);
+            }
+            finally
+            {
+                Monitor.Exit(threadsLocker);
+            }
+        }
+
+        public Thread CreateThread(ThreadStart action)
+        {
+            try
+            {
+                Monitor.Enter(threadsLocker);
+                for (int x = threads.Count - 1; x >= 0; x--)
+                {
+                    if (!threads[x].IsAlive)
+                    {
+                        threads.RemoveAt(x);
+                    }
+                }
+                Console.WriteLine("threads.Count " + threads.Count.ToString());
+                Thread thread = new Thread(action);
+                threads.Add(thread);
+                return thread;
+            }
+            catch (Exception e)
+            {
+                ProgramManager.ReportException("CreateThread", e, true);
+                return null;
+            }
+            finally
+            {
+                Monitor.Exit(threadsLocker);
+            }
+
+        }
+
+        public int GetNumberOfThreads()
+        {
+            LogThreadStates();
+            return threads.Count;
+        }
+
+        public int GetActiveThreadCount()
+        {
+
+            int count = 0;
+            if (threads != null)
+            {
+                foreach (Thread th in threads.ToList())
+                {
+                    if (th != null && th.IsAlive)
+                    {
+                        count++;
+                    }
+                }
+            }
+            return count;
+        }
+
+        public void KillAllThreads()
+        {
+            try
+            {
+                Monitor.Enter(threadsLocker);
+                if (threads != null)
+                {
+                    foreach (Thread th in threads.ToList())
+                    {
+                        if (th.IsAlive)
+                        {
+                            th.Abort();
+                        }
+                    }
+                    threads.Clear();
+                }
+            }
+            catch (Exception e)
+            {
+                ProgramManager.ReportException("KillAllThreads", e, true);
+            }
+            finally
+            {
+                Monitor.Exit(threadsLocker);
+            }
+        }
+
+        public void LogThreadStates()
+        {
+            foreach (Thread th in threads.ToList())
+            {
+                if (th.IsAlive)
+                {
+                    Console.WriteLine(th.ThreadState);
+                    Console.WriteLine(th.IsAlive);
+                    Console.WriteLine(th.IsBackground);
+                    Console.WriteLine(th.IsThreadPoolThread);
+                }
+                else
+                {
+                    Console.WriteLine("Thread is dead");
+                }
+            }
+        }
+
+        public void ScheduleNotAuthorized()
+        {
+            unauthorizedScheduled = true;
+            runMonitorThread();
+        }
+
+        public void ScheduleReload(Boolean reset)
+        {
+            reloadScheduled = true;
+            if (!resetWithReload)
+            {
+                resetWithReload = reset;
+            }
+            runMonitorThread();
+        }
+
+        public void ScheduleExtensionChanged()
+        {
+            ProgramManager.PrepareExtensionChanged();
+            extensionChangedScheduled = true;
+            runMonitorThread();
+        }
+
+        public void ScheduleWebServiceReconnect()
+        {
+            showLoadingScreen = false;
+            ScheduleReload(false);
+        }
+
+        public void ScheduleQueueToEvents()
+        {
+            runMonitorThread();
+        }
+
+        void runMonitorThread()
+        {
+            if (monitor == null)
+            {
+                monitor = new Thread(monitorThread);
+                monitor.Start();
+            }
+        }
+
+        void monitorThread()
+        {
+            while (true)
+            {
+                try
+                {
+                    ProgramManager.StopApplication(showLoadingScreen);
+
+                    if (GetActiveThreadCount() == 0)
+                    {
+                        if (unauthorizedScheduled)
+                        {
+                            ProgramManager.MainHandler.NotAuthorized();
+                            break;
+                        }
+                        else if (ProgramManager.Init && extensionChangedScheduled)
+                        {
+                            Console.WriteLine("extensionChangedScheduled");
+                            ProgramManager.StartExtensionChanged();
+                            break;
+                        }
+                        else if (ProgramManager.Init && reloadScheduled)
+                        {
+                            Console.WriteLine("reloadScheduled");
+
+                            if (resetWithReload)
+                            {
+                                ProgramManager.ResetContent();
+                            }
+
+                            ProgramManager.Reload();
+                            break;
+                        }
+                        else if (ProgramManager.Init && queueToEventsScheduled)
+                        {
+                            Console.WriteLine("queueToEventsScheduled");
+                            ProgramManager.QueueToEvents();
+                            break;
+                        }
+                        else
+                        {
+                            Console.WriteLine("No schedule was found");
+                            break;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    ProgramManager.ReportException("monitorThread", e, true);
+                    break;
+                }
+                finally
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+            }
+
+            reloadScheduled = false;
+            unauthorizedScheduled = false;
+            extensionChangedScheduled = false;
+            queueToEventsScheduled = false;
+            resetWithReload = false;
+            showLoadingScreen = true;
+            monitor = null;
+        }
+
+        public void QueueAction(Action newAction)
+        {
+            if (newAction == null) return;
+
+            lock (mainActionQueue)
+            {
+                mainActionQueue.Add(newAction);
+            }
+
+            lock (mainLocker)
+            {
+                if (main == null)
+                {
+                    main = CreateThread(() =>
+                    {
+                        while (mainActionQueue.Count != 0)
+                        {
+                            try
+                            {
+                                List<Action> tempQueue;
+                                lock (mainActionQueue)
+                                {
+                                    tempQueue = mainActionQueue.ToList();
+                                }
+                                foreach (Action mainAction in tempQueue)
+                                {
+                                    lock (mainActionQueue)
+                                    {
+                                        mainActionQueue.Remove(mainAction);
+                                    }
+                                    if (mainAction != null) mainAction();
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                ProgramManager.ReportException("Main worker thread", e, true);
+                            }
+                        }
+                        main = null;
+                    });
+                    main.Start();
+                }
+            }
+
+        }
+    }
+}
