@@ -90,7 +90,7 @@ namespace PeldaTro
             }
         }
 
-        public override void ReportException(string functionName, Exception ex, bool toInsights)
+        public override void ReportException(string functionName, Exception ex, bool toInsights = true)
         {
             try
             {
@@ -240,7 +240,7 @@ namespace PeldaTro
 
         }
 
-        public override void HideLoadingBar(bool isItTrue, bool forced)
+        public override void HideLoadingBar(bool isItTrue = false, bool forced = false)
         {
             if(MainActivity.MainLoadingBar==null)
             {

@@ -7,8 +7,6 @@ using Newtonsoft.Json;
 
 namespace GarneMex
 {
-    public delegate void ProvisioningHandler(string message);
-
     public class Provisioning
     {
         public bool Running = false;

@@ -188,7 +188,7 @@ namespace GarneMex
             runMonitorThread();
         }
 
-        public void ScheduleReload(Boolean reset)
+        public void ScheduleReload(Boolean reset = false)
         {
             reloadScheduled = true;
             if (!resetWithReload)

@@ -45,7 +45,7 @@ namespace GarneMex.Devices
 			}
 		}
 
-		public void UpdateInfo(JsonValue json) {
+		public void UpdateInfo(JsonValue json = null) {
 			try {
 				if (json != null) {
 					SetInfo (json);

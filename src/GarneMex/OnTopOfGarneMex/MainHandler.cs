@@ -37,10 +37,10 @@ namespace GarneMex
         public abstract string GetStringByKeyName(string key_name);
         public abstract void InitApplicationAbstract();
         public abstract void RestartAppAbstract();
-        public abstract void HideLoadingBar(bool isItTrue, bool forced);
+        public abstract void HideLoadingBar(bool isItTrue = false, bool forced = false);
         public abstract void ShowErrorMessage(string title, string message);
         public abstract void ShowPageInMenu(ProgramManager.PageType page, bool show);
-        public abstract void ReportException(string functionName, Exception ex, bool toInsights);
+        public abstract void ReportException(string functionName, Exception ex, bool toInsights = true);
         public abstract byte[] base64stringToByteArray(string base64data);
         public abstract void FlashInfo(string text, double duration);
         #endregion

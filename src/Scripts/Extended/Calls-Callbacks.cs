@@ -81,7 +81,7 @@ namespace GarneMex.Calls
       try
       {
         Console.WriteLine("Update Detail Info in Call log");
-        Console.WriteLine(json);
+        Console.WriteLine(json.ToString());
         details.Clear();
         foreach( System.Json.JsonValue value in json )
         {

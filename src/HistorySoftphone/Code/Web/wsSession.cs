@@ -41,7 +41,7 @@ namespace GarneMex
             }
         }
 
-        public bool HasPbxVersion(int[] versionNumbers)
+        public bool HasPbxVersion(params int[] versionNumbers)
         {
             int compareArrayLength = versionNumbers.Length;
             int pbxVersionArrayLength = PbxVersionNumbers.Length;

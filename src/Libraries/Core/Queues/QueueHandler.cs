@@ -7,7 +7,6 @@ using System.Net;
 using System.Threading;
 using Mono.Data.Sqlite;
 using Newtonsoft.Json;
-using Xamarin.Android.Net;
 
 namespace GarneMex.Queues
 {

@@ -195,7 +195,8 @@ namespace GarneMex
         public static bool hideAllExtensions;
 
         static int exceptionCounter = 0;
-        public static void ReportException(string functionName, Exception ex, bool toInsights)
+        public static void PrintException(Exception ex, string key) { ReportException(key, ex, true); }
+        public static void ReportException(string functionName, Exception ex, bool toInsights = true)
         {
             if (exceptionCounter > 5)
                 return;

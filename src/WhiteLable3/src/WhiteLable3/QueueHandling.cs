@@ -9,6 +9,7 @@ namespace GarneMex.Queues
     {
         Offline,
         Online,
-        Paused
+        Paused,
+        Unknown
     }
 }

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using Mono.Data.Sqlite;
-using Android.App;
 
 namespace GarneMex.Calls
 {
