@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GarneMex.Networking;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using GarneMex.Calls;
 
 namespace GarneMex.Utility
@@ -54,7 +56,17 @@ namespace GarneMex.Utility
             }
             else
             {
-                return JsonConvert.DeserializeObject<Dictionary<String, dynamic>>(serialized);
+                var dict = JsonConvert.DeserializeObject<Dictionary<String, dynamic>>(serialized);
+                // The callers read a list of objects as List<Dictionary<string, string>>.
+                foreach (var key in dict.Keys.ToList())
+                {
+                    var array = (object)dict[key] as JArray;
+                    if (array != null && array.All(item => item is JObject))
+                    {
+                        dict[key] = array.Select(item => ((JObject)item).Properties().ToDictionary(p => p.Name, p => p.Value is JValue ? (string)p.Value : p.Value.ToString(Formatting.None))).ToList();
+                    }
+                }
+                return dict;
             }
 
         }

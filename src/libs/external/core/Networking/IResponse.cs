@@ -1,0 +1,9 @@
+using System;
+
+namespace GarneMex.Networking
+{
+    public interface IResponse
+    {
+        int ResponseCode { get; }
+    }
+}
