@@ -55,7 +55,7 @@ namespace PeldaTro.Handlers
 
         public override void CacheContactImage(GarneMex.Contacts.Contact contact)
         {
-            MainHandler.ImageFolder parentFolder = contact.ID.StartsWith("extension") ? MainHandler.ImageFolder.agentphoto_quarter : MainHandler.ImageFolder.agentphoto;
+            MainHandler.ImageFolder parentFolder = contact.ID.StartsWith("extension") ? MainHandler.ImageFolder.userphoto : MainHandler.ImageFolder.phonebookphoto;
             string imagePath = ProgramManager.MainHandler.GetImageFullPath(parentFolder, contact.PhotoFileName);
 
             //get image from disk

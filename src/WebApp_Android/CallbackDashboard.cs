@@ -4,6 +4,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using PeldaTro;
+using solvelor.PeldaTro;
 using GarneMex;
 using GarneMex.Callback;
 

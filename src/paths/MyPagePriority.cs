@@ -13,7 +13,6 @@ using PeldaTro.CustomViews.Adapters;
 using PeldaTro.CustomViews.Implementations;
 using PeldaTro.Screens;
 using GarneMex;
-using GarneMex.ErrorHandling;
 using GarneMex.Pages;
 using GarneMex.Priority;
 

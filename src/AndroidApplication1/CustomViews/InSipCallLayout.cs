@@ -8,7 +8,6 @@ using GarneMex;
 using GarneMex.Calls;
 using GarneMex.SoftphoneManager;
 using GarneMex.Contacts;
-using GarneMex.Profiles;
 using static Android.Provider.ContactsContract.CommonDataKinds;
 using Android.Media;
 

@@ -14,7 +14,6 @@ using IList = System.Collections.IList;
 using solvelor.PeldaTro;
 using GarneMex;
 using GarneMex.Calls;
-using GarneMex.Interfaces;
 
 namespace PeldaTro.CustomViews.Implementations
 {

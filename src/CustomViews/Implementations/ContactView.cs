@@ -9,7 +9,6 @@ using Android.Text;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using PeldaTro.Utils;
 using GarneMex;
 using GarneMex.Contacts;
 using IGrouping = System.Linq.IGrouping<string, GarneMex.Contacts.Field>;

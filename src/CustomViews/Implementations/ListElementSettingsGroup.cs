@@ -10,7 +10,6 @@ using Android.Widget;
 using GarneMex;
 using GarneMex.Calls;
 using GarneMex.Contacts;
-using PeldaTro.Utils;
 
 namespace PeldaTro.CustomViews.Implementations
 {

@@ -10,7 +10,6 @@ using Android.Widget;
 using solvelor.PeldaTro;
 using GarneMex;
 using GarneMex.Contacts;
-using PeldaTro.Utils;
 
 namespace PeldaTro.CustomViews.Implementations
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using PeldaTro.Screens;
 using GarneMex.Calls;
 using Android.Views;
-using GarneMex.Statuses;
 using Android.Content;
 using Android.OS;
 using GarneMex;
@@ -15,8 +14,6 @@ using PeldaTro.CustomViews;
 using solvelor.PeldaTro;
 using Android.Graphics.Fonts;
 using GarneMex.Contacts;
-using GarneMex.EventSystems;
-using GarneMex.Locals;
 using Android.Views.InputMethods;
 using Android.Graphics;
 
@@ -70,7 +67,7 @@ namespace PeldaTro.Pages
             ProgramManager.MainHandler.Run(() =>
             {
                 List<BarButton> BottomToolBarButtons = new List<BarButton>();
-                BarButton newbtn = new CustomViews.BarButton(MainActivity, Resource.String.call);
+                BarButton newbtn = new BarButton(MainActivity, Resource.String.call);
                 newbtn.Click += (object sender, EventArgs args) =>
                 {
                     CallNumberInCallLogButton();
@@ -80,7 +77,7 @@ namespace PeldaTro.Pages
 
                 if (ProgramManager.InTransferMode != null)
                 {
-                    BarButton newbtnTransfer = new CustomViews.BarButton(MainActivity, Resource.String.transfer);
+                    BarButton newbtnTransfer = new BarButton(MainActivity, Resource.String.transfer);
                     newbtnTransfer.Click += (object s, EventArgs e) =>
                     {
                         MainActivity.TransferCallDirectButtonAction(callLog.OtherPartyNumber);

@@ -349,7 +349,7 @@ namespace PeldaTro.Screens
                     if (!string.IsNullOrEmpty(_call.OtherPartContact.PhotoFileName))
                     {
                         MainHandler.ImageFolder folder;
-                        folder = _call.OtherPartContact.ID.StartsWith("extension", StringComparison.Ordinal) ? MainHandler.ImageFolder.Other : MainHandler.ImageFolder.Contact;
+                        folder = _call.OtherPartContact.ID.StartsWith("extension", StringComparison.Ordinal) ? MainHandler.ImageFolder.userphoto : MainHandler.ImageFolder.phonebookphoto;
 
                         if (ProgramManager.MainHandler.ImageExists(folder, _call.OtherPartContact.PhotoFileName))
                         {

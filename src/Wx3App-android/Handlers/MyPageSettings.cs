@@ -10,7 +10,8 @@ using Android.Widget;
 using solvelor.PeldaTro;
 using PeldaTro.CustomViews;
 using GarneMex;
-using GarneMex.Settings;
+using Messages = GarneMex.Messages;
+using Contacts = GarneMex.Contacts;
 
 namespace PeldaTro.Pages
 {

@@ -8,10 +8,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Java.Lang;
-using PeldaTro.Main;
-using PeldaTro.Main.VoiceMailPlayer;
 using PeldaTro.CustomViews.Implementations;
-using PeldaTro.Resources;
 using GarneMex;
 
 using GarneMex.Callback;
@@ -45,7 +42,7 @@ namespace PeldaTro
                     }
                 }));
 
-                AlertDialog alertDialog = new AlertDialog.Builder(new ContextThemeWrapper(MainActivity.INSTANCE, 16974123))
+                AlertDialog alertDialog = new AlertDialog.Builder(new ContextThemeWrapper(solvelor.PeldaTro.Main.MainActivity, 16974123))
                                         .SetMessage(ProgramManager.MainHandler.GetStringByKeyName("loading") + " ...")
                                         .SetView(Resource.Layout.Dialog_Audiomail_Playback)
                                         .SetNegativeButton(Resource.String.stop, dialogListener)
@@ -146,7 +143,7 @@ namespace PeldaTro
         {
             System.Console.WriteLine("MediaPlayerListener.OnError");
             alertDialog.Dismiss();
-            AlertDialog alert = new AlertDialog.Builder(new ContextThemeWrapper(MainActivity.INSTANCE, 16974123))
+            AlertDialog alert = new AlertDialog.Builder(new ContextThemeWrapper(solvelor.PeldaTro.Main.MainActivity, 16974123))
                             .SetMessage(ProgramManager.MainHandler.GetStringByKeyName("voicemail_unavailable"))
                             .Create();
             alert.Show();

@@ -9,8 +9,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Core.App;
 using PeldaTro.CustomViews.Implementations;
-using PeldaTro.Resources;
-using GarneMex.Error;
 
 namespace PeldaTro
 {

@@ -857,7 +857,7 @@ namespace PeldaTro.Pages
 
 				if (!string.IsNullOrEmpty(contact.PhotoFileName))
 				{
-					MainHandler.ImageFolder imgFolder = contact.ID.StartsWith("extension") ? MainHandler.ImageFolder.User : MainHandler.ImageFolder.Phonebook;
+					MainHandler.ImageFolder imgFolder = contact.ID.StartsWith("extension") ? MainHandler.ImageFolder.userphoto : MainHandler.ImageFolder.phonebookphoto;
 					if (!ProgramManager.MainHandler.ImageExists(imgFolder, contact.PhotoFileName))
 					{
 						ProgramManager.ImageWorker.QueueImageDownload(contact.PhotoFileName);

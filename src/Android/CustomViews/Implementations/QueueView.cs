@@ -94,7 +94,7 @@ namespace PeldaTro.CustomViews.Implementations
 				var status = queue.GetQueueStatus(null);
 				switch(status)
 				{
-					case QueueStatus.NotInQueue:
+					case QueueStatus.Offline:
                         blueText.Color = Color.Gray;
                         break;
                     case QueueStatus.Online:
@@ -160,7 +160,7 @@ namespace PeldaTro.CustomViews.Implementations
 				var qs = queue.GetQueueStatus(null);
 				switch (qs)
 				{
-					case QueueStatus.NotInQueue:
+					case QueueStatus.Offline:
 						options.Add(GarneMex.ProgramManager.MainHandler.GetStringByKeyName("login"));
 						break;
 					case QueueStatus.Online:

@@ -7,7 +7,6 @@ using Android.Views;
 using Android.Widget;
 using GarneMex;
 using GarneMex.Contacts;
-using GarneMex.Profiles;
 using GarneMex.Calls;
 
 namespace PeldaTro.CustomViews.Implementations
@@ -135,11 +134,11 @@ namespace PeldaTro.CustomViews.Implementations
 					GarneMex.MainHandler.ImageFolder folder;
 					if (contact.ID.StartsWith("extension"))
 					{
-						folder = GarneMex.MainHandler.ImageFolder.Extensions;
+						folder = GarneMex.MainHandler.ImageFolder.userphoto;
 					}
 					else
 					{
-						folder = GarneMex.MainHandler.ImageFolder.Contacts;
+						folder = GarneMex.MainHandler.ImageFolder.phonebookphoto;
 					}
 
 					if (!ProgramManager.MainHandler.ImageExists(folder, contact.PhotoFileName))

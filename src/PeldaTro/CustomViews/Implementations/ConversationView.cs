@@ -97,7 +97,7 @@ namespace PeldaTro.CustomViews.Implementations
 
                 if(lContact != null && !string.IsNullOrEmpty(lContact.PhotoFileName))
                 {
-                    GarneMex.MainHandler.ImageFolder type = lContact.ID.StartsWith("extension") ? GarneMex.MainHandler.ImageFolder.Contacts : GarneMex.MainHandler.ImageFolder.CallerId;
+                    GarneMex.MainHandler.ImageFolder type = lContact.ID.StartsWith("extension") ? GarneMex.MainHandler.ImageFolder.userphoto : GarneMex.MainHandler.ImageFolder.phonebookphoto;
 
                     if (GarneMex.ProgramManager.MainHandler.ImageExists(type, lContact.PhotoFileName) == false)
                         GarneMex.ProgramManager.ImageWorker.QueueImageDownload(lContact.PhotoFileName);

@@ -118,7 +118,7 @@ namespace PeldaTro.CustomViews.Implementations
             messageTextWrap = new LinearLayout(context);
             var lp6 = new LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
             messageTextWrap.LayoutParameters = lp6;
-            messageTextWrap.Orientation = Orientation.Horizontal;
+            messageTextWrap.Orientation = Android.Widget.Orientation.Horizontal;
 
             // Message Cont
             messageCont = new RelativeLayout(context);
@@ -141,7 +141,7 @@ namespace PeldaTro.CustomViews.Implementations
 
             // Content wrap
             contentWrapper = new LinearLayout(context);
-            contentWrapper.Orientation = Orientation.Vertical;
+            contentWrapper.Orientation = Android.Widget.Orientation.Vertical;
             var lpa = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
             lpa.AddRule(LayoutRules.AlignParentRight);
             contentWrapper.LayoutParameters = lpa;
@@ -157,7 +157,7 @@ namespace PeldaTro.CustomViews.Implementations
             authorWrap = new LinearLayout(context);
             var lpb = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
             authorWrap.LayoutParameters = lpb;
-            authorWrap.Orientation = Orientation.Horizontal;
+            authorWrap.Orientation = Android.Widget.Orientation.Horizontal;
             authorWrap.SetGravity(GravityFlags.CenterVertical);
 
             // add children
@@ -192,7 +192,7 @@ namespace PeldaTro.CustomViews.Implementations
 
             if(lContact != null && string.IsNullOrEmpty(lContact.PhotoFileName) == false)
             {
-                GarneMex.MainHandler.ImageFolder type = lContact.ID.StartsWith("extension") ? GarneMex.MainHandler.ImageFolder.Contacts : GarneMex.MainHandler.ImageFolder.CallerId;
+                GarneMex.MainHandler.ImageFolder type = lContact.ID.StartsWith("extension") ? GarneMex.MainHandler.ImageFolder.userphoto : GarneMex.MainHandler.ImageFolder.phonebookphoto;
 
                 if (GarneMex.ProgramManager.MainHandler.ImageExists(type, lContact.PhotoFileName) == false)
                     GarneMex.ProgramManager.ImageWorker.QueueImageDownload(lContact.PhotoFileName);

@@ -9,7 +9,6 @@ using GarneMex;
 using System.Collections.Generic;
 using GarneMex.Callback;
 using Android.Database.Sqlite;
-using GarneMex.Models;
 using Android.Content.Res;
 using Android.Text;
 using Android.Content.PM;

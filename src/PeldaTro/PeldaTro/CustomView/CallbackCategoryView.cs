@@ -8,7 +8,6 @@ using Android.Graphics;
 using GarneMex;
 using GarneMex.Callback;
 using Android.Database.Sqlite;
-using GarneMex.Models;
 using Android.Content.Res;
 using Android.Text;
 using Android.Content.PM;
@@ -40,7 +39,7 @@ namespace PeldaTro.CustomViews.Implementations
             l.BottomMargin = (int)(context.Resources.DisplayMetrics.Density * 0.5);
             this.LayoutParameters = l;
             this.SetBackgroundColor(Color.White);
-            this.Orientation = Orientation.Vertical;
+            this.Orientation = Android.Widget.Orientation.Vertical;
 
             int space = (int)(context.Resources.DisplayMetrics.Density * 15);
             int spaceVertical = (int)(context.Resources.DisplayMetrics.Density * 10);
@@ -49,10 +48,10 @@ namespace PeldaTro.CustomViews.Implementations
             LinearLayout.LayoutParams linearLayoutParams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.MatchParent);
             linearLayoutParams.Weight = 1.0f;
             LinearLayout firstLayout = new LinearLayout(context);
-            firstLayout.Orientation = Orientation.Horizontal;
+            firstLayout.Orientation = Android.Widget.Orientation.Horizontal;
             firstLayout.LayoutParameters = linearLayoutParams;
             LinearLayout secondLayout = new LinearLayout(context);
-            secondLayout.Orientation = Orientation.Horizontal;
+            secondLayout.Orientation = Android.Widget.Orientation.Horizontal;
             secondLayout.LayoutParameters = linearLayoutParams;
             this.AddView(firstLayout);
             this.AddView(secondLayout);

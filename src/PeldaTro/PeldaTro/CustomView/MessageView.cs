@@ -9,7 +9,6 @@ using Android.Content.Res;
 using PeldaTro.CustomViews;
 using GarneMex.Messages;
 using static Android.App.TaskStackBuilder;
-using PeldaTro.Activities;
 
 namespace PeldaTro.CustomViews.Implementations
 {

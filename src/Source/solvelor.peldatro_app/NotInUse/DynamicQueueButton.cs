@@ -13,7 +13,6 @@ using Android.Content.Res;
 using Android.Provider;
 using Android.Support.V4.View;
 using solvelor.PeldaTro;
-using PeldaTro.Adapters;
 using GarneMex;
 using PeldaTro.Screens;
 using Android.Content.PM;
@@ -22,7 +21,6 @@ using Android.Views.InputMethods;
 using GarneMex.Messages;
 using System.Threading;
 using System.Timers;
-using GarneMex.Extensions;
 using Android.Telecom;
 using Android.Util;
 using GarneMex.Networking;
@@ -217,7 +215,7 @@ namespace PeldaTro.NotInUse
             b.SetTitle("Set your status for " + btn.lQueue.Name);
             QueueStatus qs = btn.lQueue.GetQueueStatus();
             string[] items = null;
-            if (qs == QueueStatus.LoggedOut)
+            if (qs == QueueStatus.Offline)
             {
                 items = new string[] { ProgramManager.MainHandler.GetStringByKeyName("login")};
             }

@@ -57,7 +57,7 @@ namespace PeldaTro.NotInUse
                 }
 
                 QueueStatus status = lQueue.GetQueueStatus();
-                if (status == QueueStatus.LoggedOut)
+                if (status == QueueStatus.Offline)
                 {
                     SetImageResource(Resource.Drawable.queue_loggedout);
                 }

@@ -7,7 +7,6 @@ using GarneMex;
 using GarneMex.Messages;
 using Android.OS;
 using Android.Content;
-using GarneMex.PersonalCards;
 using Android.Graphics.Drawables;
 using Android.Graphics;
 using Android.Runtime;

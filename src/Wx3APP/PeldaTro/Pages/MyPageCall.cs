@@ -14,9 +14,7 @@ using PeldaTro.CustomViews.Implementations;
 using GarneMex;
 using GarneMex.Calls;
 using GarneMex.Contacts;
-using GarneMex.CustomViews.Interfaces;
 using GarneMex.Pages;
-using GarneMex.RecyclerViewObjectAdapters;
 
 namespace PeldaTro.Pages
 {
@@ -339,7 +337,7 @@ namespace PeldaTro.Pages
                   }
                }
             }
-            else if(typeOfSearch == ProgramManager.SearchType.callLog)
+            else if(typeOfSearch == ProgramManager.SearchType.calllog)
             {
                CallLogCell tmpFieldWrapp = new CallLogCell(MainActivity, ProgramManager.CallHandler.CallLogsMap[ID]);
                ProgramManager.MainHandler.Run(new MainHandlerDelegate(() => {

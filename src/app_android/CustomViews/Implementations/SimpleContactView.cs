@@ -4,7 +4,6 @@ using Android.Graphics;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using PeldaTro.activities;
 using PeldaTro.CustomViews;
 using GarneMex;
 using GarneMex.Contacts;
@@ -85,7 +84,7 @@ namespace PeldaTro.CustomViews.Implementations
 
                 if (!string.IsNullOrEmpty(contact.PhotoFileName))
                 {
-                    var folder = contact.ID.StartsWith("extension") ? MainHandler.ImageFolder.Extension : MainHandler.ImageFolder.Phonebook;
+                    var folder = contact.ID.StartsWith("extension") ? MainHandler.ImageFolder.userphoto : MainHandler.ImageFolder.phonebookphoto;
                     if (!ProgramManager.MainHandler.ImageExists(folder, contact.PhotoFileName))
                     {
                         ProgramManager.ImageWorker.QueueImageDownload(contact.PhotoFileName);

@@ -212,6 +212,11 @@ namespace PeldaTro.Pages
 			});
 		}
 
+		protected override void PlayAttachmentAbstract(Attachment attachment)
+		{
+			attachment.PopupMediaplayer();
+		}
+
 		public override void ShowFilterPopup()
 		{
 			ProgramManager.MainHandler.Run(delegate

@@ -8,7 +8,7 @@ using Android.Views;
 using Android.Widget;
 using GarneMex;
 using GarneMex.Callback;
-using GarneMex.ProgramManager;
+using static GarneMex.ProgramManager;
 
 
 namespace PeldaTro.CustomViews.Implementations {

@@ -7,7 +7,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using GarneMex.Devices;
-using GarneMex.ProgramManager;
+using static GarneMex.ProgramManager;
 
 namespace PeldaTro.CustomViews.Implementations {
     public class DeviceProfileCell : RelativeLayout {

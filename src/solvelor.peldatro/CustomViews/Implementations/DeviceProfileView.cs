@@ -10,7 +10,7 @@ using Android.Widget;
 using PeldaTro.Pages;
 using GarneMex;
 using GarneMex.Devices;
-using GarneMex.ProgramManager;
+using static GarneMex.ProgramManager;
 
 namespace PeldaTro.CustomViews.Implementations {
     public sealed class DeviceProfileView : DropDownListViewButton {

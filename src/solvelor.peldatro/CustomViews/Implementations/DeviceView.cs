@@ -12,7 +12,7 @@ using Android.Widget;
 using GarneMex;
 using GarneMex.Callback;
 using GarneMex.Devices;
-using GarneMex.ProgramManager;
+using static GarneMex.ProgramManager;
 
 namespace PeldaTro.CustomViews.Implementations {
     public sealed class DeviceView : DropDownListViewButton {

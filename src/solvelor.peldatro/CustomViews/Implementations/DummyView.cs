@@ -6,7 +6,7 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using GarneMex.ProgramManager;
+using static GarneMex.ProgramManager;
 
 namespace PeldaTro.CustomViews.Implementations {
     public class DummyView : LinearLayout {

@@ -5,7 +5,7 @@ using Android.Graphics;
 
 using Android.Widget;
 using GarneMex.Contacts;
-using GarneMex.ProgramManager;
+using static GarneMex.ProgramManager;
 
 namespace PeldaTro.CustomViews.Implementations {
     public class PhoneContactCell : RelativeLayout

@@ -29,6 +29,7 @@ namespace GarneMex.Pages
         public abstract void UpdateDashboardAbstract(int myCases, int openCases, int todayCases, int yesterdayCases);
         public abstract void ClearCasesAbstract();
         public abstract void InitAbstract();
+        protected abstract void PlayAttachmentAbstract(Attachment attachment);
 
         public void Init()
         {
@@ -384,13 +385,13 @@ namespace GarneMex.Pages
             }
         }
 
-        public void TakeCase(CallbackCase cc, Action callback)
+        public void TakeCase(CallbackCase cc, Action callback = null)
         {
             ProgramManager.MainHandler.HideLoadingBar();
             ProgramManager.WebService.Begintake_callback_case("\"" + cc.Id + "\"", take_callback_caseCompleted, callback);
         }
 
-        public void CallCase(CallbackCase cc, string destination, Action callback)
+        public void CallCase(CallbackCase cc, string destination, Action callback = null)
         {
             if (ProgramManager.WebSession.HasPbxVersion(3, 7, 6))
             {
@@ -492,6 +493,22 @@ namespace GarneMex.Pages
             {
                 Console.WriteLine("WARNING: Missing CallbackCase object in SetCallbackCasePopup function");
             }
+        }
+
+        // Plays a case attachment; the player fetches its audio from the server with the HTTP credentials.
+        public void RetrieveAttachment(int id)
+        {
+            Attachment attachment = ProgramManager.CallbackHandler.Cases.SelectMany(c => c.Attachments).FirstOrDefault(a => a.Id == id);
+            if (attachment != null)
+                ProgramManager.MainHandler.Run(() => PlayAttachmentAbstract(attachment));
+        }
+
+        // Plays the voicemail (first attachment) of the case whose main contact is number.
+        public void RetrieveVoiceMail(string number)
+        {
+            CallbackCase cc = ProgramManager.CallbackHandler.Cases.FirstOrDefault(c => c.MainContact == number && c.Attachments.Count > 0);
+            if (cc != null)
+                ProgramManager.MainHandler.Run(() => PlayAttachmentAbstract(cc.Attachments[0]));
         }
 
         public void LoadMoreCases(int extraCases, bool async)

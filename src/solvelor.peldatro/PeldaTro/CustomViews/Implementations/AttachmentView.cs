@@ -2,13 +2,7 @@ using System;
 using Android.App;
 using Android.Content;
 using PeldaTro.CustomViews.Implementations;
-using PeldaTro.Main;
-using PeldaTro.Main.VoiceMailPlayer;
-using PeldaTro.Resources;
-using Imageloader;
 using GarneMex;
-using PeldaTro.Webservice.Webrequest;
-using PeldaTro.Utils;
 using Android.Views;
 using Android.Widget;
 using Android.Graphics;
@@ -26,12 +20,12 @@ namespace PeldaTro.CustomViews.Implementations
 
         static AttachmentView()
         {
-            voicemailBitmap = Android.Graphics.BitmapFactory.DecodeResource(MainActivity.INSTANCE.ApplicationContext.Resources, Resource.Mipmap.outline_mic_24);
-            int size = (int)(MainActivity.INSTANCE.Resources.DisplayMetrics.Density * 25);
+            voicemailBitmap = Android.Graphics.BitmapFactory.DecodeResource(solvelor.PeldaTro.Main.MainActivity.ApplicationContext.Resources, Resource.Mipmap.outline_mic_24);
+            int size = (int)(solvelor.PeldaTro.Main.MainActivity.Resources.DisplayMetrics.Density * 25);
             scaledVoicemailBitmap = Android.Graphics.Bitmap.CreateScaledBitmap(voicemailBitmap, size, size, true);
         }
 
-        public AttachmentView(Attachment attachment) : base(MainActivity.INSTANCE)
+        public AttachmentView(Attachment attachment) : base(solvelor.PeldaTro.Main.MainActivity)
         {
             _attachment = attachment;
             Text = ProgramManager.MainHandler.GetStringByKeyName("voicemail_message");

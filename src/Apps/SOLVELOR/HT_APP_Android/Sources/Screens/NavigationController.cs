@@ -16,7 +16,6 @@ using GarneMex;
 using Android.Views.InputMethods;
 
 using solvelor.PeldaTro;
-using PeldaTro.CustomControls;
 
 namespace PeldaTro.Screens
  {

@@ -18,7 +18,7 @@ using PhoneNumbers;
 using PeldaTro.Pages;
 using GarneMex;
 using GarneMex.Contacts;
-using solvelor.PeldaTro.Main;
+using static solvelor.PeldaTro.Main;
 
 namespace PeldaTro.Screens
 {

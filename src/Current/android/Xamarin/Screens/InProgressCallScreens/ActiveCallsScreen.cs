@@ -4,14 +4,13 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 using GarneMex.Contacts;
-using solvelor.PeldaTro.Main;
+using static solvelor.PeldaTro.Main;
 using PeldaTro.Pages;
 using GarneMex;
 using Android.OS;
 using PhoneNumbers;
 using static Android.Provider.ContactsContract.CommonDataKinds;
 using Android.Graphics;
-using GarneMex.SqlDatabase;
 
 namespace PeldaTro.Screens
 {
