@@ -213,7 +213,7 @@ namespace Android.Views
         public bool RequestFocus() => true;
         public void ScrollTo(int x, int y) { int ox = ScrollX, oy = ScrollY; ScrollX = x; ScrollY = y; OnScrollChanged(x, y, ox, oy); }
 
-        // Animations run to their end at once (posted to the UI thread, as a frame would be).
+        // Animations run to their end after their Duration (posted to the UI thread, as a frame would be).
         public void StartAnimation(Animation animation)
         {
             Animation = animation;
@@ -449,11 +449,12 @@ namespace Android.Views.Animations
         public event EventHandler<AnimationEndEventArgs> AnimationEnd;
         public event EventHandler<AnimationRepeatEventArgs> AnimationRepeat;
 
-        // Nothing moves on this screen: an animation starts and ends on the next turn of the UI thread.
+        // Nothing moves on this screen: an animation starts, and ends on the UI thread once its Duration has passed.
         internal void Run(View view)
         {
             AnimationStart?.Invoke(this, new AnimationStartEventArgs(this));
-            Host.Post(() => { if (view.Animation == this) AnimationEnd?.Invoke(this, new AnimationEndEventArgs(this)); });
+            System.Threading.Tasks.Task.Delay((int)Duration).ContinueWith(_ =>
+                Host.Post(() => { if (view.Animation == this) AnimationEnd?.Invoke(this, new AnimationEndEventArgs(this)); }));
         }
 
         public class AnimationStartEventArgs : EventArgs { public AnimationStartEventArgs(Animation a) { Animation = a; } public Animation Animation { get; } }

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Wx3Server;
+
+namespace PeldaTro.Tests
+{
+    // The PBX stand-in, started in-process on a free port with a fresh copy of its data.
+    public sealed class Pbx : IDisposable
+    {
+        public readonly PbxServer Server = new PbxServer();
+
+        public Pbx()
+        {
+            Server.CertificatePath = Environment.GetEnvironmentVariable("WX3_CERT");
+            Server.Start(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pbx.json"));
+        }
+
+        public void Dispose() => Server.Stop();
+    }
+
+    // The device program (stubs/Android/Device) in its own process, as the README starts it, with the PBX stand-in as
+    // its proxy; Do() types commands and returns what the device printed for them.
+    public sealed class Phone : IDisposable
+    {
+        readonly Process process;
+        readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        int marker;
+        public readonly string DataDir;
+
+        public Phone(Pbx pbx, string dataDir = null)
+        {
+            DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "peldatro-" + Guid.NewGuid().ToString("N"));
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Device.exe") + "\" \"" + DataDir + "\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8
+            };
+            if (pbx != null) psi.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + pbx.Server.Port;
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            process.BeginOutputReadLine();
+        }
+
+        public string Do(params string[] commands)
+        {
+            string end = "> # done " + (++marker);
+            foreach (string c in commands) process.StandardInput.WriteLine(c);
+            process.StandardInput.WriteLine(end.Substring(2));
+            var output = new StringBuilder();
+            string line;
+            while (lines.TryTake(out line, TimeSpan.FromSeconds(60)) && line != end) output.AppendLine(line);
+            return output.ToString();
+        }
+
+        public string LogIn(string user = "201", string password = "s3cret")
+        {
+            return Do("type txtUsername " + user, "tap btnContinue", "wait 1000", "type txtPassword " + password, "tap btnLogin", "wait 6000");
+        }
+
+        public void Dispose()
+        {
+            try { process.StandardInput.WriteLine("quit"); } catch (IOException) { }
+            if (!process.WaitForExit(10000)) process.Kill();
+        }
+    }
+}
