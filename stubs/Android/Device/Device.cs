@@ -239,17 +239,32 @@ namespace Device
             var t = v as TextView;
             string text = t?.Text;
             bool framework = v.GetType().Assembly == typeof(View).Assembly;
-            if (id == null && string.IsNullOrEmpty(text) && framework && !(v is CompoundButton) && !(v is AdapterView)
+            if (id == null && string.IsNullOrEmpty(text) && framework && Drawn(v).Count == 0 && !(v is CompoundButton) && !(v is AdapterView)
                 && !(v is Android.Webkit.WebView) && v.GetType().Name != "RecyclerView")
                 return null;
             var s = new StringBuilder(v.GetType().Name);
             if (id != null) s.Append(" @").Append(id).Append(number);
+            foreach (string drawn in Drawn(v).Where(d => d != text)) s.Append(' ').Append(Quote(drawn));
             if (!string.IsNullOrEmpty(text)) s.Append(' ').Append(Quote(text));
             else if (!string.IsNullOrEmpty(t?.Hint)) s.Append(" hint=").Append(Quote(t.Hint));
             if (v is CompoundButton c) s.Append(c.Checked ? " [x]" : " [ ]");
             if (v is Android.Webkit.WebView w && w.Url != null) s.Append(" url=").Append(w.Url);
             if (!v.Enabled) s.Append(" (disabled)");
             return s.ToString();
+        }
+
+        // The text an app view draws itself (Draw/OnDraw on a canvas), as a phone's screen would show it.
+        static List<string> Drawn(View v)
+        {
+            var canvas = new Android.Graphics.Canvas();
+            const BindingFlags own = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = v.GetType(); t != typeof(View) && t.Assembly != typeof(View).Assembly; t = t.BaseType)
+                if (t.GetMethod("Draw", own) != null || t.GetMethod("OnDraw", own) != null)
+                {
+                    try { v.Draw(canvas); } catch (Exception) { }
+                    break;
+                }
+            return canvas.DrawnText.Where(d => !string.IsNullOrWhiteSpace(d)).ToList();
         }
 
         // The views a tap can reach: the top dialog's (else the top activity's), then the overlays'.
@@ -283,7 +298,7 @@ namespace Device
             List<View> matches = id == 0 ? new List<View>() : views.Where(v => v.Id == id).ToList();
             if (matches.Count == 0 && byText)
             {
-                matches = views.Where(v => v is TextView t && t.Text == name).ToList();
+                matches = views.Where(v => v is TextView t && t.Text == name || Drawn(v).Contains(name)).ToList();
                 if (matches.Count == 0) matches = views.Where(v => v is TextView t && string.Equals(t.Text, name, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (matches.Count == 0 && hash > 0) { n = 1; matches = views.Where(v => v is TextView t && t.Text == spec).ToList(); }
             }
