@@ -54,9 +54,19 @@ namespace PeldaTro.Tests
             return output.ToString();
         }
 
+        // Runs the commands, then looks at the screen until it shows the text (up to 30 s); returns that screen.
+        public string Until(string text, params string[] commands)
+        {
+            string screen = Do(commands);
+            for (int i = 0; i < 60 && !screen.Contains(text); i++) screen = Do("wait 500", "screen");
+            return screen;
+        }
+
+        // Logs in from the login screen and waits for the session's first page.
         public string LogIn(string user = "201", string password = "s3cret")
         {
-            return Do("type txtUsername " + user, "tap btnContinue", "wait 1000", "type txtPassword " + password, "tap btnLogin", "wait 6000");
+            Until("@txtPassword", "type txtUsername " + user, "tap btnContinue");
+            return Until("@numberDisplay", "type txtPassword " + password, "tap btnLogin");
         }
 
         public void Dispose()
