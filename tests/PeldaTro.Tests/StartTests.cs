@@ -9,7 +9,7 @@ namespace PeldaTro.Tests
         {
             using (var phone = new Phone(null))
             {
-                string screen = phone.Do("screen");
+                string screen = phone.Until("@txtUsername", "screen");
                 Assert.Contains("activity Authentication", screen);
                 Assert.Contains("@txtUsername", screen);
 
