@@ -3,9 +3,11 @@
 // input, printing what happens (host log lines as "- ...", app exceptions as "! ...").
 //   mono Device.exe DATADIR        the app's files go to DATADIR (HOME is set to it; see Program.Main)
 // Commands: screen | tap ID[#N] | longtap ID[#N] | type ID[#N] TEXT | dialog TEXT | back | push KEY=VALUE ...
-//   | intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | js NAME.METHOD [ARG]
+//   | intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | notify TEXT | js NAME.METHOD [ARG]
 //   | network on|off | answer FILE|URI|cancel | wait MS | quit
-// ID is an id name of the app's Resource class; a tap falls back to a view showing that text.
+// (to a contact insert, `answer NAME` saves the number under NAME in the phone's contacts)
+// ID is an id name of the app's Resource class; a tap falls back to a view showing that text, a type to a field with that hint
+// (or to the first text field for ID EditText).
 // Tests drive the same code in-process: new Phone().Start(dir), then Run("tap login").
 using System;
 using System.Collections.Generic;
@@ -28,10 +30,11 @@ namespace Device
     public class Phone
     {
         public const string Usage = "commands: screen | tap ID[#N] | longtap ID[#N] | type ID[#N] TEXT | dialog TEXT | back | push KEY=VALUE ... | "
-            + "intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | js NAME.METHOD [ARG] | network on|off | "
+            + "intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | notify TEXT | js NAME.METHOD [ARG] | network on|off | "
             + "answer FILE|URI|cancel | wait MS | quit";
 
         [DllImport("baresip")] static extern int standin_incoming_call(string peer);
+        [DllImport("libc")] internal static extern void _exit(int status);
 
         int logSeen, errorsSeen;
 
@@ -98,7 +101,7 @@ namespace Device
                 {
                     int sp = rest.IndexOf(' ');
                     string id = sp < 0 ? rest : rest.Substring(0, sp);
-                    View v = Find(id, false);
+                    View v = Find(id, false) ?? Host.Invoke(() => Targets().FirstOrDefault(x => x is EditText e && (e.Hint == id || id == "EditText")));   // a field without id: by its hint, or the first one
                     if (!(v is TextView field)) return "no visible text field " + id + "\n";
                     Host.Type(field, sp < 0 ? "" : rest.Substring(sp + 1));
                     return "";
@@ -149,6 +152,18 @@ namespace Device
                     Thread.Sleep(200);   // the event reaches the app from baresip's re_main thread
                     return "";
                 }
+                case "notify":
+                {
+                    // the newest notification with an action titled TEXT (that action), else one whose line shows TEXT
+                    if (rest.Length == 0) return Usage + "\n";
+                    var posted = Host.Notifications.Reverse().ToList();
+                    PostedNotification n = posted.FirstOrDefault(p => p.Notification.Actions.Any(a => a.Title == rest));
+                    if (n != null) { Host.TapNotification(n, n.Notification.Actions.ToList().FindIndex(a => a.Title == rest)); return ""; }
+                    n = posted.FirstOrDefault(p => p.ToString().Contains(rest));
+                    if (n == null) return "no notification " + rest + "\n";
+                    Host.TapNotification(n);
+                    return "";
+                }
                 case "js":
                 {
                     int sp = rest.IndexOf(' ');
@@ -169,6 +184,12 @@ namespace Device
                     if (request == null) return "no request is waiting for an answer\n";
                     if (rest == "cancel") { Host.Answer(request, Result.Canceled, null); return ""; }
                     if (rest.Length == 0) return Usage + "\n";
+                    if (request.Intent.Action == Intent.ActionInsert)   // the contacts app: the contact is saved under the name typed there
+                    {
+                        Host.AddPhoneContact(rest, request.Intent.GetStringExtra(Android.Provider.ContactsContract.Intents.Insert.Phone));
+                        Host.Answer(request, Result.Ok, new Intent().SetData(Android.Provider.ContactsContract.Contacts.ContentUri));
+                        return "";
+                    }
                     string uri = File.Exists(rest) ? "file://" + Path.GetFullPath(rest) : rest;
                     Host.Answer(request, Result.Ok, new Intent().SetData(Android.Net.Uri.Parse(uri)));
                     return "";
@@ -232,15 +253,15 @@ namespace Device
                 for (int i = 0; i < g.ChildCount; i++) Tree(o, g.GetChildAt(i), depth, numbers);
         }
 
-        // One view: class, @id[#N], "text", [x]/[ ], (disabled); null for a plain container or decoration.
+        // One view: class, @id[#N], "text", [x]/[ ], image=NAME, (disabled); null for a plain container or decoration.
         static string Line(View v, string number)
         {
             string id = v.Id > 0 ? Host.IdName(v.Id) : null;
             var t = v as TextView;
             string text = t?.Text;
             bool framework = v.GetType().Assembly == typeof(View).Assembly;
-            if (id == null && string.IsNullOrEmpty(text) && framework && Drawn(v).Count == 0 && !(v is CompoundButton) && !(v is AdapterView)
-                && !(v is Android.Webkit.WebView) && v.GetType().Name != "RecyclerView")
+            if (id == null && string.IsNullOrEmpty(text) && !(v is EditText) && framework && Drawn(v).Count == 0 && !(v is CompoundButton) && !(v is AdapterView)
+                && !(v is Android.Webkit.WebView) && v.GetType().Name != "RecyclerView" && !(v is ImageView i0 && i0.ImageResource != 0))
                 return null;
             var s = new StringBuilder(v.GetType().Name);
             if (id != null) s.Append(" @").Append(id).Append(number);
@@ -248,7 +269,9 @@ namespace Device
             if (!string.IsNullOrEmpty(text)) s.Append(' ').Append(Quote(text));
             else if (!string.IsNullOrEmpty(t?.Hint)) s.Append(" hint=").Append(Quote(t.Hint));
             if (v is CompoundButton c) s.Append(c.Checked ? " [x]" : " [ ]");
+            if (v is ImageView img && img.ImageResource != 0) s.Append(" image=").Append(Host.DrawableName(img.ImageResource));   // the icon it shows
             if (v is Android.Webkit.WebView w && w.Url != null) s.Append(" url=").Append(w.Url);
+            if (v is Android.Webkit.WebView wp && !string.IsNullOrEmpty(wp.PageText)) s.Append(' ').Append(Quote(wp.PageText));
             if (!v.Enabled) s.Append(" (disabled)");
             return s.ToString();
         }
@@ -300,6 +323,7 @@ namespace Device
             {
                 matches = views.Where(v => v is TextView t && t.Text == name || Drawn(v).Contains(name)).ToList();
                 if (matches.Count == 0) matches = views.Where(v => v is TextView t && string.Equals(t.Text, name, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (matches.Count == 0) matches = views.Where(v => v.GetType().Name == name).ToList();   // a view without id or text, by its class (BarButton#1)
                 if (matches.Count == 0 && hash > 0) { n = 1; matches = views.Where(v => v is TextView t && t.Text == spec).ToList(); }
             }
             return n >= 1 && n <= matches.Count ? matches[n - 1] : null;
@@ -389,7 +413,7 @@ namespace Device
                 Console.Write(phone.Run(line));
             }
             Console.Out.Flush();
-            Environment.Exit(0);   // the app keeps threads of its own
+            Phone._exit(0);   // the app keeps threads of its own (baresip's re_main among them), which Environment.Exit waits on
             return 0;
         }
     }
