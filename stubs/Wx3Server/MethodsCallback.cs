@@ -65,22 +65,38 @@ namespace Wx3Server
             return o;
         }
 
-        // A key of a filter object, whatever its spelling (CaseStatus, case_status, caseStatus).
-        static JToken FilterValue(JObject f, params string[] names) =>
-            f?.Properties().FirstOrDefault(p => names.Any(n => string.Equals(p.Name.Replace("_", ""), n, StringComparison.OrdinalIgnoreCase)))?.Value;
-
         static List<string> Strings(JToken t) =>
             t == null || t.Type == JTokenType.Null ? null : t is JArray a ? a.Select(x => (string)x).ToList() : new List<string> { (string)t };
 
-        IEnumerable<JToken> FilteredCases(JObject filter)
+        // The cases the filter selects (keys status, id, main_contact, owners, reference, standard_date, start_date, end_date, lists;
+        // an empty value selects all), newest first.
+        IEnumerable<JToken> FilteredCases(JObject f)
         {
-            var statuses = Strings(FilterValue(filter, "CaseStatus", "status")) ?? new List<string> { "open" };
-            var lists = Strings(FilterValue(filter, "Lists", "cllistid"));
-            var owners = Strings(FilterValue(filter, "Owners"));
+            f = f ?? new JObject();
+            var statuses = Strings(f["status"]) ?? new List<string>();
+            var lists = Strings(f["lists"]) ?? new List<string>();
+            var owners = S(f, "owners").Split(',').Select(x => x.Trim()).Where(x => x != "").ToList();
+            string id = S(f, "id"), number = S(f, "main_contact"), reference = S(f, "reference");
+            long Init(JToken k) => long.TryParse(S(k, "init_epoch"), out long e) ? e : 0;
+            long Epoch(DateTime t) => new DateTimeOffset(t).ToUnixTimeSeconds();
+            long from = long.MinValue, to = long.MaxValue;
+            switch (S(f, "standard_date"))
+            {
+                case "today": from = Epoch(DateTime.Today); break;
+                case "yesterday": from = Epoch(DateTime.Today.AddDays(-1)); to = Epoch(DateTime.Today); break;
+                case "adjusted":
+                    if (DateTime.TryParse(S(f, "start_date"), out DateTime start)) from = Epoch(start);
+                    if (DateTime.TryParse(S(f, "end_date"), out DateTime end)) to = Epoch(end.AddMinutes(1));
+                    break;
+            }
             return Arr("callback_cases").Where(k => (statuses.Count == 0 || statuses.Contains(S(k, "status")))
-                && (lists == null || lists.Count == 0 || lists.Contains(S(k, "cl_list_id")))
-                && (owners == null || owners.Count == 0 || ((JArray)k["owners"] ?? new JArray()).Any(x => owners.Contains((string)x))))
-                .OrderByDescending(k => long.TryParse(S(k, "init_epoch"), out long e) ? e : 0);
+                && (lists.Count == 0 || lists.Contains(S(k, "cl_list_id")))
+                && (owners.Count == 0 || ((JArray)k["owners"] ?? new JArray()).Any(x => owners.Contains((string)x)))
+                && (id == "" || S(k, "id") == id)
+                && (number == "" || S(k, "main_contact").Contains(number))
+                && (reference == "" || S(k, "reference").IndexOf(reference, StringComparison.OrdinalIgnoreCase) >= 0)
+                && Init(k) >= from && Init(k) < to)
+                .OrderByDescending(Init);
         }
 
         void AddCallbackMethods(Dictionary<string, Func<SoapCall, object>> m)
@@ -98,7 +114,7 @@ namespace Wx3Server
             bundled["get_callback_cases"] = (c, p) =>
             {
                 var filter = ParseOr(p.Count > 0 ? (string)p[0] : "", new JObject()) as JObject;
-                int limit = int.TryParse((string)FilterValue(filter, "Limit"), out int l) ? l : 50;
+                int limit = int.TryParse(S(filter, "limit"), out int l) ? l : 50;
                 return new JObject { ["cases"] = new JArray(FilteredCases(filter).Take(limit).Select(CaseJson)) };
             };
 

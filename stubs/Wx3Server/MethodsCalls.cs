@@ -41,6 +41,7 @@ namespace Wx3Server
                 ["mehold"] = B(call, "mehold"),
                 ["start_time"] = (long?)call["start_time"] ?? 0,
                 ["pqueue"] = B(call, "pqueue"),
+                ["webrtc_callid"] = S(call, "webrtc_callid"),   // the NS_id of the softphone's SIP call, when the call rings it
             };
         }
 
@@ -104,11 +105,12 @@ namespace Wx3Server
         }
 
         // Creates a call from `ext` to `number`, ringing; call_start goes to both parties' extensions.
+        // As in a queue call, `number` is the far party (the client finds its attended call by the dialled number there).
         JObject NewCall(string ext, string number)
         {
             var call = new JObject
             {
-                ["id"] = "call-" + NextId(), ["number"] = ext, ["name"] = NameOf(ext), ["other"] = NameOf(number), ["other_number"] = number,
+                ["id"] = "call-" + NextId(), ["number"] = number, ["name"] = NameOf(number), ["other"] = NameOf(ext), ["other_number"] = ext,
                 ["caller"] = ext, ["status"] = "Ringing", ["mehold"] = false, ["start_time"] = Now, ["queue"] = "", ["pqueue"] = false,
             };
             Arr("calls").Add(call);
@@ -228,8 +230,9 @@ namespace Wx3Server
                     string number = S(p, "number");
                     if (number == "") return Json(new JObject { ["error"] = "No number", ["preloaded_ok"] = "false", ["pbxnumber"] = "false" });
                     NewCall(c.Ext, number);
-                    bool youCallPbx = Truthy(p["preloaddisacommand"]);
-                    return Json(new JObject { ["error"] = "false", ["preloaded_ok"] = "true", ["pbxnumber"] = youCallPbx ? S(Data["pbx"], "preload_number") : "false" });
+                    // the phone dials in: "you call PBX" (DISA command) or "PBX calls you" without redirect
+                    bool phoneDialsIn = Truthy(p["preloaddisacommand"]) || Truthy(p["noredirect"]);
+                    return Json(new JObject { ["error"] = "false", ["preloaded_ok"] = "true", ["pbxnumber"] = phoneDialsIn ? S(Data["pbx"], "preload_number") : "false" });
                 }
             };
 

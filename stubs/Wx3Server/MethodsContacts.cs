@@ -198,9 +198,11 @@ namespace Wx3Server
                     u["status_text"] = status == "0" ? "" : mapping != null ? S(mapping, "status_name") : S(plain, "value");
                     u["settings_profile"] = profile;
                     u["profile_name"] = profile == "0" ? "" : mapping != null ? S(mapping, "mapping_description") : "";
-                    u["return_time"] = c.P("return_time");
-                    u["return_time_epoch"] = DateTime.TryParseExact(c.P("return_time"), "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var t)
-                        ? new DateTimeOffset(t).ToUnixTimeSeconds().ToString() : "";
+                    string rt = c.P("return_time");   // "yyyy-MM-dd HH:mm" or "unix<epoch>" (the app's return-time chooser)
+                    DateTimeOffset? back = rt.StartsWith("unix") && long.TryParse(rt.Substring(4), out long epoch) ? DateTimeOffset.FromUnixTimeSeconds(epoch)
+                        : DateTime.TryParseExact(rt, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var t) ? new DateTimeOffset(t) : (DateTimeOffset?)null;
+                    u["return_time"] = back?.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) ?? rt;
+                    u["return_time_epoch"] = back?.ToUnixTimeSeconds().ToString() ?? "";
                     u["notice"] = c.P("notice");
                     Changed("users");
                 }
@@ -236,7 +238,14 @@ namespace Wx3Server
             };
             m["set_group_priority"] = c =>
             {
-                lock (Sync) { var g = Arr("groups").FirstOrDefault(x => S(x, "id") == c.P("groupid")); if (g != null) g["priority"] = c.PInt("priority"); }
+                lock (Sync)
+                {
+                    var g = Arr("groups").FirstOrDefault(x => S(x, "id") == c.P("groupid"));
+                    // The group takes the new place; the group that held it takes the old one.
+                    var other = Arr("groups").FirstOrDefault(x => x != g && (int?)x["priority"] == c.PInt("priority"));
+                    if (g != null && other != null) other["priority"] = g["priority"];
+                    if (g != null) g["priority"] = c.PInt("priority");
+                }
                 EmitToAll("groups_update");
                 return null;
             };
@@ -258,14 +267,18 @@ namespace Wx3Server
 
             m["update_photo"] = c =>
             {
+                string ext = (string)(ParseOr(c.P("contact_info"), null) as JObject)?["extension"] ?? c.Ext;   // {"extension": "<ext>"}: whose photo
                 lock (Sync)
                 {
-                    string name = "photo_" + c.Ext + "_" + NextId() + ".jpg";
+                    JObject u = User(ext);
+                    if (u == null) return Json(new JObject { ["error"] = "Unknown extension " + ext });
+                    if (u != c.User && !HasRight(c.User, "contactcard_write_others")) return Json(new JObject { ["error"] = "Not allowed" });
+                    string name = "photo_" + ext + "_" + NextId() + ".jpg";
                     var photos = Data["photos"] as JObject ?? (JObject)(Data["photos"] = new JObject());
                     photos[name] = c.P("image64");
-                    c.User["photo_filename"] = name;
+                    u["photo_filename"] = name;
                 }
-                EmitContact(c.Ext);
+                EmitContact(ext);
                 return "{}";
             };
         }

@@ -49,9 +49,17 @@ namespace Wx3Server
             };
         }
 
+        // otherpart is a JSON array of recipients (the client sends ["202"] or several) or one plain recipient.
         void SendMessage(SoapCall c, bool sms)
         {
-            string other = c.P("otherpart"), text = c.P("text");
+            foreach (string other in IdList(c.P("otherpart")) ?? new List<string> { c.P("otherpart") })
+                SendMessage(c, sms, other);
+        }
+
+        // A chat to a user without the chat right is stored with an error (shown as failed).
+        void SendMessage(SoapCall c, bool sms, string other)
+        {
+            string text = c.P("text");
             lock (Sync)
             {
                 if (other == "" || (!sms && User(other) == null)) return;
@@ -63,10 +71,11 @@ namespace Wx3Server
                 }
                 long id = Arr("messages").Select(x => (long?)x["id"] ?? 0).DefaultIfEmpty(0).Max() + 1;
                 bool delivered = sms || B(User(other), "online");
+                bool refused = !sms && !HasRight(User(other), "chat");
                 Arr("messages").Add(new JObject
                 {
                     ["id"] = id, ["conversation"] = conv["id"], ["from"] = c.Ext, ["created"] = Now, ["sent"] = Now,
-                    ["delivered"] = delivered ? Now : 0, ["message"] = text, ["error"] = "",
+                    ["delivered"] = delivered && !refused ? Now : 0, ["message"] = text, ["error"] = refused ? "Recipient cannot receive chat" : "",
                 });
             }
             string kind = sms ? "SMS:" : "CHAT:";

@@ -13,6 +13,7 @@ namespace Wx3Server
         /// <summary>Idents handed out by login.php / login_sso.php (ident → extension); accepted as provisioning passwords.</summary>
         public readonly Dictionary<string, string> Idents = new Dictionary<string, string>();
         readonly Dictionary<string, string> provCredentials = new Dictionary<string, string>();   // step-3 user → password
+        readonly Dictionary<string, string> ssoNonces = new Dictionary<string, string>();          // nonce login.php issued → login
 
         string ProvHost => S(Data["pbx"], "host") == "" ? "mobileapp.example" : S(Data["pbx"], "host");
 
@@ -33,7 +34,8 @@ namespace Wx3Server
             lock (Sync)
             {
                 JObject user = User(ext ?? "");
-                bool ok = user != null && !string.IsNullOrEmpty(pw)
+                if (user == null) return Xml(El("Error", "Unknown extension " + ext));
+                bool ok = !string.IsNullOrEmpty(pw)
                     && (pw == S(user, "password") || (Idents.TryGetValue(pw, out string identExt) && identExt == ext));
                 if (!ok) return Xml(El("Error", "Bad data"));
                 string provUser = "prov" + ext;
@@ -104,6 +106,7 @@ namespace Wx3Server
                     if (user == null || S(user, "login_type") != "MICROSOFT")
                         return HttpResponse.Text(200, "OK", "text/html", "<html><body>Unknown SSO user</body></html>");
                     string nonce = Guid.NewGuid().ToString("N");
+                    ssoNonces[nonce] = login;
                     return HttpResponse.Text(302, "Found", "text/html", "")
                         .With("Set-Cookie", "nonce=" + nonce + "; Path=/; Secure")
                         .With("Location", "https://" + ProvHost + "/sso/authorize?username=" + Uri.EscapeDataString(login) + "&nonce=" + nonce);
@@ -131,7 +134,8 @@ namespace Wx3Server
                 "<html><body><pre id=\"id_token\">" + token + "</pre><script>window.jsTokenInterface.sendToken('" + token + "');</script></body></html>");
         }
 
-        // login_sso.php: id token + nonce cookie → ident. The token's nonce claim must equal the cookie.
+        // login_sso.php: id token + nonce cookie → ident. The token's nonce claim must equal the cookie and be a nonce
+        // login.php issued for the token's user (each is used once).
         HttpResponse LoginSso(HttpRequest req)
         {
             req.FormArgs.TryGetValue("id_token", out string token);
@@ -150,6 +154,9 @@ namespace Wx3Server
             lock (Sync)
             {
                 string login = new[] { "preferred_username", "upn", "email" }.Select(k => S(claims, k)).FirstOrDefault(v => v != "") ?? "";
+                if (!ssoNonces.TryGetValue(cookieNonce, out string issuedFor) || !string.Equals(issuedFor, login, StringComparison.OrdinalIgnoreCase))
+                    return HttpResponse.Text(403, "Forbidden", "text/plain", "nonce mismatch");
+                ssoNonces.Remove(cookieNonce);
                 JObject user = UserByLogin(login);
                 if (user == null || S(user, "login_type") != "MICROSOFT") return HttpResponse.Text(403, "Forbidden", "text/plain", "unknown user");
                 return HttpResponse.Text(200, "OK", "text/plain", NewIdent(S(user, "extension")));

@@ -34,7 +34,7 @@ enum { EV_REGISTERING, EV_REGISTER_OK, EV_REGISTER_FAIL, EV_UNREGISTERING,
 enum { CS_OUTGOING, CS_INCOMING, CS_ESTABLISHED, CS_CLOSED };
 
 #define RINGING_MS     200
-#define ESTABLISHED_MS 1000
+#define ESTABLISHED_MS 3000
 
 struct ua;
 struct ausrc { int dummy; };
@@ -177,7 +177,28 @@ void re_thread_leave(void) { leave(); }
 
 int libre_init(void) { pthread_once(&once, init_once); return 0; }
 void mod_init(void) {}
-int conf_configure(void) { return 0; }
+/* the config folder's "uuid" file (read back by the app's Baresip.GetUUID): made once, as a random UUID */
+int conf_configure(void)
+{
+	char *path = NULL;
+	FILE *f = NULL;
+	enter();
+	if (conf_path && asprintf(&path, "%s/uuid", conf_path) >= 0 && (f = fopen(path, "r")) == NULL) {
+		unsigned char b[16];
+		FILE *r = fopen("/dev/urandom", "rb");
+		if (!r || fread(b, 1, sizeof(b), r) != sizeof(b))
+			for (int i = 0; i < 16; i++) b[i] = (unsigned char)(rand() ^ now_ms());
+		if (r) fclose(r);
+		b[6] = (b[6] & 0x0f) | 0x40; b[8] = (b[8] & 0x3f) | 0x80;
+		if ((f = fopen(path, "w")) != NULL)
+			fprintf(f, "%02x%02x%02x%02x-%02x%02x-%02x%02x-%02x%02x-%02x%02x%02x%02x%02x%02x",
+				b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7], b[8], b[9], b[10], b[11], b[12], b[13], b[14], b[15]);
+	}
+	if (f) fclose(f);
+	free(path);
+	leave();
+	return 0;
+}
 void *conf_config(void) { return &config_dummy; }
 int baresip_init(void *config, int prefer_ipv6) { (void)config; (void)prefer_ipv6; return 0; }
 void *baresip_player(void) { return &player_dummy; }
@@ -468,7 +489,19 @@ void *audio_ausrc(struct audio *a)
 	return src;
 }
 
-int amic_handle_audio(void *ausrc, void *buf, int size) { (void)ausrc; (void)buf; (void)size; return 0; }
+static long long amic_bytes;
+
+int amic_handle_audio(void *ausrc, void *buf, int size)
+{
+	(void)buf;
+	if (!ausrc || size < 0)
+		return EINVAL;
+	enter(); amic_bytes += size; leave();
+	return 0;
+}
+
+/* How many bytes of microphone samples amic_handle_audio has taken (for tests, like standin_incoming_call). */
+long long standin_amic_bytes(void) { long long n; enter(); n = amic_bytes; leave(); return n; }
 int amic_samplerate(void *ausrc) { (void)ausrc; return 8000; }
 int amic_ptime(void *ausrc) { (void)ausrc; return 20; }
 int amic_channels(void *ausrc) { (void)ausrc; return 1; }

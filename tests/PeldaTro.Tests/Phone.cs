@@ -65,6 +65,7 @@ namespace PeldaTro.Tests
         // Logs in from the login screen and waits for the session's first page.
         public string LogIn(string user = "201", string password = "s3cret")
         {
+            Until("@txtUsername", "screen");
             Until("@txtPassword", "type txtUsername " + user, "tap btnContinue");
             return Until("@numberDisplay", "type txtPassword " + password, "tap btnLogin");
         }

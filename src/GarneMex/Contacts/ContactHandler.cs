@@ -467,6 +467,7 @@ namespace GarneMex.Contacts
 					}
 
 					UserGroups.Sort (new SortGroupsOnPriority ());
+					VisibleGroupCount = UserGroups.Count (g => g.Visible);
 					ReOrderGroups ();
 
 					SqliteConnection sqliteCon = new SqliteConnection ("Data Source=" + ProgramManager.dbPath);

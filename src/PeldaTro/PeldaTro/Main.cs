@@ -79,6 +79,8 @@ namespace solvelor.PeldaTro
             FullActiveCallList = FindViewById(Resource.Id.FullActiveCallList);
             MainLoadingBar = FindViewById<LoadingBar>(Resource.Id.MainLoadingBar);
             MessageBuilder = new AlertDialog.Builder(new ContextThemeWrapper(this, Android.Resource.Style.Theme_Dialog));
+            global::PeldaTro.CustomViews.Implementations.QueueView.SetUpImages(this);
+            new global::PeldaTro.CustomViews.Implementations.ContactView(this);   // its static images (ConversationView, PhoneContactView use them)
 
             NavigationController = new NavigationController(this);
             DeviceScreen = new DeviceScreen(this, FindViewById(Resource.Id.PageDevicesView), GetString(Resource.String.lblpagedevices_title));

@@ -216,6 +216,8 @@ namespace GarneMex.Pages
 						meList.Add(kv.Value);
 					}
 				}
+				ClearMEXDevices(meList);
+				foreach (var me in meList) AddMexDevice(me.id, me.number, me.description, me.mex_active);
 			}
 			catch (Exception ex)
 			{

@@ -53,7 +53,7 @@ namespace GarneMex.Callback
         if (jsonString != null && jsonString == jsonTemp) return; // same content, no need to update
 
         jsonString = jsonTemp;
-        Console.WriteLine("json::: " + json);
+        Console.WriteLine("json::: " + json.ToString());
 
         Id = ProgramManager.ParseJsonValue(json["id"]);
         Announced = ProgramManager.ParseJsonValue(json["announced"]);

@@ -4,7 +4,7 @@
 //   mono Device.exe DATADIR        the app's files go to DATADIR (HOME is set to it; see Program.Main)
 // Commands: screen | tap ID[#N] | longtap ID[#N] | type ID[#N] TEXT | dialog TEXT | back | push KEY=VALUE ...
 //   | intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | notify TEXT | js NAME.METHOD [ARG]
-//   | network on|off | answer FILE|URI|cancel | wait MS | quit
+//   | network on|off | answer FILE|URI|cancel | pull ID | wait MS | quit
 // (to a contact insert, `answer NAME` saves the number under NAME in the phone's contacts)
 // ID is an id name of the app's Resource class; a tap falls back to a view showing that text, a type to a field with that hint
 // (or to the first text field for ID EditText).
@@ -31,7 +31,7 @@ namespace Device
     {
         public const string Usage = "commands: screen | tap ID[#N] | longtap ID[#N] | type ID[#N] TEXT | dialog TEXT | back | push KEY=VALUE ... | "
             + "intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | notify TEXT | js NAME.METHOD [ARG] | network on|off | "
-            + "answer FILE|URI|cancel | wait MS | quit";
+            + "answer FILE|URI|cancel | pull ID | wait MS | quit";
 
         [DllImport("baresip")] static extern int standin_incoming_call(string peer);
         [DllImport("libc")] internal static extern void _exit(int status);
@@ -194,6 +194,13 @@ namespace Device
                     Host.Answer(request, Result.Ok, new Intent().SetData(Android.Net.Uri.Parse(uri)));
                     return "";
                 }
+                case "pull":   // pull ID: the finger drags the list down past its top (to see older rows), then lifts
+                {
+                    View v = Find(rest, true);
+                    if (v == null) return "no visible view " + rest + "\n";
+                    Host.PullDown(v);
+                    return "";
+                }
                 case "wait":
                     if (!int.TryParse(rest, out int ms) || ms < 0) return Usage + "\n";
                     Thread.Sleep(ms);
@@ -238,6 +245,7 @@ namespace Device
                 o.AppendLine("notification " + OneLine(n.ToString())
                     + string.Concat(n.Notification.Actions.Select(a => " [" + a.Title + "]")));
             if (Host.LastToast != null) o.AppendLine("last toast " + Quote(Host.LastToast));
+            if (Host.Clip != null) o.AppendLine("clipboard " + Quote(Host.Clip.Text));
             foreach (ExternalIntent e in Host.ExternalIntents)
                 o.AppendLine("external " + e + (e.Answered ? " (answered)" : ""));
             return o.ToString();
@@ -261,7 +269,7 @@ namespace Device
             string text = t?.Text;
             bool framework = v.GetType().Assembly == typeof(View).Assembly;
             if (id == null && string.IsNullOrEmpty(text) && !(v is EditText) && framework && Drawn(v).Count == 0 && !(v is CompoundButton) && !(v is AdapterView)
-                && !(v is Android.Webkit.WebView) && v.GetType().Name != "RecyclerView" && !(v is ImageView i0 && i0.ImageResource != 0))
+                && !(v is Android.Webkit.WebView) && v.GetType().Name != "RecyclerView" && !(v is ImageView i0 && Host.DrawableName(i0.ImageResource) != null))
                 return null;
             var s = new StringBuilder(v.GetType().Name);
             if (id != null) s.Append(" @").Append(id).Append(number);
@@ -269,7 +277,7 @@ namespace Device
             if (!string.IsNullOrEmpty(text)) s.Append(' ').Append(Quote(text));
             else if (!string.IsNullOrEmpty(t?.Hint)) s.Append(" hint=").Append(Quote(t.Hint));
             if (v is CompoundButton c) s.Append(c.Checked ? " [x]" : " [ ]");
-            if (v is ImageView img && img.ImageResource != 0) s.Append(" image=").Append(Host.DrawableName(img.ImageResource));   // the icon it shows
+            if (v is ImageView img && Host.DrawableName(img.ImageResource) is string icon) s.Append(" image=").Append(icon);   // the icon it shows
             if (v is Android.Webkit.WebView w && w.Url != null) s.Append(" url=").Append(w.Url);
             if (v is Android.Webkit.WebView wp && !string.IsNullOrEmpty(wp.PageText)) s.Append(' ').Append(Quote(wp.PageText));
             if (!v.Enabled) s.Append(" (disabled)");
@@ -340,6 +348,13 @@ namespace Device
                     var button = a.Buttons.FirstOrDefault(b => string.Equals(b.Value, text, cmp));
                     if (button.Value != null) { a.PressButton(button.Key); return ""; }
                     int item = a.Items.ToList().FindIndex(i => string.Equals(i, text, cmp));
+                    if (item >= 0) { a.PressItem(item); return ""; }
+                }
+                // TEXT#2: the second match when a button and an item show the same text (buttons first)
+                int hash = text.LastIndexOf('#');
+                if (hash > 0 && int.TryParse(text.Substring(hash + 1), out int n) && n == 2 && a.Buttons.Any(b => b.Value == text.Substring(0, hash)))
+                {
+                    int item = a.Items.ToList().IndexOf(text.Substring(0, hash));
                     if (item >= 0) { a.PressItem(item); return ""; }
                 }
             }

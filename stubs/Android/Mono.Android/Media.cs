@@ -96,7 +96,8 @@ namespace Android.Media
         public int CurrentPosition => IsPlaying ? Math.Min(Duration, startPosition + (int)(DateTime.UtcNow - startedAt).TotalMilliseconds) : startPosition;
         public Android.Net.Uri DataSource => source;
 
-        public void SetDataSource(Context context, Android.Net.Uri uri, IDictionary<string, string> headers) { source = uri; }
+        IDictionary<string, string> headers;
+        public void SetDataSource(Context context, Android.Net.Uri uri, IDictionary<string, string> headers) { source = uri; this.headers = headers; }
         public void SetDataSource(Context context, Android.Net.Uri uri) { source = uri; }
         public void SetDataSource(string path) { source = Android.Net.Uri.Parse(path); }
         public void SetAudioStreamType(Stream streamtype) { }
@@ -107,13 +108,34 @@ namespace Android.Media
         public void Prepare()
         {
             if (source == null) throw new Java.Lang.IllegalStateException("no data source");
-            Duration = Host.MediaDuration(source);
+            Duration = Host.MediaDuration(Fetched());
+        }
+
+        // An http(s) source is downloaded (with the headers given), as a player streams it; a failed download is an IOException.
+        Android.Net.Uri Fetched()
+        {
+            if (source.Scheme != "http" && source.Scheme != "https") return source;
+            string path = System.IO.Path.Combine(Host.DataDir, "mediaplayer-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var req = System.Net.WebRequest.Create(source.ToString());
+                if (headers != null) foreach (var h in headers) req.Headers[h.Key] = h.Value;
+                using (var resp = req.GetResponse())
+                using (var f = System.IO.File.Create(path)) resp.GetResponseStream().CopyTo(f);
+            }
+            catch (System.Net.WebException e) { throw new Java.IO.IOException(e.Message); }
+            Host.Log("media player: GET " + source);
+            return Android.Net.Uri.Parse("file://" + path);
         }
 
         public void PrepareAsync()
         {
             if (source == null) throw new Java.Lang.IllegalStateException("no data source");
-            Host.Post(() => { Prepare(); prepared?.OnPrepared(this); });
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try { Prepare(); Host.Post(() => prepared?.OnPrepared(this)); }
+                catch (System.IO.IOException) { Host.Post(() => error?.OnError(this, MediaError.Unknown, 0)); }
+            });
         }
 
         public void Start()
@@ -163,8 +185,8 @@ namespace Android.Media
         internal Ringtone(Android.Net.Uri uri) { Uri = uri; }
         public Android.Net.Uri Uri { get; }
         public bool IsPlaying { get; private set; }
-        public void Play() { IsPlaying = true; }
-        public void Stop() { IsPlaying = false; }
+        public void Play() { IsPlaying = true; Host.Log("ringtone plays: " + Uri); }
+        public void Stop() { if (IsPlaying) Host.Log("ringtone stops: " + Uri); IsPlaying = false; }
     }
 
     public static class RingtoneManager

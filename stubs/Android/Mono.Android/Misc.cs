@@ -118,7 +118,7 @@ namespace Android.OS
     public class Vibrator : Java.Lang.Object
     {
         public bool HasVibrator => true;
-        public void Vibrate(long milliseconds) { }
+        public void Vibrate(long milliseconds) { Host.Log("vibrate " + milliseconds + " ms"); }
         public void Vibrate(long[] pattern, int repeat) { }
         public void Cancel() { }
     }

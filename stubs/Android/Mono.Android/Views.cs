@@ -107,7 +107,11 @@ namespace Android.Views
         public Resources Resources => (Context ?? Host.AppContext).Resources;
         public int Id { get; set; } = -1;
         public Java.Lang.Object Tag { get; set; }
-        public ViewStates Visibility { get => visibility; set { visibility = value; } }
+        public ViewStates Visibility
+        {
+            get => visibility;
+            set { bool shows = visibility != ViewStates.Visible && value == ViewStates.Visible; visibility = value; if (shows) Android.Widget.AdapterView.RefreshStale(this); }
+        }
         public virtual bool Enabled { get; set; } = true;
         public bool Clickable { get; set; }
         public bool LongClickable { get; set; }
@@ -227,6 +231,7 @@ namespace Android.Views
         protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh) { }
         protected virtual void OnScrollChanged(int l, int t, int oldl, int oldt) { }
         protected virtual void OnOverScrolled(int scrollX, int scrollY, bool clampedX, bool clampedY) { }
+        internal void DragBy(int dy) => OverScrollBy(0, dy, ScrollX, ScrollY, 0, 0, 0, Math.Abs(dy), true);   // a touch drag at the end
         protected virtual bool OverScrollBy(int deltaX, int deltaY, int scrollX, int scrollY, int scrollRangeX, int scrollRangeY,
             int maxOverScrollX, int maxOverScrollY, bool isTouchEvent)
         {

@@ -502,8 +502,24 @@ namespace Android.Widget
             Host.Post(() => { lock (rowPositions) refreshPosted = false; Refresh(); });
         }
 
+        // Android lays out only shown views: a list not shown makes its rows when it shows (or is attached).
+        bool stale;
+        internal static void RefreshStale(View v)
+        {
+            if (v is AdapterView a && a.stale) a.ScheduleRefresh();
+            if (v is ViewGroup g) foreach (View c in g.children.ToArray()) RefreshStale(c);
+        }
+
+        internal override void DispatchAttached(bool attach)
+        {
+            base.DispatchAttached(attach);
+            if (attach && stale) ScheduleRefresh();
+        }
+
         internal void Refresh()
         {
+            if (!IsShown) { stale = true; return; }
+            stale = false;
             foreach (View v in children.ToArray()) RemoveView(v);
             rowPositions.Clear();
             int position = 0;
@@ -820,8 +836,11 @@ namespace Android.Widget
             CheckedChange?.Invoke(this, new CheckedChangeEventArgs(id));
         }
 
+        static int nextGeneratedId = 1;   // as View.generateViewId: 1, 2, 3, ... in the process
+
         public override void AddView(View child, int index, ViewGroup.LayoutParams @params)
         {
+            if (child is RadioButton && child.Id == View.NoId) child.Id = System.Threading.Interlocked.Increment(ref nextGeneratedId) - 1;   // a button without id gets a generated one
             base.AddView(child, index, @params);
             if (child is RadioButton r && r.Checked) ChildChecked(r, true);
         }
@@ -900,8 +919,10 @@ namespace Android.Webkit
 
     public class WebChromeClient : Java.Lang.Object { }
 
-    // A WebView here fetches nothing and runs no script: it records what it is asked to load, reports each load to
-    // its WebViewClient, and keeps the objects given to AddJavascriptInterface for the device to call.
+    // A WebView here runs no script: it records what it is asked to load, fetches http(s) pages (following the
+    // server's redirects, with its own cookies), reports each load to its WebViewClient with the page the server
+    // ended on, keeps that page's text for the screen, and keeps the objects given to AddJavascriptInterface for
+    // the device to call.
     public class WebView : ViewGroup
     {
         WebViewClient client = new WebViewClient();
@@ -940,16 +961,54 @@ namespace Android.Webkit
 
         void Start(string url, byte[] postData)
         {
-            lock (Loads) Loads.Add(new Load(url, postData));
+            int load;
+            lock (Loads) { Loads.Add(new Load(url, postData)); load = Loads.Count; }
             Host.Log("webview: " + (postData == null ? "GET " : "POST ") + url);
-            Host.Post(() =>
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                Url = url;
-                client.OnPageStarted(this, url, null);
-                client.OnLoadResource(this, url);
-                client.OnPageCommitVisible(this, url);
-                client.OnPageFinished(this, url);
+                string shown = Fetch(url, postData, out string text);
+                Host.Post(() =>
+                {
+                    lock (Loads) if (load != Loads.Count) return;   // a newer load replaced this one
+                    Url = shown;
+                    PageText = text;
+                    client.OnPageStarted(this, url, null);
+                    client.OnLoadResource(this, url);
+                    client.OnPageCommitVisible(this, shown);
+                    client.OnPageFinished(this, shown);
+                });
             });
+        }
+
+        /// <summary>The visible text of the page on show (tags and scripts left out).</summary>
+        public string PageText { get; private set; }
+        static readonly System.Net.CookieContainer cookies = new System.Net.CookieContainer();
+
+        // Fetches the page (through the device's proxy) and returns the URL the server ended on.
+        static string Fetch(string url, byte[] postData, out string text)
+        {
+            text = null;
+            if (!url.StartsWith("http://") && !url.StartsWith("https://")) return url;
+            try
+            {
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+                req.CookieContainer = cookies;
+                if (postData != null)
+                {
+                    req.Method = "POST";
+                    req.ContentType = "application/x-www-form-urlencoded";
+                    using (var s = req.GetRequestStream()) s.Write(postData, 0, postData.Length);
+                }
+                using (var resp = req.GetResponse())
+                using (var r = new System.IO.StreamReader(resp.GetResponseStream()))
+                {
+                    string html = System.Text.RegularExpressions.Regex.Replace(r.ReadToEnd(), "<script.*?</script>|<[^>]*>", " ",
+                        System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    text = System.Text.RegularExpressions.Regex.Replace(System.Net.WebUtility.HtmlDecode(html), @"\s+", " ").Trim();
+                    return resp.ResponseUri.ToString();
+                }
+            }
+            catch (System.Net.WebException e) { text = e.Message; return url; }
         }
 
         // The page navigates (a link or a redirect): the client may take it over, else the view loads it.

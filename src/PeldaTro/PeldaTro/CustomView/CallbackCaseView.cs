@@ -240,7 +240,7 @@ namespace PeldaTro.CustomViews.Implementations
                     }
                     else if (btns[nr] == ProgramManager.MainHandler.GetStringByKeyName(listen)) //listen voicemail
                     {
-                        ProgramManager.PageCallback.TakeCase(this.lCallbackCase, () => { ProgramManager.PageCallback.CallCase(this.lCallbackCase, this.lCallbackCase.MainContact); });
+                        ProgramManager.PageCallback.TakeCase(this.lCallbackCase, () => { ProgramManager.PageCallback.RetrieveVoiceMail(this.lCallbackCase.MainContact); });
                     }
                     else if (btns[nr] == ProgramManager.MainHandler.GetStringByKeyName(sms))
                     {

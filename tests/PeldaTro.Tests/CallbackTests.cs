@@ -1,0 +1,362 @@
+using System;
+using System.Collections.Generic;
+using System.Json;
+using System.Linq;
+using System.Text.RegularExpressions;
+using GarneMex;
+using GarneMex.Callback;
+using Newtonsoft.Json.Linq;
+using PeldaTro.Handlers;
+using PeldaTro.Pages;
+using Xunit;
+
+namespace PeldaTro.Tests
+{
+    public class CallbackTests
+    {
+        // ---- helpers ----------------------------------------------------------------------------------------
+
+        // The menu shows Callback once the session has set the rights.
+        static string OpenCallbackPage(Phone phone)
+        {
+            phone.LogIn();
+            phone.Until("@menuCallback", "tap MainMenuButton");
+            return phone.Until("Waiting", "tap menuCallback");
+        }
+
+        static JObject Case(Pbx pbx, string id)
+        {
+            lock (pbx.Server.Sync) return (JObject)pbx.Server.Data["callback_cases"].FirstOrDefault(c => (string)c["id"] == id);
+        }
+
+        static JArray Members(Pbx pbx, string list)
+        {
+            lock (pbx.Server.Sync) return (JArray)pbx.Server.Data["callback_lists"].First(l => (string)l["id"] == list)["members"].DeepClone();
+        }
+
+        // A copy of case 77 (open, waiting, in list 5), created at init.
+        static void AddCase(Pbx pbx, string id, string list, long init)
+        {
+            lock (pbx.Server.Sync)
+            {
+                var c = (JObject)pbx.Server.Data["callback_cases"].First(k => (string)k["id"] == "77").DeepClone();
+                c["id"] = id; c["cl_list_id"] = list; c["init_epoch"] = init.ToString(); c["main_contact"] = "070555" + id;
+                c["comments"] = new JArray(); c["attachments"] = new JArray();
+                ((JArray)pbx.Server.Data["callback_cases"]).Add(c);
+            }
+        }
+
+        static int Requests(Pbx pbx, string name)
+        {
+            lock (pbx.Server.Requests) return pbx.Server.Requests.Count(r => r == name);
+        }
+
+        static string Showing(string n) => "@callback_showing_number \"" + n;
+
+        // ---- the jobs, as the device drives them ------------------------------------------------------------
+
+        [Fact]
+        public void DashboardCountsAndLoadsCasesByCounterAndLoadMorePagesOn()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                for (int i = 0; i < 35; i++) AddCase(pbx, (1000 + i).ToString(), "5", now - 60 - i);
+
+                string s = OpenCallbackPage(phone);
+                Assert.Contains("@case_mine \"1\"", s);
+                Assert.Contains("@case_open \"37\"", s);
+                Assert.Contains("@case_today \"35\"", s);
+                Assert.Contains("@case_yesterday \"0\"", s);
+                Assert.Contains(Showing("30 cases"), s);
+                Assert.Contains("Load more", s);
+
+                s = phone.Until(Showing("1 case\""), "tap case_mine_button");
+                Assert.Contains("+4681234567", s);           // case 78, the one 201 handles
+                Assert.DoesNotContain("Load more", s);
+
+                s = phone.Until(Showing("30 cases"), "tap case_today_button");
+                Assert.DoesNotContain("\"0704444444\"", s);   // case 77 is older
+                s = phone.Until(Showing("35 cases"), "tap Load more");
+                Assert.DoesNotContain("Load more", s);
+            }
+        }
+
+        [Fact]
+        public void FilterPopupLoadsTheFilteredCasesAndClearFilterGoesBackToOpenCases()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                AddCase(pbx, "90", "5", DateTimeOffset.UtcNow.ToUnixTimeSeconds());   // today's case, number 07055590
+                OpenCallbackPage(phone);
+                phone.Until("@callback_filter_status", "tap BarButton#1");   // the filter button shows an icon only
+                string s = phone.Until("\"0706666666\"", "tap callback_filter_status", "tap Open", "tap Closed", "dialog Done",
+                    "tap callback_filter_number", "type EditText 0706", "dialog Done", "tap Case filter");
+                Assert.Contains(Showing("1 case\""), s);       // closed case 79 only
+                Assert.Contains("@clearCustomFilter \"Clear filter\"", s);
+
+                phone.Until("@callback_filter_date", "tap BarButton#1");
+                s = phone.Do("tap callback_filter_status", "tap Open", "dialog Done", "tap callback_filter_number", "type EditText", "dialog Done",
+                    "tap callback_filter_date", "dialog Today", "dialog Done", "screen");
+                Assert.Contains("@callback_filter_date \"Today\"", s);
+                s = phone.Until(Showing("1 case\""), "tap Case filter");
+                Assert.Contains("\"07055590\"", s);
+
+                s = phone.Until(Showing("3 cases"), "tap Clear filter");
+                Assert.Contains("\"0704444444\"", s);
+                Assert.DoesNotContain("@clearCustomFilter", s);
+            }
+        }
+
+        [Fact]
+        public void CategoryPopupSavesMyListMembership()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                string s = phone.Until("Sales callbacks", "tap Categories");
+                Assert.Equal(1, Regex.Matches(s, @"CheckBox \[x\]").Count);   // member of Support callbacks only
+
+                phone.Do("tap CheckBox#2", "tap Save");
+                for (int i = 0; i < 60 && !Members(pbx, "6").Any(m => (string)m == "201"); i++) phone.Do("wait 500");
+                Assert.Contains("201", Members(pbx, "6").Select(m => (string)m));
+
+                s = phone.Until("Sales callbacks", "tap Categories");
+                for (int i = 0; i < 60 && Regex.Matches(s, @"CheckBox \[x\]").Count < 2; i++) s = phone.Do("wait 500", "screen");
+                Assert.Equal(2, Regex.Matches(s, @"CheckBox \[x\]").Count);
+            }
+        }
+
+        [Fact]
+        public void CaseIsTakenThenCalledAfterThePbxPreloadsTheCall()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                string s = phone.Do("tap Waiting", "screen");
+                Assert.Contains("items [Handle] [Call] [Listen to voicemail] [Send SMS] [Close] [Delete]", s);
+
+                s = phone.Until("@case_mine \"2\"", "dialog Handle");
+                Assert.Contains("201", Case(pbx, "77")["owners"].Select(o => (string)o));
+                Assert.DoesNotContain("Waiting", s);
+
+                s = phone.Do("tap You are hand…#2", "screen");   // 77 is now below 78
+                Assert.Contains("items [Call] [Listen to voicemail] [Send SMS] [Resign] [Close] [Delete]", s);
+                s = phone.Until("@calls_popup_other_part_name", "dialog Call");
+                Assert.Contains("\"Dave External\"", s);              // 0704444444, from the phonebook
+                Assert.Equal(1, Requests(pbx, "soap:callback_case_preload_call"));
+                Assert.Equal(2, (int)Case(pbx, "77")["call_tries"]);
+            }
+        }
+
+        [Fact]
+        public void CaseIsResignedClosedAndReopenedAndTheListAndDashboardFollow()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                string s = phone.Until("@case_mine \"0\"", "tap You are hand…", "dialog Resign");
+                Assert.Equal(2, Regex.Matches(s, "\"Waiting\"").Count);
+
+                phone.Until("\"Invoice question\"", "tap infoButtonView#1");   // case 78's popup
+                s = phone.Until(Showing("1 case\""), "tap Actions", "dialog Close");   // the open list drops it
+                Assert.Contains("@case_open \"1\"", s);
+                Assert.Equal("201", (string)Case(pbx, "78")["closed_by"]);
+
+                phone.Until("@callback_filter_status", "tap BarButton#1");
+                s = phone.Until("\"Done\"", "tap callback_filter_status", "tap Closed", "dialog Done", "tap Case filter");
+                s = phone.Do("tap Done#1", "screen");   // 78, closed by me
+                Assert.Contains("items [Reopen] [Delete]", s);
+                s = phone.Until("@case_open \"2\"", "dialog Reopen");
+                Assert.Equal("open", (string)Case(pbx, "78")["status"]);
+            }
+        }
+
+        [Fact]
+        public void CaseIsDeletedOnlyAfterTheAreYouSureDialog()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                string s = phone.Do("tap Waiting", "dialog Delete", "screen");
+                Assert.Contains("dialog \"Do you really want to delete this case? 77?\"", s);
+                phone.Do("dialog Cancel");
+                Assert.NotNull(Case(pbx, "77"));
+
+                s = phone.Until(Showing("1 case\""), "tap Waiting", "dialog Delete", "dialog Delete");
+                Assert.DoesNotContain("0704444444", s);
+                Assert.Contains("@case_open \"1\"", s);
+                Assert.Null(Case(pbx, "77"));
+            }
+        }
+
+        [Fact]
+        public void CasePopupShowsDetailsTakesCommentsAndPlaysTheVoicemail()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                string s = phone.Until("\"Order 123\"", "tap infoButtonView#2");
+                Assert.Contains("@titleBar \"77\"", s);
+                Assert.Contains("\"Less than  30 min left\"", s);
+                Assert.Contains("\"Missed call in queue\"", s);
+                Assert.Contains("AttachmentView \"Tap to listen\"", s);
+                Assert.Contains("\"Called once, no answer\"", s);
+
+                s = phone.Until("\"Will call at 3\"", "tap Add comment", "type EditText Will call at 3", "dialog Add");
+                Assert.Contains("\"Alice Andersson\"", s);
+                Assert.Equal("Will call at 3", (string)Case(pbx, "77")["comments"].Last()["text"]);
+
+                s = phone.Until("Playing voicemail", "tap Voicemail message");   // takes the case, then plays its attachment
+                Assert.Contains("\"You are handling it\"", s);
+                Assert.Contains("@audiomail_duration \"0:03\"", s);
+                Assert.Equal(1, Requests(pbx, "GET /api/files/cb77.wav"));
+
+                phone.Do("dialog Stop", "back");
+                phone.Until("Playing voicemail", "tap You are hand…#2", "dialog Listen to voicemail");   // from the list's action sheet
+                Assert.Equal(2, Requests(pbx, "GET /api/files/cb77.wav"));
+            }
+        }
+
+        [Fact]
+        public void SmsActionOpensTheConversationWithTheCaseNumber()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                string s = phone.Until("@writeMessageField", "tap Waiting", "dialog Send SMS");
+                Assert.Contains("@titleBar \"Dave External\"", s);
+                Assert.Contains("\"Please call me back\"", s);
+            }
+        }
+
+        // ---- branches and error paths the jobs rest on ------------------------------------------------------
+
+        [Fact]
+        public void BeforePbx376ACaseIsCalledWithoutPreload()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                lock (pbx.Server.Sync) pbx.Server.Data["pbx"]["version"] = "3.7.5";
+                OpenCallbackPage(phone);
+                phone.Until("@calls_popup_other_part_name", "tap Waiting", "dialog Call");
+                Assert.Equal(1, Requests(pbx, "soap:take_callback_case"));
+                Assert.Equal(0, Requests(pbx, "soap:callback_case_preload_call"));
+            }
+        }
+
+        [Fact]
+        public void RefusedTakeShowsTheErrorAndLeavesTheCaseWaiting()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                OpenCallbackPage(phone);
+                lock (pbx.Server.Sync)   // the PBX dropped me from the list meanwhile
+                    ((JArray)pbx.Server.Data["callback_lists"].First(l => (string)l["id"] == "5")["members"]).First(m => (string)m == "201").Remove();
+                string s = phone.Until("Failed to take the case", "tap Waiting", "dialog Handle");
+                Assert.Contains("You are not a member of this callback list", s);
+                Assert.Empty(Case(pbx, "77")["owners"]);
+            }
+        }
+
+        [Fact]
+        public void CaseOfAListIAmNotInOffersOnlyToJoinTheList()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                AddCase(pbx, "90", "6", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                OpenCallbackPage(phone);
+                string s = phone.Do("tap Waiting#1", "screen");   // the new case 90, in Sales callbacks
+                Assert.Contains("items [AddSales callbacks as your category]", s);
+
+                phone.Do("dialog AddSales callbacks as your category");
+                for (int i = 0; i < 60 && !Members(pbx, "6").Any(m => (string)m == "201"); i++) phone.Do("wait 500");
+                Assert.Equal(new[] { "203", "201" }, Members(pbx, "6").Select(m => (string)m));
+                Assert.Contains("201", Members(pbx, "5").Select(m => (string)m));   // kept
+            }
+        }
+
+        // ---- CallbackCase's rules, in-process -----------------------------------------------------------
+
+        static CallbackCase NewCase(string status, string owner = null, string createdBy = "800", string closedBy = "", bool attachment = false, string color = "1")
+        {
+            string attachments = attachment
+                ? "[{\"createdat\":\"1\",\"description\":\"\",\"download_filename\":\"a.wav\",\"download_url\":\"/a.wav\",\"filesize\":\"44\",\"filetype\":\"wav\",\"filetypedescription\":\"Audio\",\"formatted_filesize\":\"1 KB\",\"icon\":\"audio\",\"id\":3,\"mimetype\":\"audio/wav\"}]"
+                : "[]";
+            string owners = owner == null ? "[]" : "[{\"id\":\"1\",\"owner_id\":\"" + owner + "\",\"name\":\"\",\"case_id\":\"7\"}]";
+            return new CallbackCase(JsonValue.Parse("{\"id\":\"7\",\"announced\":\"0\",\"case_color\":\"" + color + "\",\"cl_list_desc\":\"Support callbacks\",\"cl_list_id\":\"5\","
+                + "\"closed_by\":\"" + closedBy + "\",\"closed_epoch\":\"\",\"created_by\":\"" + createdBy + "\",\"status\":\"" + status + "\",\"detailed_status\":\"\","
+                + "\"due_epoch\":\"\",\"due_epoch_end\":\"\",\"init_epoch\":\"1\",\"main_contact\":\"0704444444\",\"reference\":\"\",\"warning_level\":\"0\","
+                + "\"owners_a\":" + owners + ",\"comments_a\":[],\"file_attachments_a\":" + attachments + "}"));
+        }
+
+        // As the session sets it up: me (201), my rights, the PBX version and the lists (I am in list 5 only if member).
+        static void Session(bool admin, bool sms = true, string pbxVersion = "3.8.0", bool member = true)
+        {
+            if (ProgramManager.MainHandler == null) ProgramManager.MainHandler = new MyMainHandler(new solvelor.PeldaTro.Main());
+            ProgramManager.Extension = "201";
+            ProgramManager.UserRights.SetRight(UserRights.Right.callback_case_admin, admin);
+            ProgramManager.UserRights.SetRight(UserRights.Right.sms, sms);
+            ProgramManager.WebSession = new wsSession(JsonValue.Parse("{\"id\":\"s\",\"pbxversion\":\"" + pbxVersion + "\",\"server_time\":1}"));
+            ProgramManager.CallbackHandler = new MyCallbackHandler();
+            ProgramManager.CallbackHandler.AddCategory(new CallbackCategory(JsonValue.Parse("{\"id\":\"5\",\"description\":\"Support callbacks\",\"pbx_index\":\"1\","
+                + "\"pbx_name\":\"\",\"members\":[" + (member ? "{\"id\":\"201\",\"name\":\"\"}," : "") + "{\"id\":\"202\",\"name\":\"\"}]}")));
+        }
+
+        static string Actions(CallbackCase c) => string.Join(",", c.GetCaseActions());
+
+        [Fact]
+        public void DisplayStatusImageAndCaseColourFollowTheCase()
+        {
+            ProgramManager.Extension = "201";
+            Assert.Equal("waiting", NewCase("open").GetDisplayStatus());
+            Assert.Equal("voicemail", NewCase("open", attachment: true).GetDisplayImage());
+            Assert.Equal("you_process", NewCase("open", "201", attachment: true).GetDisplayImage());
+            Assert.Equal("processed", NewCase("open", "202").GetDisplayStatus());
+            Assert.Equal("done", NewCase("closed", "201").GetDisplayStatus());
+
+            Assert.Equal(4, NewCase("open", color: "9").GetSafeCaseColor());
+            Assert.Equal(-1, NewCase("open", color: "-5").GetSafeCaseColor());
+            Assert.Equal(2, NewCase("open", color: "2").GetSafeCaseColor());
+        }
+
+        [Fact]
+        public void CaseActionsAreThoseTheCaseStateAllows()
+        {
+            Session(admin: false);
+            Assert.Equal("Handle,Call,Listen to voicemail,Send SMS", Actions(NewCase("open", attachment: true)));
+            Assert.Equal("Call,Send SMS,Resign,Close,Delete", Actions(NewCase("open", "201", createdBy: "201")));
+            Assert.Equal("", Actions(NewCase("open", "202")));
+            Assert.Equal("Reopen", Actions(NewCase("closed", "201", closedBy: "201")));
+            Assert.Equal("", Actions(NewCase("closed", "202", closedBy: "202")));
+
+            Session(admin: true, sms: true, pbxVersion: "3.4.2");   // SMS needs PBX 3.4.3
+            Assert.Equal("Handle,Call,Close,Delete", Actions(NewCase("open")));
+            Assert.Equal("Close,Delete", Actions(NewCase("open", "202")));
+            Assert.Equal("Delete", Actions(NewCase("closed", "202", closedBy: "202")));
+
+            Session(admin: true, member: false);
+            Assert.Equal("AddSupport callbacks as your category", Actions(NewCase("open")));
+        }
+
+        [Fact]
+        public void TimeCriticalLabelFollowsTheCaseColour()
+        {
+            Session(admin: false);
+            var page = new MyPageCallback(null);
+            Assert.Equal(new[] { "Not time critical", "More than  30 min left", "Less than  30 min left", "Within time", "Past due", "More than  30 min late" },
+                new[] { -1, 0, 1, 2, 3, 4 }.Select(page.GetCaseColorText));
+        }
+    }
+}

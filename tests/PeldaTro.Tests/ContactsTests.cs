@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Json;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
+using System.Threading;
+using GarneMex;
+using GarneMex.Calls;
+using GarneMex.Contacts;
+using GarneMex.Pages;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Group = GarneMex.Contacts.Group;
+
+namespace PeldaTro.Tests
+{
+    public class ContactsTests
+    {
+        // Runs the commands, waits for the text on the screen and fails without it.
+        static string Sees(Phone phone, string text, params string[] commands)
+        {
+            string screen = phone.Until(text, commands);
+            Assert.True(screen.Contains(text), "not seen: " + text + "\n" + screen);
+            return screen;
+        }
+
+        // Logs in once the login screen shows.
+        static void LogIn(Phone phone, string user = "201", string password = "s3cret")
+        {
+            Sees(phone, "@txtUsername", "screen");
+            string screen = phone.LogIn(user, password);
+            Assert.True(screen.Contains("@numberDisplay"), "not logged in\n" + screen);
+        }
+
+        // Waits up to 30 s for the screen to lose the text.
+        static void LosesSight(Phone phone, string text)
+        {
+            string screen = phone.Do("screen");
+            for (int i = 0; i < 60 && screen.Contains(text); i++) screen = phone.Do("wait 500", "screen");
+            Assert.DoesNotContain(text, screen);
+        }
+
+        // Waits up to 30 s for the stand-in's data to meet the condition.
+        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
+                Thread.Sleep(500);
+            }
+            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
+        }
+
+        static JToken User(JObject data, string ext) => data["users"].First(u => (string)u["extension"] == ext);
+
+        // The tap on the info button of the first row showing the text.
+        static string InfoOf(string screen, string row)
+        {
+            List<string> lines = screen.Split('\n').ToList();
+            int at = lines.FindIndex(l => l.Contains(row));
+            Assert.True(at >= 0, row + " is not on the screen");
+            return "tap " + Regex.Match(lines.Skip(at).First(l => l.Contains("@infoButtonView")), @"@(infoButtonView(#\d+)?)").Groups[1].Value;
+        }
+
+        static string NewDataDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "peldatro-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        const string AllSorted = "\"Alice Andersson\" \"201\" \"Available\"";
+
+        [Fact]
+        public void ContactsPageListsEachTabWithStatusesSearchesAndCallsATappedRow()
+        {
+            using (var pbx = new Pbx())
+            {
+                string dir = NewDataDir();
+                File.WriteAllText(Path.Combine(dir, "contacts.json"),
+                    "[{\"name\": \"Mom\", \"numbers\": [\"0701234567\"]}, {\"name\": \"Plumber Pete\", \"numbers\": [\"+46709876543\"]}]");
+                using (var phone = new Phone(pbx, dir))
+                {
+                    LogIn(phone);
+                    string users = Sees(phone, "\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
+                    string[] headers = { "\"Favorites\"", "\"Sales\"", "\"Support\"", "\"All\"" };
+                    Assert.True(headers.All(users.Contains) && headers.Select(h => users.IndexOf(h)).SequenceEqual(headers.Select(h => users.IndexOf(h)).OrderBy(i => i)));
+                    Assert.Contains("\"Bob Berg\" \"202\" \"Lunch\"", users);
+                    Assert.Contains("\"Carol Carlsson\" \"203\" \"Forward - 0703333333\"", users);
+                    string all = users.Substring(users.IndexOf("\"All\""));   // by name, offline last
+                    Assert.Equal(new[] { "Alice", "Bob", "Carol", "Erik", "David" },
+                        Regex.Matches(all, "ContactView \"(\\w+) ").Cast<Match>().Select(m => m.Groups[1].Value).ToArray());
+
+                    string phonebook = Sees(phone, "\"Dentist (private)\"", "tap Phonebook");
+                    Assert.True(phonebook.IndexOf("\"Private\"") < phonebook.IndexOf("Dentist") && phonebook.IndexOf("Dentist") < phonebook.IndexOf("\"Shared\""));
+                    Assert.Contains("\"Acme Support\" \"PBX contact\"", phonebook);
+                    Assert.DoesNotContain("Bob's plumber", phonebook);   // someone else's private entry
+
+                    Assert.Contains("\"Plumber Pete\"", Sees(phone, "PhoneContactView \"Mom\"", "tap Phone"));
+
+                    string found = Sees(phone, "PhoneContactView \"Plumber Pete\"", "tap Search", "type Search Pl");
+                    Assert.DoesNotContain("\"Mom\"", found);
+                    Sees(phone, "\"Erik Ek\" \"205\"", "type Search Erik");
+                    Sees(phone, "@calls_popup_other_part_name \"Erik Ek\"", "tap Erik Ek");
+                }
+            }
+        }
+
+        [Fact]
+        public void ContactCardShowsTheUserAndTogglesFavouriteAndOpensTheChat()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                LogIn(phone);
+                string list = Sees(phone, "\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
+                string card = Sees(phone, "@popupcontactname \"Bob Berg\"", InfoOf(list, "\"Bob Berg\""));
+                Assert.Contains("@popstatustext \"Lunch\"", card);
+                Assert.Contains("@note_text \"Back at 14\"", card);
+                Assert.Contains("@return_time_text", card);
+                Assert.Contains("ContactFieldView \"Direct line\" \"202\"", card);
+                Assert.Contains("ContactFieldView \"Mobile\" \"+46702222222\"", card);
+
+                phone.Do("tap FavBtn");
+                Eventually(pbx, d => !User(d, "201")["favorites"].Any(f => (string)f == "202"));
+                Sees(phone, "\"Lunch?\"", "tap ChatBtn");   // the conversation with Bob
+
+                list = Sees(phone, "\"Sales\"", "back", "back");
+                Assert.Equal(3, Regex.Matches(list, "\"Bob Berg\" \"202\"").Count);   // Sales, Support, All: no longer a favourite
+
+                card = Sees(phone, "@forward_text \"0703333333\"", InfoOf(list, "\"Carol Carlsson\""));
+                Assert.Contains("@popstatustext \"Forwarded\"", card);
+                phone.Do("tap FavBtn");
+                Eventually(pbx, d => User(d, "201")["favorites"].Any(f => (string)f == "203"));
+                string favourites = Sees(phone, "\"Sales\"", "back");
+                Assert.Contains("\"Carol Carlsson\"", favourites.Substring(0, favourites.IndexOf("\"Sales\"")));
+            }
+        }
+
+        [Fact]
+        public void MyStatusSetsStatusReturnTimeNoteAndForwardThenClearsThem()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                LogIn(phone);
+                Sees(phone, "@popupcontactname \"Alice Andersson\"", "tap MyStatusButton");
+                Sees(phone, "items [Available] [Forwarding] [Lunch] [Meeting (do not disturb)] [Vacation]", "tap smallstatus");
+                Sees(phone, "dialog \"Return time\"", "dialog Meeting (do not disturb)");
+                Sees(phone, "@return_time_text", "dialog In 1 hour");
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                Eventually(pbx, d => (string)User(d, "201")["status_raw"] == "2" && (string)User(d, "201")["settings_profile"] == "2"
+                    && long.TryParse((string)User(d, "201")["return_time_epoch"], out long back) && back > now + 1500 && back < now + 5400);
+
+                Sees(phone, "@note_text \"Gone fishing\"", "tap note", "type EditText Gone fishing", "dialog Save");
+                Sees(phone, "dialog \"Change forward number\"", "tap smallstatus", "dialog Forwarding");
+                string card = Sees(phone, "@forward_text \"0709999999\"", "type EditText 0709999999", "dialog Save");
+                Assert.Contains("@popstatustext \"Forwarded\"", card);
+                Assert.Contains("@note_text \"Gone fishing\"", card);
+
+                LosesSight(phone, "\ndialog");   // the profile went back to the main one: a note shows for 5 s
+                Sees(phone, "@titleBar \"Call\"", "tap Close");
+                Sees(phone, "\"Alice Andersson\" \"201\" \"Forward - 0709999999\"", "tap MainMenuButton", "tap menuContacts");
+                Sees(phone, AllSorted, "tap MyStatusButton", "tap Clear status");
+                lock (pbx.Server.Sync)
+                {
+                    JToken me = User(pbx.Server.Data, "201");
+                    Assert.Equal(new[] { "0", "", "", "" }, new[] { (string)me["status_raw"], (string)me["forward_number"], (string)me["notice"], (string)me["return_time"] });
+                }
+            }
+        }
+
+        [Fact]
+        public void AStatusChangeOnOneClientShowsInTheOthersList()
+        {
+            using (var pbx = new Pbx())
+            using (var alice = new Phone(pbx))
+            using (var carol = new Phone(pbx))
+            {
+                LogIn(carol, "203", "carolpw");
+                Sees(carol, AllSorted, "tap MainMenuButton", "tap menuContacts");
+                LogIn(alice);
+                Sees(alice, "dialog \"Return time\"", "tap MyStatusButton", "tap smallstatus", "dialog Lunch");
+                alice.Do("dialog Until further notice");
+                Sees(carol, "\"Alice Andersson\" \"201\" \"Lunch\"", "screen");
+            }
+        }
+
+        [Fact]
+        public void MyPhotoGoesUpFromTheImageChooserAndPhotosComeDown()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                string userphoto = Path.Combine(phone.DataDir, "images", "userphoto");
+                byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+                string picked = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+                File.WriteAllBytes(picked, png);
+
+                LogIn(phone);
+                Sees(phone, "(for result 101)", "tap MyStatusButton", "tap MainPhotoHolder");
+                phone.Do("answer " + picked);
+                string name = null;
+                Eventually(pbx, d => (name = (string)User(d, "201")["photo_filename"]) != "" && (string)d["photos"][name] == Convert.ToBase64String(png));
+                for (int i = 0; i < 60 && !File.Exists(Path.Combine(userphoto, name)); i++) Thread.Sleep(500);
+                Assert.Equal(png, File.ReadAllBytes(Path.Combine(userphoto, name)));   // downloaded again with download_images
+                Assert.True(File.Exists(Path.Combine(userphoto, "bob.png")));           // Bob's photo, from the contact list
+            }
+        }
+
+        [Fact]
+        public void CallLogGroupsCallsByDateShowsTheDetailSavesTheNumberAndCallsBack()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                lock (pbx.Server.Sync)
+                    ((JArray)pbx.Server.Data["calllog"]).Add(new JObject { ["callid"] = "cl-4000", ["extension"] = "201", ["state"] = "incoming", ["init_epoch"] = 1699900000,
+                        ["duration"] = "40", ["other_party_name"] = "Carol Carlsson", ["other_party_number"] = "203", ["answered_by_name"] = "Alice Andersson", ["answered_by_number"] = "201" });
+                LogIn(phone);
+                string log = Sees(phone, "\"Carol Carlsson\"", "tap MainMenuButton", "tap menuCallLog");
+                string newer = "StringHeader \"" + CallLog.InitEpochToDate(1699999990).Split(' ')[0] + "\"";
+                string older = "StringHeader \"" + CallLog.InitEpochToDate(1699900000).Split(' ')[0] + "\"";
+                Assert.True(log.IndexOf(newer) >= 0 && log.IndexOf(newer) < log.IndexOf("\"Acme Support\"") && log.IndexOf("\"Acme Support\"") < log.IndexOf(older)
+                    && log.IndexOf(older) < log.IndexOf("\"Carol Carlsson\""));
+
+                string outgoing = Sees(phone, "@CallLogListName \"+4681234567\"", InfoOf(log, "\"Acme Support\""));
+                Assert.Contains("@CallLogListFromTo \"To\"", outgoing);
+                Assert.DoesNotContain("BarButton \"Add\"", outgoing);   // the number has a name
+
+                string missed = Sees(phone, "@CallLogListName \"0704444444\"", "back", InfoOf(log, "\"0704444444\""));
+                Assert.Contains("@CallLogListCallState \"Missed\"", missed);
+                Assert.Contains("@CallLogListFromTo \"From\"", missed);
+                Assert.Contains("BarButton \"Call\"", missed);
+                Sees(phone, "TextView \"201 - 0\"", "screen");   // the detail from get_detail_call_log
+                Sees(phone, "(for result 100)", "tap Add");
+                phone.Do("answer Dave Mobile");
+                LosesSight(phone, "BarButton \"Add\"");
+                Assert.Contains("{\"name\": \"Dave Mobile\", \"numbers\": [\"0704444444\"]}", File.ReadAllText(Path.Combine(phone.DataDir, "contacts.json")));
+
+                Sees(phone, "@calls_popup_other_part_name \"Acme Support\"", "back", "tap Acme Support");
+            }
+        }
+
+        // ------------------------------------------------------------ the rules the jobs rest on
+
+        static Contact Named(string name, string status) => new Contact("extension_" + name) { Name = name, Status = status };
+
+        [Fact]
+        public void ContactsSortOfflineLastThenByNameAndGroupsByPriority()
+        {
+            var contacts = new List<Contact> { Named("Bo", "offline"), Named("Cy", "busy"), Named("Al", "offline"), Named("Di", "available"), Named("Ed", "away") };
+            contacts.Sort(new SortContactsOnStatus());
+            Assert.Equal(new[] { "Cy", "Di", "Ed", "Al", "Bo" }, contacts.Select(c => c.Name));
+
+            var groups = new List<Group> { new Group("Support") { Priority = 2 }, new Group("Sales") { Priority = 1 }, new Group("Boss") { Priority = 0 } };
+            groups.Sort(new SortGroupsOnPriority());
+            Assert.Equal(new[] { "Boss", "Sales", "Support" }, groups.Select(g => g.Name));
+
+            var carol = new Contact("extension_203") { Name = "Carol Carlsson", Givenname = "Carol", Surname = "Carlsson" };
+            Assert.True(carol.NameMatchesSearch("carl"));   // any word's start, any case
+            Assert.True(carol.NameMatchesSearch("Car Carl"));
+            Assert.False(carol.NameMatchesSearch("arol"));
+        }
+
+        [Fact]
+        public void ForwardAndReturnTimeShowOnlyForTheirStatus()
+        {
+            Func<string, string, Contact> contact = (status, epoch) => new Contact(JsonValue.Parse(
+                "{\"id\":\"extension_203\",\"extension\":\"203\",\"favorite\":false,\"name\":\"Carol\",\"notice\":\"\",\"status_raw\":\"0\",\"status\":\"" + status
+                + "\",\"status_text\":\"\",\"forward_number\":\"0703333333\",\"last_forward\":\"\",\"return_time\":\"2023-11-14 14:00\",\"return_time_epoch\":\"" + epoch
+                + "\",\"parkedcalls\":0,\"voicemail\":false,\"groups\":[],\"fields\":[]}"));
+
+            Contact forwarded = contact("forward", "1699966800");
+            Assert.Equal("0703333333", forwarded.ForwardNumber);
+            Assert.Equal("", forwarded.ReturnTime);
+
+            Contact away = contact("away", "1699966800");
+            Assert.Equal("", away.ForwardNumber);
+            Assert.Equal(ProgramManager.DateFormatter.SmartFormat(1699966800), away.ReturnTime);   // from the epoch, not the server's text
+            Assert.Equal("2023-11-14 14:00", contact("away", "").ReturnTime);
+        }
+
+        [Fact]
+        public void StatusChoicesMapToStatusAndProfile()
+        {
+            // the choices as ContactHandler.CreateStatusArray lists them: status_profile keys, "forward" second
+            var choices = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("0_0", "Available"), new KeyValuePair<string, string>("forward", "Forwarding"),
+                new KeyValuePair<string, string>("1_0", "Lunch"), new KeyValuePair<string, string>("2_2", "Meeting (do not disturb)") };
+            var settings = (PageSettings)FormatterServices.GetUninitializedObject(typeof(PeldaTro.Pages.MyPageSettings));
+            Assert.Equal(Tuple.Create("2", "2"), settings.GetStatusAndProfileFromChoice(3, choices));
+            Assert.Equal(Tuple.Create("1", "0"), settings.GetStatusAndProfileFromChoice(2, choices));
+            Assert.Equal(Tuple.Create("0", "0"), settings.GetStatusAndProfileFromChoice(1, choices));   // forwarding: online, main profile
+            Assert.Equal(Tuple.Create("0", "0"), settings.GetStatusAndProfileFromChoice(4, choices));
+
+            Assert.Equal("unix1699966800", PageSettings.FormatUnixReturnTime("2023-11-14 13:00"));   // the chooser's UTC time, as sent to set_contact_info
+            Assert.Equal("", PageSettings.FormatUnixReturnTime(""));
+            Assert.Null(PageSettings.FormatUnixReturnTime("soon"));
+        }
+    }
+}

@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Wx3Server;
+using Xunit;
+
+namespace PeldaTro.Tests
+{
+    public class LoginTests
+    {
+        // Runs the commands, waits for the text on the screen and fails without it.
+        static string Sees(Phone phone, string text, params string[] commands)
+        {
+            string screen = phone.Until(text, commands);
+            Assert.True(screen.Contains(text), "not on the screen: " + text + "\n" + screen);
+            return screen;
+        }
+
+        // Logs in once the login screen is up (Phone.LogIn types at once, before a slow start has shown it).
+        static string LogIn(Phone phone, string user = "201", string password = "s3cret")
+        {
+            Sees(phone, "@txtUsername", "screen");
+            phone.LogIn(user, password);
+            return Sees(phone, "@numberDisplay", "screen");
+        }
+
+        // Waits (up to 30 s) until the stand-in has served a request that starts with the text.
+        static void Served(Phone phone, Pbx pbx, string request)
+        {
+            for (int i = 0; i < 60 && !Requests(pbx).Any(r => r.StartsWith(request)); i++) phone.Do("wait 500");
+            Assert.Contains(Requests(pbx), r => r.StartsWith(request));
+        }
+
+        static string[] Requests(Pbx pbx) { lock (pbx.Server.Requests) return pbx.Server.Requests.ToArray(); }
+
+        // The sign-in page of the identity provider that the SSO web view shows: its id token.
+        static string IdTokenOnScreen(string screen) => Regex.Match(screen, "@ssoWebView url=\\S+ \"([^\"]+)\"").Groups[1].Value;
+
+        [Fact]
+        public void LogInWithExtensionProvisionsStartsTheSessionAndShowsThePagesTheRightsAllow()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                LogIn(phone, "203", "carolpw");
+                string menu = Sees(phone, "@menuContacts", "tap MainMenuButton");
+                Assert.Contains("@menuQueues", menu);       // queues_member
+                Assert.Contains("@menuMessages", menu);     // chat
+                Assert.DoesNotContain("@menuDevices", menu);
+                Assert.DoesNotContain("@menuCallback", menu);
+                Assert.DoesNotContain("@menuVoicemail", menu);
+                Served(phone, pbx, "soap:queue_to_events");
+                string[] r = Requests(pbx);
+                Assert.Contains("GET /prov/ma_provisioning.cfg", r);
+                Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=203&password=carolpw&"));
+                Assert.Contains("GET /prov/step3.php", r);
+                Assert.Contains("soap:create_session_version", r);
+                Assert.Contains("soap:subscribe", r);
+                Assert.Contains("soap:get_extension_info", r);
+                Assert.Contains("LoginExtension=\"203\"", File.ReadAllText(Path.Combine(phone.DataDir, "authentication.xml")));
+            }
+        }
+
+        [Fact]
+        public void LogInWithAddressGetsAnIdentFirst()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                LogIn(phone, "alice@example.com", "s3cret");
+                string[] r = Requests(pbx);
+                Assert.Contains("GET /ma/get_info_by_username.php?username=alice@example.com&returntype=true", r);
+                Assert.Contains("POST /login.php", r);
+                string ident = pbx.Server.Idents.Single().Key;
+                Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=201&password=" + ident + "&"));
+            }
+        }
+
+        [Fact]
+        public void LoginErrorsShowTheirMessages()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                Sees(phone, "@txtUsername", "screen");
+                Sees(phone, "@txtPassword", "type txtUsername 201", "tap btnContinue");
+                Sees(phone, "\"Wrong password\"", "type txtPassword nope", "tap btnLogin");
+                Sees(phone, "@txtPassword", "tap btnBack", "type txtUsername 299", "tap btnContinue");
+                Sees(phone, "\"Unknown extension 299\"", "type txtPassword nope", "tap btnLogin");
+                Sees(phone, "\"Invalid username\"", "tap btnBack", "type txtUsername nobody@example.com", "tap btnContinue");
+                Assert.Contains("activity Authentication", phone.Do("screen"));
+                Assert.DoesNotContain("soap:create_session_version", Requests(pbx));
+            }
+        }
+
+        [Fact]
+        public void SingleSignOnPostsTheIdTokenAndLogsInWithTheIdent()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                Sees(phone, "@txtUsername", "screen");
+                string token = IdTokenOnScreen(Sees(phone, "@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue"));
+                Assert.NotEqual("", token);
+                Sees(phone, "@numberDisplay", "js jsTokenInterface.sendToken " + token);
+                string[] r = Requests(pbx);
+                Assert.Contains("POST /login.php", r);
+                Assert.Contains("POST /login_sso.php", r);
+                Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=202&"));
+            }
+        }
+
+        [Fact]
+        public void SingleSignOnRefusesATokenWithANonceTheServerDidNotIssue()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                Sees(phone, "@txtUsername", "screen");
+                Sees(phone, "@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue");
+                Sees(phone, "\"SSO Error\"", "js jsTokenInterface.sendToken " + PbxServer.MakeIdToken("bob@example.com", "0123456789abcdef"));
+                Assert.Contains("POST /login_sso.php", Requests(pbx));
+                Assert.DoesNotContain(Requests(pbx), x => x.StartsWith("GET /prov/"));
+            }
+        }
+
+        [Fact]
+        public void StartWithStoredCredentialsSkipsTheLoginAndProvisionsInTheBackground()
+        {
+            using (var pbx = new Pbx())
+            {
+                string dataDir;
+                using (var phone = new Phone(pbx)) { dataDir = phone.DataDir; LogIn(phone); }
+                lock (pbx.Server.Requests) pbx.Server.Requests.Clear();
+                using (var phone = new Phone(pbx, dataDir))
+                {
+                    string screen = Sees(phone, "@numberDisplay", "screen");
+                    Assert.DoesNotContain("@txtUsername", screen);
+                    Served(phone, pbx, "GET /prov/step3.php");
+                    Assert.Contains("soap:create_session_version", Requests(pbx));
+                }
+            }
+        }
+
+        [Fact]
+        public void NewWebServiceAddressFromProvisioningResetsAndStartsASessionThere()
+        {
+            using (var pbx = new Pbx())
+            using (var moved = new Pbx())
+            {
+                string dataDir;
+                using (var phone = new Phone(pbx)) { dataDir = phone.DataDir; LogIn(phone); }
+                using (var phone = new Phone(moved, dataDir))   // provisioning now answers the other stand-in's address
+                {
+                    Served(phone, moved, "soap:create_session_version");
+                    Sees(phone, "@numberDisplay", "screen");
+                    Assert.Contains("WsUrl=\"" + moved.Server.BaseUrl + "/api/ws/ws_sha1.php\"", File.ReadAllText(Path.Combine(dataDir, "authentication.xml")));
+                }
+            }
+        }
+
+        [Fact]
+        public void ProvisioningErrorAtStartGoesBackToTheLoginScreen()
+        {
+            using (var pbx = new Pbx())
+            {
+                string dataDir;
+                using (var phone = new Phone(pbx)) { dataDir = phone.DataDir; LogIn(phone, "alice@example.com", "s3cret"); }
+                lock (pbx.Server.Sync) pbx.Server.Idents.Clear();   // the ident the app keeps is no longer valid
+                using (var phone = new Phone(pbx, dataDir))
+                    Sees(phone, "@txtUsername", "screen");
+            }
+        }
+
+        [Fact]
+        public void LogoutRemovesThePushTokenAndTheCredentials()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                LogIn(phone);
+                Sees(phone, "@settings_logout", "tap MainMenuButton", "tap menuSettings");
+                Sees(phone, "[Yes]", "tap settings_logout");
+                Sees(phone, "@txtUsername", "dialog Yes");
+                Assert.Contains("soap:delete_device_push_token", Requests(pbx));
+                var auth = XDocument.Load(Path.Combine(phone.DataDir, "authentication.xml")).Root;
+                Assert.Equal("", (string)auth.Attribute("LoginExtension"));
+                Assert.Equal("", (string)auth.Attribute("HttpPassword"));
+            }
+        }
+    }
+}
