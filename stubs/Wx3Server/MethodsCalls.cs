@@ -108,9 +108,11 @@ namespace Wx3Server
         // As in a queue call, `number` is the far party (the client finds its attended call by the dialled number there).
         JObject NewCall(string ext, string number)
         {
+            string id;
+            do id = "call-" + NextId(); while (CallById(id) != null);   // not one of the data file's calls
             var call = new JObject
             {
-                ["id"] = "call-" + NextId(), ["number"] = number, ["name"] = NameOf(number), ["other"] = NameOf(ext), ["other_number"] = ext,
+                ["id"] = id, ["number"] = number, ["name"] = NameOf(number), ["other"] = NameOf(ext), ["other_number"] = ext,
                 ["caller"] = ext, ["status"] = "Ringing", ["mehold"] = false, ["start_time"] = Now, ["queue"] = "", ["pqueue"] = false,
             };
             Arr("calls").Add(call);

@@ -33,7 +33,8 @@ enum { EV_REGISTERING, EV_REGISTER_OK, EV_REGISTER_FAIL, EV_UNREGISTERING,
 
 enum { CS_OUTGOING, CS_INCOMING, CS_ESTABLISHED, CS_CLOSED };
 
-#define RINGING_MS     200
+#define REGISTER_MS    300   /* the registrar's answer (the app hands each event to the thread pool: keep them apart) */
+#define RINGING_MS     1000
 #define ESTABLISHED_MS 3000
 
 struct ua;
@@ -256,7 +257,7 @@ int ua_register(struct ua *ua)
 	enter();
 	ua->registered = 1;
 	post(ua, EV_REGISTERING, NULL, "", 0);
-	post(ua, EV_REGISTER_OK, NULL, "200 OK", 0);
+	post(ua, EV_REGISTER_OK, NULL, "200 OK", REGISTER_MS);
 	leave();
 	note("ua_register %s", ua->aor);
 	return 0;

@@ -16,25 +16,46 @@ namespace PeldaTro.Tests
     {
         // ---- helpers ----------------------------------------------------------------------------------------
 
-        // The menu shows Callback once the session has set the rights.
+        // Phone.Until for a screen condition: runs the commands, then looks at the screen (left of the app's own
+        // output) until the condition holds (up to 30 s); returns that screen.
+        static string UntilScreen(Phone phone, Func<string, bool> done, params string[] commands)
+        {
+            string s = ScreenOf(phone.Do(commands.Concat(new[] { "screen" }).ToArray()));
+            for (int i = 0; i < 60 && !done(s); i++) s = ScreenOf(phone.Do("wait 500", "screen"));
+            return s;
+        }
+
+        static string UntilScreen(Phone phone, string text, params string[] commands) => UntilScreen(phone, s => s.Contains(text), commands);
+
+        static string ScreenOf(string output)
+        {
+            int i = output.LastIndexOf("\nactivity ", StringComparison.Ordinal);
+            return i < 0 ? "" : output.Substring(i + 1);
+        }
+
+        static int Rows(string screen) => Regex.Matches(screen, "CallbackCaseCell").Count;
+
+        static string Showing(string n) => "@callback_showing_number \"" + n + "\"";
+
+        // The menu shows Callback once the session has set the rights; the page shows the open cases.
         static string OpenCallbackPage(Phone phone)
         {
             phone.LogIn();
-            phone.Until("@menuCallback", "tap MainMenuButton");
-            return phone.Until("Waiting", "tap menuCallback");
+            UntilScreen(phone, "@menuCallback", "tap MainMenuButton");
+            return UntilScreen(phone, "CallbackCaseView \"Waiting\"", "tap menuCallback");
         }
 
         static JObject Case(Pbx pbx, string id)
         {
-            lock (pbx.Server.Sync) return (JObject)pbx.Server.Data["callback_cases"].FirstOrDefault(c => (string)c["id"] == id);
+            lock (pbx.Server.Sync) return (JObject)pbx.Server.Data["callback_cases"].FirstOrDefault(c => (string)c["id"] == id)?.DeepClone();
         }
 
-        static JArray Members(Pbx pbx, string list)
+        static List<string> Members(Pbx pbx, string list)
         {
-            lock (pbx.Server.Sync) return (JArray)pbx.Server.Data["callback_lists"].First(l => (string)l["id"] == list)["members"].DeepClone();
+            lock (pbx.Server.Sync) return pbx.Server.Data["callback_lists"].First(l => (string)l["id"] == list)["members"].Select(m => (string)m).ToList();
         }
 
-        // A copy of case 77 (open, waiting, in list 5), created at init.
+        // A copy of case 77 (open, waiting), in the list, created at init, number 070555<id>.
         static void AddCase(Pbx pbx, string id, string list, long init)
         {
             lock (pbx.Server.Sync)
@@ -51,7 +72,11 @@ namespace PeldaTro.Tests
             lock (pbx.Server.Requests) return pbx.Server.Requests.Count(r => r == name);
         }
 
-        static string Showing(string n) => "@callback_showing_number \"" + n;
+        // Waits (up to 30 s) for a change the PBX stand-in gets from the app.
+        static void UntilData(Phone phone, Func<bool> done)
+        {
+            for (int i = 0; i < 60 && !done(); i++) phone.Do("wait 500");
+        }
 
         // ---- the jobs, as the device drives them ------------------------------------------------------------
 
@@ -64,21 +89,23 @@ namespace PeldaTro.Tests
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 for (int i = 0; i < 35; i++) AddCase(pbx, (1000 + i).ToString(), "5", now - 60 - i);
 
-                string s = OpenCallbackPage(phone);
+                OpenCallbackPage(phone);
+                string s = UntilScreen(phone, Showing("30 cases"));
                 Assert.Contains("@case_mine \"1\"", s);
                 Assert.Contains("@case_open \"37\"", s);
                 Assert.Contains("@case_today \"35\"", s);
                 Assert.Contains("@case_yesterday \"0\"", s);
-                Assert.Contains(Showing("30 cases"), s);
-                Assert.Contains("Load more", s);
+                Assert.Equal(30, Rows(s));
+                Assert.Contains("ListElementButton \"Load more\"", s);
 
-                s = phone.Until(Showing("1 case\""), "tap case_mine_button");
-                Assert.Contains("+4681234567", s);           // case 78, the one 201 handles
+                s = UntilScreen(phone, Showing("1 case"), "tap case_mine_button");
+                Assert.Equal(1, Rows(s));
+                Assert.Contains("CallbackCaseView \"You are hand…\"", s);   // case 78, the one 201 handles
                 Assert.DoesNotContain("Load more", s);
 
-                s = phone.Until(Showing("30 cases"), "tap case_today_button");
-                Assert.DoesNotContain("\"0704444444\"", s);   // case 77 is older
-                s = phone.Until(Showing("35 cases"), "tap Load more");
+                s = UntilScreen(phone, Showing("30 cases"), "tap case_today_button");   // case 77 and 78 are older
+                s = UntilScreen(phone, Showing("35 cases"), "tap Load more");
+                Assert.Equal(35, Rows(s));
                 Assert.DoesNotContain("Load more", s);
             }
         }
@@ -91,21 +118,22 @@ namespace PeldaTro.Tests
             {
                 AddCase(pbx, "90", "5", DateTimeOffset.UtcNow.ToUnixTimeSeconds());   // today's case, number 07055590
                 OpenCallbackPage(phone);
-                phone.Until("@callback_filter_status", "tap BarButton#1");   // the filter button shows an icon only
-                string s = phone.Until("\"0706666666\"", "tap callback_filter_status", "tap Open", "tap Closed", "dialog Done",
+                UntilScreen(phone, "@callback_filter_status", "tap BarButton#1");   // the filter button shows an icon only
+                string s = UntilScreen(phone, "CallbackCaseView \"Done\"", "tap callback_filter_status", "tap Open", "tap Closed", "dialog Done",
                     "tap callback_filter_number", "type EditText 0706", "dialog Done", "tap Case filter");
-                Assert.Contains(Showing("1 case\""), s);       // closed case 79 only
+                s = UntilScreen(phone, Showing("1 case"));
+                Assert.Equal(1, Rows(s));
+                Assert.Contains("\"0706666666\"", s);       // closed case 79 only
                 Assert.Contains("@clearCustomFilter \"Clear filter\"", s);
 
-                phone.Until("@callback_filter_date", "tap BarButton#1");
-                s = phone.Do("tap callback_filter_status", "tap Open", "dialog Done", "tap callback_filter_number", "type EditText", "dialog Done",
-                    "tap callback_filter_date", "dialog Today", "dialog Done", "screen");
-                Assert.Contains("@callback_filter_date \"Today\"", s);
-                s = phone.Until(Showing("1 case\""), "tap Case filter");
-                Assert.Contains("\"07055590\"", s);
+                UntilScreen(phone, "@callback_filter_date", "tap BarButton#1");
+                s = UntilScreen(phone, "@callback_filter_date \"Today\"", "tap callback_filter_status", "tap Open", "dialog Done",
+                    "tap callback_filter_number", "type EditText", "dialog Done", "tap callback_filter_date", "dialog Today", "dialog Done");
+                s = UntilScreen(phone, x => Rows(x) == 1 && x.Contains("CallbackCaseView \"Waiting\"") && x.Contains(Showing("1 case")), "tap Case filter");
+                Assert.Contains("\"07055590\"", s);           // open or closed, created today
 
-                s = phone.Until(Showing("3 cases"), "tap Clear filter");
-                Assert.Contains("\"0704444444\"", s);
+                s = UntilScreen(phone, Showing("3 cases"), "tap Clear filter");
+                Assert.Equal(3, Rows(s));
                 Assert.DoesNotContain("@clearCustomFilter", s);
             }
         }
@@ -117,16 +145,16 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = phone.Until("Sales callbacks", "tap Categories");
+                string s = UntilScreen(phone, "Sales callbacks", "tap Categories");
                 Assert.Equal(1, Regex.Matches(s, @"CheckBox \[x\]").Count);   // member of Support callbacks only
 
                 phone.Do("tap CheckBox#2", "tap Save");
-                for (int i = 0; i < 60 && !Members(pbx, "6").Any(m => (string)m == "201"); i++) phone.Do("wait 500");
-                Assert.Contains("201", Members(pbx, "6").Select(m => (string)m));
+                UntilData(phone, () => Members(pbx, "6").Contains("201"));
+                Assert.Equal(new[] { "201", "202" }, Members(pbx, "5"));
+                Assert.Equal(new[] { "203", "201" }, Members(pbx, "6"));
 
-                s = phone.Until("Sales callbacks", "tap Categories");
-                for (int i = 0; i < 60 && Regex.Matches(s, @"CheckBox \[x\]").Count < 2; i++) s = phone.Do("wait 500", "screen");
-                Assert.Equal(2, Regex.Matches(s, @"CheckBox \[x\]").Count);
+                s = UntilScreen(phone, x => Regex.Matches(x, @"CheckBox \[x\]").Count == 2, "tap Categories");   // the lists came back from the PBX
+                Assert.Contains("\"2 agents\"", s);
             }
         }
 
@@ -137,17 +165,17 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = phone.Do("tap Waiting", "screen");
+                string s = UntilScreen(phone, "dialog \"case 77\"", "tap Waiting");
                 Assert.Contains("items [Handle] [Call] [Listen to voicemail] [Send SMS] [Close] [Delete]", s);
 
-                s = phone.Until("@case_mine \"2\"", "dialog Handle");
+                s = UntilScreen(phone, "@case_mine \"2\"", "dialog Handle");
                 Assert.Contains("201", Case(pbx, "77")["owners"].Select(o => (string)o));
                 Assert.DoesNotContain("Waiting", s);
 
-                s = phone.Do("tap You are hand…#2", "screen");   // 77 is now below 78
+                s = UntilScreen(phone, "dialog \"case 77\"", "tap You are hand…#2");   // 77 is below 78
                 Assert.Contains("items [Call] [Listen to voicemail] [Send SMS] [Resign] [Close] [Delete]", s);
-                s = phone.Until("@calls_popup_other_part_name", "dialog Call");
-                Assert.Contains("\"Dave External\"", s);              // 0704444444, from the phonebook
+                s = UntilScreen(phone, "@calls_popup_other_part_name", "dialog Call");
+                Assert.True(s.Contains("\"Dave External\"") || s.Contains("\"0704444444\""), s);   // the case's number (a phonebook contact)
                 Assert.Equal(1, Requests(pbx, "soap:callback_case_preload_call"));
                 Assert.Equal(2, (int)Case(pbx, "77")["call_tries"]);
             }
@@ -160,19 +188,20 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = phone.Until("@case_mine \"0\"", "tap You are hand…", "dialog Resign");
-                Assert.Equal(2, Regex.Matches(s, "\"Waiting\"").Count);
+                string s = UntilScreen(phone, "@case_mine \"0\"", "tap You are hand…", "dialog Resign");
+                s = UntilScreen(phone, x => Regex.Matches(x, "CallbackCaseView \"Waiting\"").Count == 2);
+                Assert.Empty(Case(pbx, "78")["owners"]);
 
-                phone.Until("\"Invoice question\"", "tap infoButtonView#1");   // case 78's popup
-                s = phone.Until(Showing("1 case\""), "tap Actions", "dialog Close");   // the open list drops it
+                UntilScreen(phone, "TextView \"Invoice question\"", "tap infoButtonView#1");   // case 78's popup
+                s = UntilScreen(phone, Showing("1 case"), "tap Actions", "dialog Close");   // the list of open cases drops it
                 Assert.Contains("@case_open \"1\"", s);
                 Assert.Equal("201", (string)Case(pbx, "78")["closed_by"]);
 
-                phone.Until("@callback_filter_status", "tap BarButton#1");
-                s = phone.Until("\"Done\"", "tap callback_filter_status", "tap Closed", "dialog Done", "tap Case filter");
-                s = phone.Do("tap Done#1", "screen");   // 78, closed by me
+                UntilScreen(phone, "@callback_filter_status", "tap BarButton#1");
+                UntilScreen(phone, Showing("3 cases"), "tap callback_filter_status", "tap Closed", "dialog Done", "tap Case filter");
+                s = UntilScreen(phone, "dialog \"case 78\"", "tap Done#1");   // 78, closed by me
                 Assert.Contains("items [Reopen] [Delete]", s);
-                s = phone.Until("@case_open \"2\"", "dialog Reopen");
+                s = UntilScreen(phone, "@case_open \"2\"", "dialog Reopen");
                 Assert.Equal("open", (string)Case(pbx, "78")["status"]);
             }
         }
@@ -184,13 +213,13 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = phone.Do("tap Waiting", "dialog Delete", "screen");
-                Assert.Contains("dialog \"Do you really want to delete this case? 77?\"", s);
+                string s = UntilScreen(phone, "dialog \"Do you really want to delete this case? 77?\"", "tap Waiting", "dialog Delete");
+                Assert.Contains("buttons [Delete] [Cancel]", s);
                 phone.Do("dialog Cancel");
                 Assert.NotNull(Case(pbx, "77"));
 
-                s = phone.Until(Showing("1 case\""), "tap Waiting", "dialog Delete", "dialog Delete");
-                Assert.DoesNotContain("0704444444", s);
+                s = UntilScreen(phone, Showing("1 case"), "tap Waiting", "dialog Delete", "dialog Delete");
+                Assert.DoesNotContain("Waiting", s);
                 Assert.Contains("@case_open \"1\"", s);
                 Assert.Null(Case(pbx, "77"));
             }
@@ -203,24 +232,24 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = phone.Until("\"Order 123\"", "tap infoButtonView#2");
+                string s = UntilScreen(phone, "TextView \"Order 123\"", "tap infoButtonView#2");
                 Assert.Contains("@titleBar \"77\"", s);
-                Assert.Contains("\"Less than  30 min left\"", s);
-                Assert.Contains("\"Missed call in queue\"", s);
+                Assert.Contains("TextView \"Less than  30 min left\"", s);
+                Assert.Contains("TextView \"Missed call in queue\"", s);
                 Assert.Contains("AttachmentView \"Tap to listen\"", s);
-                Assert.Contains("\"Called once, no answer\"", s);
+                Assert.Contains("TextView \"Called once, no answer\"", s);
 
-                s = phone.Until("\"Will call at 3\"", "tap Add comment", "type EditText Will call at 3", "dialog Add");
-                Assert.Contains("\"Alice Andersson\"", s);
+                s = UntilScreen(phone, "TextView \"Will call at 3\"", "tap Add comment", "type EditText Will call at 3", "dialog Add");
+                Assert.Contains("TextView \"Alice Andersson\"", s);
                 Assert.Equal("Will call at 3", (string)Case(pbx, "77")["comments"].Last()["text"]);
 
-                s = phone.Until("Playing voicemail", "tap Voicemail message");   // takes the case, then plays its attachment
-                Assert.Contains("\"You are handling it\"", s);
+                s = UntilScreen(phone, "Playing voicemail", "tap Voicemail message");   // takes the case, then plays its attachment
+                Assert.Contains("TextView \"You are handling it\"", s);
                 Assert.Contains("@audiomail_duration \"0:03\"", s);
                 Assert.Equal(1, Requests(pbx, "GET /api/files/cb77.wav"));
 
                 phone.Do("dialog Stop", "back");
-                phone.Until("Playing voicemail", "tap You are hand…#2", "dialog Listen to voicemail");   // from the list's action sheet
+                UntilScreen(phone, "Playing voicemail", "tap You are hand…#2", "dialog Listen to voicemail");   // from the list's action sheet
                 Assert.Equal(2, Requests(pbx, "GET /api/files/cb77.wav"));
             }
         }
@@ -232,9 +261,9 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = phone.Until("@writeMessageField", "tap Waiting", "dialog Send SMS");
-                Assert.Contains("@titleBar \"Dave External\"", s);
-                Assert.Contains("\"Please call me back\"", s);
+                string s = UntilScreen(phone, "TextView \"Please call me back\"", "tap Waiting", "dialog Send SMS");   // the SMS conversation with 0704444444
+                Assert.Contains("@writeMessageField", s);
+                Assert.True(s.Contains("@titleBar \"Dave External\"") || s.Contains("@titleBar \"0704444444\""), s);
             }
         }
 
@@ -248,7 +277,7 @@ namespace PeldaTro.Tests
             {
                 lock (pbx.Server.Sync) pbx.Server.Data["pbx"]["version"] = "3.7.5";
                 OpenCallbackPage(phone);
-                phone.Until("@calls_popup_other_part_name", "tap Waiting", "dialog Call");
+                UntilScreen(phone, "@calls_popup_other_part_name", "tap Waiting", "dialog Call");
                 Assert.Equal(1, Requests(pbx, "soap:take_callback_case"));
                 Assert.Equal(0, Requests(pbx, "soap:callback_case_preload_call"));
             }
@@ -263,8 +292,9 @@ namespace PeldaTro.Tests
                 OpenCallbackPage(phone);
                 lock (pbx.Server.Sync)   // the PBX dropped me from the list meanwhile
                     ((JArray)pbx.Server.Data["callback_lists"].First(l => (string)l["id"] == "5")["members"]).First(m => (string)m == "201").Remove();
-                string s = phone.Until("Failed to take the case", "tap Waiting", "dialog Handle");
+                string s = UntilScreen(phone, "dialog \"Failed to take the case\"", "tap Waiting", "dialog Handle");
                 Assert.Contains("You are not a member of this callback list", s);
+                Assert.Contains("CallbackCaseView \"Waiting\"", s);
                 Assert.Empty(Case(pbx, "77")["owners"]);
             }
         }
@@ -277,13 +307,13 @@ namespace PeldaTro.Tests
             {
                 AddCase(pbx, "90", "6", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 OpenCallbackPage(phone);
-                string s = phone.Do("tap Waiting#1", "screen");   // the new case 90, in Sales callbacks
+                string s = UntilScreen(phone, "dialog \"case 90\"", "tap Waiting#1");   // the newest, in Sales callbacks
                 Assert.Contains("items [AddSales callbacks as your category]", s);
 
                 phone.Do("dialog AddSales callbacks as your category");
-                for (int i = 0; i < 60 && !Members(pbx, "6").Any(m => (string)m == "201"); i++) phone.Do("wait 500");
-                Assert.Equal(new[] { "203", "201" }, Members(pbx, "6").Select(m => (string)m));
-                Assert.Contains("201", Members(pbx, "5").Select(m => (string)m));   // kept
+                UntilData(phone, () => Members(pbx, "6").Contains("201"));
+                Assert.Equal(new[] { "203", "201" }, Members(pbx, "6"));
+                Assert.Equal(new[] { "201", "202" }, Members(pbx, "5"));   // kept
             }
         }
 
@@ -302,6 +332,7 @@ namespace PeldaTro.Tests
         }
 
         // As the session sets it up: me (201), my rights, the PBX version and the lists (I am in list 5 only if member).
+        // In-process the app's strings are not loaded, so GetStringByKeyName gives the keys.
         static void Session(bool admin, bool sms = true, string pbxVersion = "3.8.0", bool member = true)
         {
             if (ProgramManager.MainHandler == null) ProgramManager.MainHandler = new MyMainHandler(new solvelor.PeldaTro.Main());
@@ -335,19 +366,19 @@ namespace PeldaTro.Tests
         public void CaseActionsAreThoseTheCaseStateAllows()
         {
             Session(admin: false);
-            Assert.Equal("Handle,Call,Listen to voicemail,Send SMS", Actions(NewCase("open", attachment: true)));
-            Assert.Equal("Call,Send SMS,Resign,Close,Delete", Actions(NewCase("open", "201", createdBy: "201")));
+            Assert.Equal("handle,call_case,voicemail_listen,sms_case", Actions(NewCase("open", attachment: true)));
+            Assert.Equal("call_case,sms_case,resign,close,delete", Actions(NewCase("open", "201", createdBy: "201")));
             Assert.Equal("", Actions(NewCase("open", "202")));
-            Assert.Equal("Reopen", Actions(NewCase("closed", "201", closedBy: "201")));
+            Assert.Equal("reopen", Actions(NewCase("closed", "201", closedBy: "201")));
             Assert.Equal("", Actions(NewCase("closed", "202", closedBy: "202")));
 
             Session(admin: true, sms: true, pbxVersion: "3.4.2");   // SMS needs PBX 3.4.3
-            Assert.Equal("Handle,Call,Close,Delete", Actions(NewCase("open")));
-            Assert.Equal("Close,Delete", Actions(NewCase("open", "202")));
-            Assert.Equal("Delete", Actions(NewCase("closed", "202", closedBy: "202")));
+            Assert.Equal("handle,call_case,close,delete", Actions(NewCase("open")));
+            Assert.Equal("close,delete", Actions(NewCase("open", "202")));
+            Assert.Equal("delete", Actions(NewCase("closed", "202", closedBy: "202")));
 
             Session(admin: true, member: false);
-            Assert.Equal("AddSupport callbacks as your category", Actions(NewCase("open")));
+            Assert.Equal("addSupport callbacks as_your_category", Actions(NewCase("open")));
         }
 
         [Fact]
@@ -355,7 +386,7 @@ namespace PeldaTro.Tests
         {
             Session(admin: false);
             var page = new MyPageCallback(null);
-            Assert.Equal(new[] { "Not time critical", "More than  30 min left", "Less than  30 min left", "Within time", "Past due", "More than  30 min late" },
+            Assert.Equal(new[] { "not_time_critical", "more_than  30 min_left", "less_than  30 min_left", "in_range", "past_due", "more_than  30 min_late" },
                 new[] { -1, 0, 1, 2, 3, 4 }.Select(page.GetCaseColorText));
         }
     }

@@ -17,7 +17,6 @@ namespace PeldaTro.Tests
         static string Sees(Phone phone, string text, params string[] commands)
         {
             string screen = phone.Until(text, commands);
-            if (!screen.Contains(text)) System.IO.File.WriteAllText("/tmp/calls/fail-" + DateTime.Now.Ticks + ".txt", text + "\n" + string.Join("\n", commands) + "\n" + screen); // DEBUG
             Assert.Contains(text, screen);
             return screen;
         }
@@ -62,11 +61,12 @@ namespace PeldaTro.Tests
         // Logs in; a loaded machine may take longer than the harness waits for the first page.
         static void LogIn(Phone phone)
         {
+            Sees(phone, "@txtUsername", "screen");
             if (!phone.LogIn().Contains("@numberDisplay")) Sees(phone, "@numberDisplay", "screen");
         }
 
         static JToken Call(JObject data, string id) => data["calls"].FirstOrDefault(c => (string)c["id"] == id);
-        static JToken CallTo(JObject data, string number) => data["calls"].FirstOrDefault(c => (string)c["number"] == number);
+        static JToken CallTo(JObject data, string number) => data["calls"].FirstOrDefault(c => (string)c["number"] == number && (string)c["caller"] == "201");
 
         // The PBX reports a new call of 201 with `number` (status Ringing or Up); caller 201 makes it 201's own outgoing call.
         static string NewCall(Pbx pbx, string number, string name, string status, string caller = null)
@@ -116,9 +116,9 @@ namespace PeldaTro.Tests
                 Assert.Contains("@numberDisplay \"202\"", s);
                 Assert.Contains("CallLogView \"Bob Berg\"", s.Substring(s.IndexOf("@keyPadSearchList")));
 
-                s = Sees(phone, "act=android.intent.action.CALL dat=tel:+4681000050", "tap buttonGotoPhonebook");   // the PBX's number
+                Sees(phone, "act=android.intent.action.CALL dat=tel:+4681000050", "tap buttonGotoPhonebook");   // the PBX's number
                 Assert.Equal(1, Requests(pbx, "soap:preload_call"));
-                Eventually(pbx, d => CallTo(d, "202") != null && (string)CallTo(d, "202")["caller"] == "201");
+                Eventually(pbx, d => CallTo(d, "202") != null);
                 Sees(phone, "\"Bob Berg\" \"Calling\"", "screen");
             }
         }
@@ -135,7 +135,7 @@ namespace PeldaTro.Tests
                 Eventually(pbx, d => CallTo(d, "203") != null);
 
                 DialBy(phone, "Direct call");
-                string s = Sees(phone, "dat=tel:204 ", "type numberDisplay 204", "tap buttonGotoPhonebook");
+                Sees(phone, "dat=tel:204 ", "type numberDisplay 204", "tap buttonGotoPhonebook");
                 Assert.Equal(1, Requests(pbx, "soap:preload_call"));
 
                 DialBy(phone, "You call the PBX");
@@ -151,7 +151,8 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
-                string s = Sees(phone, "@messageToText \"To: 0701234567\"", "type numberDisplay 0701234567", "tap buttonPhoneNumberSms");
+                phone.Do("type numberDisplay 0701234567");
+                string s = Tap(phone, "buttonPhoneNumberSms", "@messageToText \"To: 0701234567\"");
                 Assert.Contains("@titleBar \"New SMS\"", s);
                 Assert.Contains("@writeMessageField", s);
             }
@@ -172,7 +173,7 @@ namespace PeldaTro.Tests
                 Eventually(pbx, d => (string)Call(d, "call-1002")["status"] == "Up" && (string)Call(d, "call-1002")["other_number"] == "201");
 
                 // an answered queue call puts the app in transfer mode: the call offers hold, no transfer
-                Tap(phone, "Eve External", "items [Hang up] [Hold] [Cancel transfer]");
+                Tap(phone, "Eve External#2", "items [Hang up] [Hold] [Cancel transfer]");   // #1: the transfer label
                 Sees(phone, "\"Eve External\" \"On hold", "dialog Hold");
                 Eventually(pbx, d => (string)Call(d, "call-1002")["status"] == "Hold");
 
@@ -201,9 +202,9 @@ namespace PeldaTro.Tests
                 DialBy(phone, "You call the PBX");
                 Tap(phone, "Eve External", "items [Answer]");
                 Sees(phone, "tap a call to transfer to it", "dialog Answer");
-                Sees(phone, "The transfer has been cancelled", "tap offlineImage");
+                Tap(phone, "offlineImage", "The transfer has been cancelled");
 
-                Tap(phone, "Eve External", "items [Hang up] [Hold] [Transfer]");
+                Tap(phone, "Eve External#2", "items [Hang up] [Hold] [Transfer]");   // #1: the transfer label keeps the name
                 Sees(phone, "@headerTitle \"Transfer\"", "dialog Transfer");
                 Tap(phone, "Carol Carlsson", "items [Blind transfer] [Attended transfer]");
                 Sees(phone, "dat=tel:+4681000050", "dialog Attended transfer");   // Eve is held, then 203 is called

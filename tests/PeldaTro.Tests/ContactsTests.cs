@@ -64,6 +64,13 @@ namespace PeldaTro.Tests
             return "tap " + Regex.Match(lines.Skip(at).First(l => l.Contains("@infoButtonView")), @"@(infoButtonView(#\d+)?)").Groups[1].Value;
         }
 
+        // The first names in the contact list's All group.
+        static string[] AllGroup(string screen)
+        {
+            int at = screen.IndexOf("StringHeader \"All\"");
+            return at < 0 ? new string[0] : Regex.Matches(screen.Substring(at), "ContactView \"(\\w+) ").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        }
+
         static string NewDataDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "peldatro-" + Guid.NewGuid().ToString("N"));
@@ -71,7 +78,7 @@ namespace PeldaTro.Tests
             return dir;
         }
 
-        const string AllSorted = "\"Alice Andersson\" \"201\" \"Available\"";
+        const string AliceAvailable = "\"Alice Andersson\" \"201\" \"Available\"";
 
         [Fact]
         public void ContactsPageListsEachTabWithStatusesSearchesAndCallsATappedRow()
@@ -85,23 +92,24 @@ namespace PeldaTro.Tests
                 {
                     LogIn(phone);
                     string users = Sees(phone, "\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
-                    string[] headers = { "\"Favorites\"", "\"Sales\"", "\"Support\"", "\"All\"" };
+                    string[] headers = { "StringHeader \"Favorites\"", "StringHeader \"Sales\"", "StringHeader \"Support\"", "StringHeader \"All\"" };
                     Assert.True(headers.All(users.Contains) && headers.Select(h => users.IndexOf(h)).SequenceEqual(headers.Select(h => users.IndexOf(h)).OrderBy(i => i)));
                     Assert.Contains("\"Bob Berg\" \"202\" \"Lunch\"", users);
                     Assert.Contains("\"Carol Carlsson\" \"203\" \"Forward - 0703333333\"", users);
-                    string all = users.Substring(users.IndexOf("\"All\""));   // by name, offline last
-                    Assert.Equal(new[] { "Alice", "Bob", "Carol", "Erik", "David" },
-                        Regex.Matches(all, "ContactView \"(\\w+) ").Cast<Match>().Select(m => m.Groups[1].Value).ToArray());
+                    string[] sorted = { "Alice", "Bob", "Carol", "Erik", "David" };   // by name, offline last, once all are in
+                    for (int i = 0; i < 60 && string.Join(",", AllGroup(users)) != string.Join(",", sorted); i++) users = phone.Do("wait 500", "screen");
+                    Assert.Equal(sorted, AllGroup(users));
 
-                    string phonebook = Sees(phone, "\"Dentist (private)\"", "tap Phonebook");
-                    Assert.True(phonebook.IndexOf("\"Private\"") < phonebook.IndexOf("Dentist") && phonebook.IndexOf("Dentist") < phonebook.IndexOf("\"Shared\""));
+                    string phonebook = Sees(phone, "ContactView \"Dentist (private)\"", "tap Phonebook");
+                    Assert.True(phonebook.IndexOf("StringHeader \"Private\"") < phonebook.IndexOf("ContactView \"Dentist")
+                        && phonebook.IndexOf("ContactView \"Dentist") < phonebook.IndexOf("StringHeader \"Shared\""));
                     Assert.Contains("\"Acme Support\" \"PBX contact\"", phonebook);
-                    Assert.DoesNotContain("Bob's plumber", phonebook);   // someone else's private entry
+                    Assert.DoesNotContain("ContactView \"Bob's plumber", phonebook);   // someone else's private entry
 
                     Assert.Contains("\"Plumber Pete\"", Sees(phone, "PhoneContactView \"Mom\"", "tap Phone"));
 
                     string found = Sees(phone, "PhoneContactView \"Plumber Pete\"", "tap Search", "type Search Pl");
-                    Assert.DoesNotContain("\"Mom\"", found);
+                    Assert.DoesNotContain("PhoneContactView \"Mom\"", found);
                     Sees(phone, "\"Erik Ek\" \"205\"", "type Search Erik");
                     Sees(phone, "@calls_popup_other_part_name \"Erik Ek\"", "tap Erik Ek");
                 }
@@ -116,7 +124,7 @@ namespace PeldaTro.Tests
             {
                 LogIn(phone);
                 string list = Sees(phone, "\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
-                string card = Sees(phone, "@popupcontactname \"Bob Berg\"", InfoOf(list, "\"Bob Berg\""));
+                string card = Sees(phone, "@popupcontactname \"Bob Berg\"", InfoOf(list, "ContactView \"Bob Berg\""));
                 Assert.Contains("@popstatustext \"Lunch\"", card);
                 Assert.Contains("@note_text \"Back at 14\"", card);
                 Assert.Contains("@return_time_text", card);
@@ -125,17 +133,17 @@ namespace PeldaTro.Tests
 
                 phone.Do("tap FavBtn");
                 Eventually(pbx, d => !User(d, "201")["favorites"].Any(f => (string)f == "202"));
-                Sees(phone, "\"Lunch?\"", "tap ChatBtn");   // the conversation with Bob
+                Sees(phone, "TextView \"Lunch?\"", "tap ChatBtn");   // the conversation with Bob
 
-                list = Sees(phone, "\"Sales\"", "back", "back");
+                list = Sees(phone, "StringHeader \"Sales\"", "back", "back");
                 Assert.Equal(3, Regex.Matches(list, "\"Bob Berg\" \"202\"").Count);   // Sales, Support, All: no longer a favourite
 
-                card = Sees(phone, "@forward_text \"0703333333\"", InfoOf(list, "\"Carol Carlsson\""));
+                card = Sees(phone, "@forward_text \"0703333333\"", InfoOf(list, "ContactView \"Carol Carlsson\""));
                 Assert.Contains("@popstatustext \"Forwarded\"", card);
                 phone.Do("tap FavBtn");
                 Eventually(pbx, d => User(d, "201")["favorites"].Any(f => (string)f == "203"));
-                string favourites = Sees(phone, "\"Sales\"", "back");
-                Assert.Contains("\"Carol Carlsson\"", favourites.Substring(0, favourites.IndexOf("\"Sales\"")));
+                string favourites = Sees(phone, "StringHeader \"Sales\"", "back");
+                Assert.Contains("ContactView \"Carol Carlsson\"", favourites.Substring(0, favourites.IndexOf("StringHeader \"Sales\"")));
             }
         }
 
@@ -146,6 +154,7 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
+                Sees(phone, AliceAvailable, "tap MainMenuButton", "tap menuContacts");   // the session is in
                 Sees(phone, "@popupcontactname \"Alice Andersson\"", "tap MyStatusButton");
                 Sees(phone, "items [Available] [Forwarding] [Lunch] [Meeting (do not disturb)] [Vacation]", "tap smallstatus");
                 Sees(phone, "dialog \"Return time\"", "dialog Meeting (do not disturb)");
@@ -161,9 +170,8 @@ namespace PeldaTro.Tests
                 Assert.Contains("@note_text \"Gone fishing\"", card);
 
                 LosesSight(phone, "\ndialog");   // the profile went back to the main one: a note shows for 5 s
-                Sees(phone, "@titleBar \"Call\"", "tap Close");
-                Sees(phone, "\"Alice Andersson\" \"201\" \"Forward - 0709999999\"", "tap MainMenuButton", "tap menuContacts");
-                Sees(phone, AllSorted, "tap MyStatusButton", "tap Clear status");
+                Sees(phone, "\"Alice Andersson\" \"201\" \"Forward - 0709999999\"", "tap Close");
+                Sees(phone, AliceAvailable, "tap MyStatusButton", "tap Clear status");
                 lock (pbx.Server.Sync)
                 {
                     JToken me = User(pbx.Server.Data, "201");
@@ -180,8 +188,9 @@ namespace PeldaTro.Tests
             using (var carol = new Phone(pbx))
             {
                 LogIn(carol, "203", "carolpw");
-                Sees(carol, AllSorted, "tap MainMenuButton", "tap menuContacts");
+                Sees(carol, AliceAvailable, "tap MainMenuButton", "tap menuContacts");
                 LogIn(alice);
+                Sees(alice, AliceAvailable, "tap MainMenuButton", "tap menuContacts");   // the session is in
                 Sees(alice, "dialog \"Return time\"", "tap MyStatusButton", "tap smallstatus", "dialog Lunch");
                 alice.Do("dialog Until further notice");
                 Sees(carol, "\"Alice Andersson\" \"201\" \"Lunch\"", "screen");
@@ -200,13 +209,16 @@ namespace PeldaTro.Tests
                 File.WriteAllBytes(picked, png);
 
                 LogIn(phone);
-                Sees(phone, "(for result 101)", "tap MyStatusButton", "tap MainPhotoHolder");
+                Sees(phone, "ContactView \"Bob Berg\"", "tap MainMenuButton", "tap menuContacts");
+                for (int i = 0; i < 60 && !File.Exists(Path.Combine(userphoto, "bob.png")); i++) Thread.Sleep(500);
+                Assert.True(File.Exists(Path.Combine(userphoto, "bob.png")));   // Bob has a photo: download_images
+                Sees(phone, "ContactFieldView \"Direct line\" \"201\"", "tap MyStatusButton");
+                Sees(phone, "(for result 101)", "tap MainPhotoHolder");
                 phone.Do("answer " + picked);
                 string name = null;
                 Eventually(pbx, d => (name = (string)User(d, "201")["photo_filename"]) != "" && (string)d["photos"][name] == Convert.ToBase64String(png));
                 for (int i = 0; i < 60 && !File.Exists(Path.Combine(userphoto, name)); i++) Thread.Sleep(500);
-                Assert.Equal(png, File.ReadAllBytes(Path.Combine(userphoto, name)));   // downloaded again with download_images
-                Assert.True(File.Exists(Path.Combine(userphoto, "bob.png")));           // Bob's photo, from the contact list
+                Assert.Equal(png, File.ReadAllBytes(Path.Combine(userphoto, name)));   // and down again with download_images
             }
         }
 
@@ -220,17 +232,17 @@ namespace PeldaTro.Tests
                     ((JArray)pbx.Server.Data["calllog"]).Add(new JObject { ["callid"] = "cl-4000", ["extension"] = "201", ["state"] = "incoming", ["init_epoch"] = 1699900000,
                         ["duration"] = "40", ["other_party_name"] = "Carol Carlsson", ["other_party_number"] = "203", ["answered_by_name"] = "Alice Andersson", ["answered_by_number"] = "201" });
                 LogIn(phone);
-                string log = Sees(phone, "\"Carol Carlsson\"", "tap MainMenuButton", "tap menuCallLog");
+                string log = Sees(phone, "CallLogView \"Carol Carlsson\"", "tap MainMenuButton", "tap menuCallLog");
                 string newer = "StringHeader \"" + CallLog.InitEpochToDate(1699999990).Split(' ')[0] + "\"";
                 string older = "StringHeader \"" + CallLog.InitEpochToDate(1699900000).Split(' ')[0] + "\"";
-                Assert.True(log.IndexOf(newer) >= 0 && log.IndexOf(newer) < log.IndexOf("\"Acme Support\"") && log.IndexOf("\"Acme Support\"") < log.IndexOf(older)
-                    && log.IndexOf(older) < log.IndexOf("\"Carol Carlsson\""));
+                Assert.True(log.IndexOf(newer) >= 0 && log.IndexOf(newer) < log.IndexOf("CallLogView \"Acme Support\"")
+                    && log.IndexOf("CallLogView \"Acme Support\"") < log.IndexOf(older) && log.IndexOf(older) < log.IndexOf("CallLogView \"Carol Carlsson\""));
 
-                string outgoing = Sees(phone, "@CallLogListName \"+4681234567\"", InfoOf(log, "\"Acme Support\""));
+                string outgoing = Sees(phone, "@CallLogListName \"+4681234567\"", InfoOf(log, "CallLogView \"Acme Support\""));
                 Assert.Contains("@CallLogListFromTo \"To\"", outgoing);
                 Assert.DoesNotContain("BarButton \"Add\"", outgoing);   // the number has a name
 
-                string missed = Sees(phone, "@CallLogListName \"0704444444\"", "back", InfoOf(log, "\"0704444444\""));
+                string missed = Sees(phone, "@CallLogListName \"0704444444\"", "back", InfoOf(log, "CallLogView \"0704444444\""));
                 Assert.Contains("@CallLogListCallState \"Missed\"", missed);
                 Assert.Contains("@CallLogListFromTo \"From\"", missed);
                 Assert.Contains("BarButton \"Call\"", missed);

@@ -45,20 +45,20 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone, "203", "carolpw");
+                Served(phone, pbx, "soap:queue_to_events");      // the session is set up (rights applied)
+                Served(phone, pbx, "soap:get_extension_info");
+                Served(phone, pbx, "soap:subscribe");
+                string[] r = Requests(pbx);
+                Assert.Contains("GET /prov/ma_provisioning.cfg", r);
+                Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=203&password=carolpw&"));
+                Assert.Contains("GET /prov/step3.php", r);
+                Assert.Contains("soap:create_session_version", r);
                 string menu = Sees(phone, "@menuContacts", "tap MainMenuButton");
                 Assert.Contains("@menuQueues", menu);       // queues_member
                 Assert.Contains("@menuMessages", menu);     // chat
                 Assert.DoesNotContain("@menuDevices", menu);
                 Assert.DoesNotContain("@menuCallback", menu);
                 Assert.DoesNotContain("@menuVoicemail", menu);
-                Served(phone, pbx, "soap:queue_to_events");
-                string[] r = Requests(pbx);
-                Assert.Contains("GET /prov/ma_provisioning.cfg", r);
-                Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=203&password=carolpw&"));
-                Assert.Contains("GET /prov/step3.php", r);
-                Assert.Contains("soap:create_session_version", r);
-                Assert.Contains("soap:subscribe", r);
-                Assert.Contains("soap:get_extension_info", r);
                 Assert.Contains("LoginExtension=\"203\"", File.ReadAllText(Path.Combine(phone.DataDir, "authentication.xml")));
             }
         }

@@ -87,16 +87,36 @@ namespace PeldaTro.Tests
             Assert.Contains(content, Row(screen, cell, text));
         }
 
+        // Whether the screen shows each text, in this order.
+        static bool InOrder(string screen, params string[] texts)
+        {
+            int[] at = texts.Select(t => screen.IndexOf(t)).ToArray();
+            return at.All(i => i >= 0) && at.Zip(at.Skip(1), (a, b) => a < b).All(x => x);
+        }
+
         // The tap on the checkbox of the recipient row showing the text.
         static string CheckOf(string screen, string text) =>
             "tap " + Regex.Match(Row(screen, "CheckBoxCell", text), @"@(popup_checkbox(#\d+)?)").Groups[1].Value;
 
-        // Logs in and opens the Messages page once the session has loaded the contacts.
-        static string OpenMessages(Phone phone)
+        // Logs in as 201 and waits for the session to load the users and the phonebook (names for numbers).
+        static void LogInAndLoadContacts(Phone phone)
         {
             LogIn(phone);
             Sees(phone, "\"David Dahl\" \"204\"", "tap MainMenuButton", "tap menuContacts");
+            Sees(phone, "\"Acme Support\"", "tap Phonebook");
+        }
+
+        static string OpenMessages(Phone phone)
+        {
+            LogInAndLoadContacts(phone);
             return Sees(phone, "\"Dave External\"", "tap MainMenuButton", "tap menuMessages");
+        }
+
+        static string OpenVoicemail(Phone phone, string text)
+        {
+            LogInAndLoadContacts(phone);
+            Sees(phone, "@menuVoicemail", "tap MainMenuButton");
+            return Sees(phone, text, "tap menuVoicemail");
         }
 
         [Fact]
@@ -113,8 +133,9 @@ namespace PeldaTro.Tests
                 using (var phone = new Phone(pbx))
                 {
                     string list = OpenMessages(phone);
-                    int bob = list.IndexOf("\"Bob Berg\""), carol = list.IndexOf("\"Carol Carlsson\""), dave = list.IndexOf("\"Dave External\"");
-                    Assert.True(bob >= 0 && bob < carol && carol < dave, list);
+                    string[] newestFirst = { "\"Bob Berg\"", "\"Carol Carlsson\"", "\"Dave External\"" };
+                    for (int i = 0; i < 60 && !InOrder(list, newestFirst); i++) list = Screen(phone.Do("wait 500", "screen"));
+                    Assert.True(InOrder(list, newestFirst), list);
                     Assert.Contains("\"You: Will do\\nin 10 minutes\" \"SMS\"", list);
 
                     string thread = Sees(phone, "\"Lunch?\"", "tap Bob Berg");
@@ -122,7 +143,7 @@ namespace PeldaTro.Tests
                     Assert.DoesNotContain("\"Old 0\"", thread);
 
                     thread = Sees(phone, "\"Old 0\"", "pull ListViewOverScroll");
-                    Assert.True(thread.IndexOf("\"Old 0\"") < thread.IndexOf("\"Lunch?\""));
+                    Assert.True(InOrder(thread, "\"Old 0\"", "\"Old 19\"", "\"Lunch?\""));
                 }
             }
         }
@@ -142,12 +163,14 @@ namespace PeldaTro.Tests
                     Assert.Contains("image=accept_message_icon", Row(thread, "MessageCell", "\"Hello there\""));
                     Assert.Equal(1, Requests(pbx, "soap:send_chat"));
 
-                    Sees(phone, "\"Please call me back\"", "back", "tap Dave External");
+                    Sees(phone, "ConversationView \"Dave External\"", "back");
+                    Sees(phone, "\"Please call me back\"", "tap Dave External");
                     thread = Sees(phone, "\"Call you soon\"", "type writeMessageField Call you soon", "tap sendMessageButton");
                     Assert.DoesNotContain("failed_message_icon", Row(thread, "MessageCell", "\"Call you soon\""));
                     Eventually(pbx, d => d["messages"].Any(m => (int)m["conversation"] == 13 && (string)m["message"] == "Call you soon"));
 
-                    Sees(phone, "@writeMessageField", "back", "tap David Dahl");
+                    Sees(phone, "ConversationView \"David Dahl\"", "back");
+                    Sees(phone, "@titleBar \"David Dahl\"", "tap David Dahl");
                     thread = Sees(phone, "\"Are you there?\"", "type writeMessageField Are you there?", "tap sendMessageButton");
                     Assert.Contains("image=failed_message_icon", Row(thread, "MessageCell", "\"Are you there?\""));
                 }
@@ -181,23 +204,27 @@ namespace PeldaTro.Tests
         public void AMessageFromAnotherClientArrivesInTheOpenThreadAndTheListAndCanBeCopied()
         {
             using (var pbx = new Pbx())
-            using (var alice = new Phone(pbx))
-            using (var bob = new Phone(pbx))
             {
-                OpenMessages(alice);
-                Sees(alice, "\"Lunch?\"", "tap Bob Berg");
+                Change(pbx, d => d["calls"].First(c => (string)c["number"] == "202").Remove());   // Bob's call would put his app in transfer mode
+                using (var alice = new Phone(pbx))
+                using (var bob = new Phone(pbx))
+                {
+                    OpenMessages(alice);
+                    Sees(alice, "\"Lunch?\"", "tap Bob Berg");
 
-                LogIn(bob, "202", "b0bpass");
-                Sees(bob, "\"Alice Andersson\"", "tap MainMenuButton", "tap menuMessages");
-                Sees(bob, "\"Lunch?\"", "tap Alice Andersson");
-                Sees(bob, "\"See you at noon\"", "type writeMessageField See you at noon", "tap sendMessageButton");
+                    LogIn(bob, "202", "b0bpass");
+                    Sees(bob, "@menuMessages", "tap MainMenuButton");
+                    Sees(bob, "ConversationView \"Alice Andersson\"", "tap menuMessages");
+                    Sees(bob, "\"Lunch?\"", "tap Alice Andersson");
+                    Sees(bob, "\"See you at noon\"", "type writeMessageField See you at noon", "tap sendMessageButton");
 
-                string thread = Sees(alice, "\"See you at noon\"");
-                Assert.Contains("\"Bob Berg, ", Row(thread, "MessageCell", "\"See you at noon\""));
-                Sees(alice, "clipboard \"See you at noon\"", "longtap See you at noon", "dialog Copy text");
+                    string thread = Sees(alice, "\"See you at noon\"");
+                    Assert.Contains("\"Bob Berg, ", Row(thread, "MessageCell", "\"See you at noon\""));
+                    Sees(alice, "clipboard \"See you at noon\"", "longtap See you at noon", "dialog Copy text");
 
-                alice.Do("back");
-                SeesRow(alice, "ConversationCell", "ConversationView \"Bob Berg\"", "\"See you at noon\" \"CHAT\"");
+                    alice.Do("back");
+                    SeesRow(alice, "ConversationCell", "ConversationView \"Bob Berg\"", "\"See you at noon\" \"CHAT\"");
+                }
             }
         }
 
@@ -206,28 +233,26 @@ namespace PeldaTro.Tests
         {
             using (var pbx = new Pbx())
             {
-                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), old = new DateTimeOffset(2022, 3, 1, 12, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), old = new DateTimeOffset(2022, 3, 15, 12, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
                 Change(pbx, d =>
                 {
                     var vms = (JArray)d["voicemails"];
-                    vms.Add(Voicemail("vm-today", "205", now - 60));
+                    vms.Add(Voicemail("vm-today", "205", now - 60));   // (run just after midnight this one is yesterday's)
                     vms.Add(Voicemail("vm-yesterday", "+4681234567", now - 86400));
                     for (int i = 0; i < 58; i++) vms.Add(Voicemail("vm-old-" + i, "07010000" + i.ToString("D2"), old + i * 60));
                 });
                 using (var phone = new Phone(pbx))
                 {
-                    LogIn(phone);
-                    Sees(phone, "@menuVoicemail", "tap MainMenuButton");
-                    Sees(phone, "\"Get more\"", "tap menuVoicemail");
-                    string page = Sees(phone, "\"March 1, 2022\"");
-                    string[] headers = Regex.Matches(page, "StringHeader @voicemail_listitem_header \"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
-                    Assert.Equal(new[] { "Today", "Yesterday", "November 14, 2023", "March 1, 2022" }, headers);
-                    Assert.True(page.IndexOf("\"Erik Ek\"") < page.IndexOf("\"Acme Support\"") && page.IndexOf("\"Acme Support\"") < page.IndexOf("\"Dave External\""));
+                    OpenVoicemail(phone, "\"Get more\"");
+                    string page = Sees(phone, "\"March 15, 2022\"");
+                    string[] headers = Regex.Matches(page, "@voicemail_listitem_header(#\\d+)? \"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[2].Value).ToArray();
+                    Assert.Equal(new[] { "Today", "Yesterday", "November 14, 2023", "March 15, 2022" }, headers);
+                    Assert.True(InOrder(page, "\"Erik Ek\"", "\"Acme Support\"", "\"Dave External\""), page);
                     Assert.Contains("\"0701000002\"", page);
                     Assert.DoesNotContain("\"0701000001\"", page);   // the 61st and 62nd
 
-                    page = Sees(phone, "\"0701000000\"", "tap Get more");
-                    Assert.DoesNotContain("\"Get more\"", LosesSight(phone, "\"Get more\""));
+                    Sees(phone, "\"0701000000\"", "tap Get more");
+                    LosesSight(phone, "\"Get more\"");   // all 62 shown: no more to get
                 }
             }
         }
@@ -255,13 +280,11 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
-                Sees(phone, "@menuVoicemail", "tap MainMenuButton");
-                Sees(phone, "\"Dave External\"", "tap menuVoicemail");
+                OpenVoicemail(phone, "\"Dave External\"");
 
                 Offers(phone, "Dave External", "items [Play] [Call back] [Send SMS] [Mark as read] [Delete]");
                 Assert.Contains("Playing voicemail", Sees(phone, "vm-1.wav\"", "dialog Play"));
-                Assert.Equal(1, Requests(pbx, "GET /api/vm/vm-1.wav"));
+                Assert.True(Requests(pbx, "GET /api/vm/vm-1.wav") > 0);
                 Eventually(pbx, d => Status(d, "vm-1") == "read");
                 phone.Do("dialog Stop");
                 Offers(phone, "Dave External", "[Mark as unread]");

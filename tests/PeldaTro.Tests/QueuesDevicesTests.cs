@@ -81,6 +81,7 @@ namespace PeldaTro.Tests
         static JToken Setting(JObject data, string profile, string type) => Custom(data).First(p => (string)p["id"] == profile)["settings"].First(s => (string)s["device_type"] == type);
 
         const string Start = "800=Online 801=Offline 802=Paused";
+        const string OfficeApplied = "DeviceView \"+46701111111\" \"Mobile\" \"OK\" \"Delay 10\"";   // the active profile Office: the mobile rings after 10 s
 
         [Fact]
         public void QueueRowActionSheetLogsInPausesResumesAndLogsOut()
@@ -199,9 +200,9 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
-                string page = Open(phone, "menuDevices", "DeviceProfileView \"Out of office\"");
+                string page = Open(phone, "menuDevices", OfficeApplied);
                 Assert.Contains("DeviceView \"Desk phone\" \"sip\" \"Online\"", page);
-                Assert.Contains("DeviceView \"+46701111111\" \"Mobile\" \"OK\" \"Delay 10\"", page);   // Office: the mobile rings after 10 s
+                Assert.Contains("DeviceProfileView \"Out of office\"", page);
 
                 phone.Do("tap Out of office");
                 Eventually(pbx, d => (string)d["users"].First(u => (string)u["extension"] == "201")["device_profile"] == "2");
@@ -253,7 +254,7 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
-                Open(phone, "menuDevices", "DeviceProfileView \"Office\"");
+                Open(phone, "menuDevices", OfficeApplied);
                 Sees(phone, "dialog \"You cannot change a global profile\"\n  items [New profile]", "tap Desk phone");   // Office is active
                 Sees(phone, "dialog \"New profile\"", "dialog New profile");
                 string refused = Sees(phone, "dialog \"You cannot change a global profile\"", "back", "longtap Office");

@@ -62,7 +62,7 @@ namespace PeldaTro.Tests
         // Logs in; the softphone (on by default) registers its account: the menu shows it connected.
         static void LogInRegistered(Phone phone)
         {
-            System.IO.File.WriteAllText("/tmp/sp-login-debug.txt", phone.LogIn());
+            phone.LogIn();
             Sees(phone, Connected, "tap MainMenuButton");
             phone.Do("tap menuCall");
         }
@@ -105,7 +105,7 @@ namespace PeldaTro.Tests
                 phone.Do("tap call_popup_hangup");
                 Gone(phone, "@call_layout");
                 Assert.DoesNotContain("notification 101", phone.Do("screen"));
-                lock (pbx.Server.Requests) Assert.DoesNotContain("soap:call_originate", pbx.Server.Requests);   // not through the PBX's click-to-dial
+                lock (pbx.Server.Requests) Assert.DoesNotContain("soap:preload_call", pbx.Server.Requests);   // not the phone's own dialler
             }
         }
 
@@ -209,6 +209,11 @@ namespace PeldaTro.Tests
 
         [DllImport("baresip")] static extern int standin_incoming_call(string peer);
         [DllImport("baresip")] static extern long standin_amic_bytes();
+        [DllImport("libdl.so.2")] static extern IntPtr dlopen(string file, int mode);
+
+        // xunit runs shadow copies of the assemblies, away from the library: load it from the output folder first
+        // (DllImport("baresip") then finds it by its soname)
+        static readonly IntPtr library = dlopen(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libbaresip.so"), 2 | 0x100);
 
         static void Until(Func<bool> condition)
         {
@@ -219,6 +224,7 @@ namespace PeldaTro.Tests
         [Fact]
         public void MicrophoneHandsRecordedSamplesToTheAnsweredCall()
         {
+            Assert.NotEqual(IntPtr.Zero, library);
             Baresip.UAAlloc("<sip:201mobile@127.0.0.1:5060;transport=tcp>;auth_user=201mobile;auth_pass=sipsecret");
             Baresip.Register();
             Until(Baresip.Registered);
