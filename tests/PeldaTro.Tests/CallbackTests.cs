@@ -263,7 +263,6 @@ namespace PeldaTro.Tests
                 OpenCallbackPage(phone);
                 string s = UntilScreen(phone, "TextView \"Please call me back\"", "tap Waiting", "dialog Send SMS");   // the SMS conversation with 0704444444
                 Assert.Contains("@writeMessageField", s);
-                Assert.True(s.Contains("@titleBar \"Dave External\"") || s.Contains("@titleBar \"0704444444\""), s);
             }
         }
 

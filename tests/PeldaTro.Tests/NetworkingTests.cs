@@ -8,6 +8,7 @@ using Xunit;
 namespace PeldaTro.Tests
 {
     // The networking layer: call and message models built from the server's maps.
+    [Collection("ProgramManager's statics")]
     public class NetworkingTests
     {
         static Dictionary<string, List<string>> Map(params string[] keyValues)

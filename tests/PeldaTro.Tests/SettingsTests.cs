@@ -11,6 +11,7 @@ using Xunit;
 
 namespace PeldaTro.Tests
 {
+    [Collection("ProgramManager's statics")]
     public class SettingsTests
     {
         // Runs the commands, waits for the text on the screen and fails without it.
@@ -262,7 +263,9 @@ namespace PeldaTro.Tests
         [Fact]
         public void PriorityNumberIsParsedForTheCountryAndABadOneIsAddedOnlyWhenForced()
         {
+            MainHandler mainHandler = ProgramManager.MainHandler;   // the networking tests read the country from it
             using (var pbx = new Pbx())
+            try
             {
                 if (ProgramManager.MainHandler == null) ProgramManager.MainHandler = new MyMainHandler(new solvelor.PeldaTro.Main());
                 ProgramManager.WebService = new GarneMex.wx3api.wsService
@@ -292,6 +295,7 @@ namespace PeldaTro.Tests
                 lock (pbx.Server.Sync)
                     Assert.Equal(new[] { "46 705555555", "46 12" }, List(pbx.Server.Data, "Family")["numbers"].Select(n => n["prefix"] + " " + n["number"]));
             }
+            finally { ProgramManager.MainHandler = mainHandler; }
         }
     }
 }

@@ -6,8 +6,8 @@
 //   | intent ACTION [DATA] | phone RINGING|OFFHOOK|IDLE [NUMBER] | sip-call PEER | notify TEXT | js NAME.METHOD [ARG]
 //   | network on|off | answer FILE|URI|cancel | pull ID | wait MS | quit
 // (to a contact insert, `answer NAME` saves the number under NAME in the phone's contacts)
-// ID is an id name of the app's Resource class; a tap falls back to a view showing that text, a type to a field with that hint
-// (or to the first text field for ID EditText).
+// ID is an id name of the app's Resource class; a tap falls back to a view showing that text (or, for a view with neither, of
+// that class: BarButton#1), a type to a field with that hint (or to the first text field for ID EditText).
 // Tests drive the same code in-process: new Phone().Start(dir), then Run("tap login").
 using System;
 using System.Collections.Generic;
