@@ -187,9 +187,9 @@ namespace PeldaTro.Pages
         }
         protected override void OrderConversationsAbstract()
         {
-            ConversationListAdapter.items.Sort(new Messages.SortConversations());
             ProgramManager.MainHandler.Run(delegate
             {
+                ConversationListAdapter.items.Sort(new Messages.SortConversations());   // after the rows AddConversationAbstract posted
                 this.ConversationListAdapter.NotifyDataSetInvalidated();            
             });
         }
