@@ -12,8 +12,24 @@ using Xunit;
 
 namespace PeldaTro.Tests
 {
-    public class CallbackTests
+    public class CallbackTests : IDisposable
     {
+        // The in-process tests set the session's statics: each test leaves them as it found them.
+        readonly MainHandler mainHandler = ProgramManager.MainHandler;
+        readonly string extension = ProgramManager.Extension;
+        readonly UserRights userRights = ProgramManager.UserRights;
+        readonly wsSession webSession = ProgramManager.WebSession;
+        readonly CallbackHandler callbackHandler = ProgramManager.CallbackHandler;
+
+        public void Dispose()
+        {
+            ProgramManager.MainHandler = mainHandler;
+            ProgramManager.Extension = extension;
+            ProgramManager.UserRights = userRights;
+            ProgramManager.WebSession = webSession;
+            ProgramManager.CallbackHandler = callbackHandler;
+        }
+
         // ---- helpers ----------------------------------------------------------------------------------------
 
         // Phone.Until for a screen condition: runs the commands, then looks at the screen (left of the app's own
@@ -336,6 +352,7 @@ namespace PeldaTro.Tests
         {
             if (ProgramManager.MainHandler == null) ProgramManager.MainHandler = new MyMainHandler(new solvelor.PeldaTro.Main());
             ProgramManager.Extension = "201";
+            ProgramManager.UserRights = new UserRights();
             ProgramManager.UserRights.SetRight(UserRights.Right.callback_case_admin, admin);
             ProgramManager.UserRights.SetRight(UserRights.Right.sms, sms);
             ProgramManager.WebSession = new wsSession(JsonValue.Parse("{\"id\":\"s\",\"pbxversion\":\"" + pbxVersion + "\",\"server_time\":1}"));
