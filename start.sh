@@ -8,8 +8,7 @@ cd "$(dirname "$0")"
 port=${PBX_PORT:-8090}
 dotnet build -nologo -v q stubs/Android/Device -o out/device >/dev/null
 dotnet build -nologo -v q stubs/Wx3Server -o out/pbx >/dev/null
-[ -f out/cert/mobileapp.example.p12 ] || stubs/Wx3Server/make-cert.sh out/cert >/dev/null
-cert-sync --user out/cert/mobileapp.example.crt >/dev/null   # Mono trusts only the last certificate synced
+stubs/Wx3Server/make-cert.sh out/cert >/dev/null   # a new certificate, trusted by Mono (the last one synced wins)
 if ! (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then
     mono out/pbx/Wx3Server.exe $port out/pbx/pbx.json out/cert/mobileapp.example.p12 > out/pbx.log 2>&1 &
     trap "kill $! 2>/dev/null" EXIT

@@ -14,5 +14,8 @@ openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=mobileapp.exampl
 # Mono reads only the older PKCS#12 algorithms (not the OpenSSL 3 default AES/PBKDF2).
 openssl pkcs12 -export -in "$name.crt" -inkey "$name.key" -out "$name.p12" -passout pass: \
   -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
+# cert-sync names its BTLS copy by the subject's hash, the same for every mobileapp.example certificate: an older one
+# under that name would take the new one's file with it when it is removed, so it goes first.
+rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$name.crt").0"
 cert-sync --user "$name.crt"
 echo "$name.p12"
