@@ -104,7 +104,7 @@ namespace PeldaTro.Tests
                 Sees(phone, "@txtUsername", "screen");
                 string token = IdTokenOnScreen(Sees(phone, "@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue"));
                 Assert.NotEqual("", token);
-                Sees(phone, "@numberDisplay", "js jsTokenInterface.sendToken " + token);
+                Sees(phone, "activity Main", "js jsTokenInterface.sendToken " + token);   // 202 has a call: his first page may be Transfer
                 string[] r = Requests(pbx);
                 Assert.Contains("POST /login.php", r);
                 Assert.Contains("POST /login_sso.php", r);
