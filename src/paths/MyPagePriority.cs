@@ -138,7 +138,7 @@ namespace PeldaTro.Pages
 				case PriorityOperationType.ListRemove:
 					break;
 				case PriorityOperationType.ActiveStatusToggle:
-					var activeToggle = CurrentScreen.RootView.FindViewById<ListElementHeaderButton>(Resource.Id.toggleListActive);
+					var activeToggle = CurrentScreen.RootView.FindViewById<ListElementHeaderButton>(Resource.Id.priolistDetails_enabledList_button);
 					var newActiveResourceValue = CurrentScreen.PriorityList.Active ? Resource.String.ToggleAutoRouteDescOn : Resource.String.ToggleAutoRouteDescOff;
 					mainActivity.RunOnUiThread(() =>
 					{
@@ -149,7 +149,7 @@ namespace PeldaTro.Pages
 					break;
 				case PriorityOperationType.AutoPbxPrioToggle:
 					CurrentScreen.SetAutoPbxPrioElementsVisibility();
-					var pbxPrioToggle = CurrentScreen.RootView.FindViewById<ListElementHeaderButton>(Resource.Id.togglePbxPriority);
+					var pbxPrioToggle = CurrentScreen.RootView.FindViewById<ListElementHeaderButton>(Resource.Id.priolistDetails_automaticPbxPriority_button);
 					var newPbxPrioResourceValue = CurrentScreen.PriorityList.AutomaticPBXPriority ? Resource.String.MakePrioOn : Resource.String.MakePrioOff;
 					mainActivity.RunOnUiThread(() =>
 					{

@@ -1,9 +1,10 @@
 // Stand-in for the PBX: active calls (list, info, hangup, hold, pickup, transfer, bridge, click-to-dial) and the call log.
-// A call is {id, number, name, other, other_number, caller, status (Ringing/Up/Hold), mehold, start_time, queue}:
+// A call is {id, number, name, other, other_number, caller, status (Ringing/Up/Hold), mehold, start_time (the data file gives started_seconds_ago), queue}:
 // `number` and `other_number` are its two parties; a call waiting in a queue has `queue` set.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 namespace Wx3Server
@@ -119,6 +120,17 @@ namespace Wx3Server
             Emit("call_start", ext, (string)call["id"]);
             if (User(number) != null) Emit("call_start", number, (string)call["id"]);
             EmitCallChange(call);
+            if (AnswerSeconds > 0 && (bool?)User(number)?["online"] == true)   // the online extension's phone answers
+                Task.Delay(AnswerSeconds * 1000).ContinueWith(t =>
+                {
+                    lock (Sync)
+                    {
+                        if (CallById(id) != call || S(call, "status") != "Ringing") return;
+                        call["status"] = "Up";
+                        call["start_time"] = Now;
+                        EmitCallChange(call);
+                    }
+                });
             return call;
         }
 

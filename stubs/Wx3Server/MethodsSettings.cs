@@ -106,8 +106,7 @@ namespace Wx3Server
                 lock (Sync)
                 {
                     var s = ParseOr(c.P("settings"), new JObject()) as JObject ?? new JObject();
-                    if (S(c.User["push_token"], "token") != S(s, "token")) return Error("Unknown token");
-                    c.User.Remove("push_token");
+                    if (!PushTokens(c.User).Remove(S(s, "token"))) return Error("Unknown token");
                     return Ok();
                 }
             };
@@ -115,10 +114,13 @@ namespace Wx3Server
             {
                 lock (Sync)
                 {
-                    if (ParseOr(c.P("settings"), null) is JObject s) c.User["push_token"] = s;
+                    if (ParseOr(c.P("settings"), null) is JObject s) PushTokens(c.User)[S(s, "token")] = s;
                     return "{}";
                 }
             };
         }
+
+        // A user's push tokens, one a device, by token
+        static JObject PushTokens(JToken user) => user["push_tokens"] as JObject ?? (JObject)(user["push_tokens"] = new JObject());
     }
 }

@@ -37,6 +37,8 @@ namespace Wx3Server
         public readonly List<string> Requests = new List<string>();
         /// <summary>How long queue_to_events holds a request without events (pbx.long_poll_seconds, else 20).</summary>
         public int LongPollSeconds = 20;
+        /// <summary>How long an online extension's phone rings before it answers a call the PBX places to it (0: never).</summary>
+        public int AnswerSeconds = 4;
         public bool Verbose;
         /// <summary>PKCS#12 file and password for the CONNECT tunnel (mobileapp.example); default from WX3_CERT / WX3_CERT_PASSWORD.</summary>
         public string CertificatePath = Environment.GetEnvironmentVariable("WX3_CERT");
@@ -55,6 +57,8 @@ namespace Wx3Server
         {
             Data = JObject.Parse(File.ReadAllText(dataPath));
             if (Data["pbx"]?["long_poll_seconds"] != null) LongPollSeconds = (int)Data["pbx"]["long_poll_seconds"];
+            foreach (var call in Arr("calls").Where(c => c["started_seconds_ago"] != null))   // calls in progress at the start
+                call["start_time"] = Now - (long)call["started_seconds_ago"];
             http = new HttpServer(Handle) { Log = s => { if (Verbose) Console.WriteLine(s); } };
             if (!string.IsNullOrEmpty(CertificatePath))
                 http.Certificate = new X509Certificate2(CertificatePath, CertificatePassword, X509KeyStorageFlags.Exportable);

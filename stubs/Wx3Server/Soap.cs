@@ -34,10 +34,16 @@ namespace Wx3Server
 
         // Method name → handler. A handler returns a string (xsd:string), a bool (xsd:boolean) or null (void method).
         Dictionary<string, Func<SoapCall, object>> methods;
+        readonly object methodsLock = new object();
 
+        // Built once, by the first request (two clients may start together)
         Dictionary<string, Func<SoapCall, object>> Methods()
         {
-            if (methods != null) return methods;
+            lock (methodsLock) return methods ?? (methods = BuildMethods());
+        }
+
+        Dictionary<string, Func<SoapCall, object>> BuildMethods()
+        {
             var m = new Dictionary<string, Func<SoapCall, object>>
             {
                 ["create_session_version"] = CreateSession,
@@ -52,7 +58,7 @@ namespace Wx3Server
             AddCallbackMethods(m);
             AddMessageMethods(m);
             AddSettingsMethods(m);
-            return methods = m;
+            return m;
         }
 
         HttpResponse Soap(HttpRequest req)
@@ -113,7 +119,7 @@ namespace Wx3Server
                 var s = new Session { Id = "sess-" + NextId(), Extension = c.Ext, Settings = c.P("setting") };
                 Sessions[s.Id] = s;
                 var setting = ParseOr(c.P("setting"), new JObject()) as JObject;
-                if (setting?["device_token_setting"] is JObject token) c.User["push_token"] = token;
+                if (setting?["device_token_setting"] is JObject token) PushTokens(c.User)[S(token, "token")] = token;
                 var pbx = (JObject)Data["pbx"];
                 var o = new JObject
                 {

@@ -83,11 +83,6 @@ namespace PeldaTro.Tests
             }
         }
 
-        static int Requests(Pbx pbx, string name)
-        {
-            lock (pbx.Server.Requests) return pbx.Server.Requests.Count(r => r == name);
-        }
-
         // Waits (up to 30 s) for a change the PBX stand-in gets from the app.
         static void UntilData(Phone phone, Func<bool> done)
         {
@@ -192,7 +187,7 @@ namespace PeldaTro.Tests
                 Assert.Contains("items [Call] [Listen to voicemail] [Send SMS] [Resign] [Close] [Delete]", s);
                 s = UntilScreen(phone, "@calls_popup_other_part_name", "dialog Call");
                 Assert.True(s.Contains("\"Dave External\"") || s.Contains("\"0704444444\""), s);   // the case's number (a phonebook contact)
-                Assert.Equal(1, Requests(pbx, "soap:callback_case_preload_call"));
+                Assert.Equal(1, pbx.Requests("soap:callback_case_preload_call"));
                 Assert.Equal(2, (int)Case(pbx, "77")["call_tries"]);
             }
         }
@@ -229,7 +224,7 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenCallbackPage(phone);
-                string s = UntilScreen(phone, "dialog \"Do you really want to delete this case? 77?\"", "tap Waiting", "dialog Delete");
+                string s = UntilScreen(phone, "dialog \"Do you really want to delete this case 77?\"", "tap Waiting", "dialog Delete");
                 Assert.Contains("buttons [Delete] [Cancel]", s);
                 phone.Do("dialog Cancel");
                 Assert.NotNull(Case(pbx, "77"));
@@ -252,6 +247,7 @@ namespace PeldaTro.Tests
                 Assert.Contains("@titleBar \"77\"", s);
                 Assert.Contains("TextView \"Less than  30 min left\"", s);
                 Assert.Contains("TextView \"Missed call in queue\"", s);
+                Assert.Contains("TextView \"Support queue\"", s);
                 Assert.Contains("AttachmentView \"Tap to listen\"", s);
                 Assert.Contains("TextView \"Called once, no answer\"", s);
 
@@ -262,11 +258,11 @@ namespace PeldaTro.Tests
                 s = UntilScreen(phone, "Playing voicemail", "tap Voicemail message");   // takes the case, then plays its attachment
                 Assert.Contains("TextView \"You are handling it\"", s);
                 Assert.Contains("@audiomail_duration \"0:03\"", s);
-                Assert.Equal(1, Requests(pbx, "GET /api/files/cb77.wav"));
+                Assert.Equal(1, pbx.Requests("GET /api/files/cb77.wav"));
 
                 phone.Do("dialog Stop", "back");
                 UntilScreen(phone, "Playing voicemail", "tap You are hand…#2", "dialog Listen to voicemail");   // from the list's action sheet
-                Assert.Equal(2, Requests(pbx, "GET /api/files/cb77.wav"));
+                Assert.Equal(2, pbx.Requests("GET /api/files/cb77.wav"));
             }
         }
 
@@ -293,8 +289,8 @@ namespace PeldaTro.Tests
                 lock (pbx.Server.Sync) pbx.Server.Data["pbx"]["version"] = "3.7.5";
                 OpenCallbackPage(phone);
                 UntilScreen(phone, "@calls_popup_other_part_name", "tap Waiting", "dialog Call");
-                Assert.Equal(1, Requests(pbx, "soap:take_callback_case"));
-                Assert.Equal(0, Requests(pbx, "soap:callback_case_preload_call"));
+                Assert.Equal(1, pbx.Requests("soap:take_callback_case"));
+                Assert.Equal(0, pbx.Requests("soap:callback_case_preload_call"));
             }
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Json;
 using System.Linq;
-using System.Threading;
+using System.Text.RegularExpressions;
 using GarneMex;
 using GarneMex.Calls;
 using Newtonsoft.Json.Linq;
@@ -13,30 +13,11 @@ namespace PeldaTro.Tests
 {
     public class CallsTests
     {
-        // Runs the commands, waits for the text on the screen and fails without it.
-        static string Sees(Phone phone, string text, params string[] commands)
-        {
-            string screen = phone.Until(text, commands);
-            Assert.Contains(text, screen);
-            return screen;
-        }
-
-        // Waits up to 30 s for the stand-in's data to meet the condition.
-        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
-                Thread.Sleep(500);
-            }
-            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
-        }
-
         // Taps a view, again while it is not on the screen yet, and waits for the text.
         static string Tap(Phone phone, string view, string text)
         {
             for (int i = 0; i < 20 && phone.Do("tap " + view).Contains("no visible view"); i++) phone.Do("wait 500");
-            return Sees(phone, text, "screen");
+            return phone.Sees(text, "screen");
         }
 
         // Waits up to 30 s for the text to leave the screen (dialogs left out).
@@ -53,16 +34,11 @@ namespace PeldaTro.Tests
             Assert.DoesNotContain(text, views);
         }
 
-        static int Requests(Pbx pbx, string request)
-        {
-            lock (pbx.Server.Requests) return pbx.Server.Requests.Count(r => r == request);
-        }
-
         // Logs in; a loaded machine may take longer than the harness waits for the first page.
         static void LogIn(Phone phone)
         {
-            Sees(phone, "@txtUsername", "screen");
-            if (!phone.LogIn().Contains("@numberDisplay")) Sees(phone, "@numberDisplay", "screen");
+            phone.Sees("@txtUsername", "screen");
+            if (!phone.LogIn().Contains("@numberDisplay")) phone.Sees("@numberDisplay", "screen");
         }
 
         static JToken Call(JObject data, string id) => data["calls"].FirstOrDefault(c => (string)c["id"] == id);
@@ -95,12 +71,12 @@ namespace PeldaTro.Tests
         // Settings: start calls with the regular phone, dialling by `direction`; back to the call page.
         static void DialBy(Phone phone, string direction)
         {
-            Sees(phone, "@settings_change_dial_direction", "tap MainMenuButton", "tap menuSettings");
+            phone.Sees("@settings_change_dial_direction", "tap MainMenuButton", "tap menuSettings");
             Tap(phone, "settings_change_callout_setup", "[Regular phone]");
-            Sees(phone, "\"Regular phone\" \"Start calls with\"", "dialog Regular phone");
+            phone.Sees("\"Regular phone\" \"Start calls with\"", "dialog Regular phone");
             Tap(phone, "settings_change_dial_direction", "[" + direction + "]");
-            Sees(phone, "\"" + direction + "\" \"Type of dialing\"", "dialog " + direction);
-            Sees(phone, "@numberDisplay", "tap MainMenuButton", "tap menuCall");
+            phone.Sees("\"" + direction + "\" \"Type of dialing\"", "dialog " + direction);
+            phone.Sees("@numberDisplay", "tap MainMenuButton", "tap menuCall");
         }
 
         [Fact]
@@ -110,16 +86,21 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
+                // the last call ends: the focused call bar goes, and the next current call brings it back (at the end)
+                phone.Sees("\"Eve External\"", "tap MainMenuButton", "tap menuActiveCalls");
+                Tap(phone, "Eve External", "items [Answer] [Hang up] [Transfer]");
+                phone.Do("dialog Hang up");
+                Gone(phone, "@btnFocusedCall");
                 DialBy(phone, "You call the PBX");
 
-                string s = Sees(phone, "ContactView \"Bob Berg\" \"202\"", "tap key_2", "tap key_0", "tap key_2");
+                string s = phone.Sees("ContactView \"Bob Berg\" \"202\"", "tap key_2", "tap key_0", "tap key_2");
                 Assert.Contains("@numberDisplay \"202\"", s);
                 Assert.Contains("CallLogView \"Bob Berg\"", s.Substring(s.IndexOf("@keyPadSearchList")));
 
-                Sees(phone, "act=android.intent.action.CALL dat=tel:+4681000050", "tap buttonGotoPhonebook");   // the PBX's number
-                Assert.Equal(1, Requests(pbx, "soap:preload_call"));
-                Eventually(pbx, d => CallTo(d, "202") != null);
-                Sees(phone, "\"Bob Berg\" \"Calling\"", "screen");
+                phone.Sees("act=android.intent.action.CALL dat=tel:+4681000050", "tap buttonGotoPhonebook");   // the PBX's number
+                Assert.Equal(1, pbx.Requests("soap:preload_call"));
+                pbx.Eventually(d => CallTo(d, "202") != null);
+                Assert.True(Regex.IsMatch(phone.Sees("\"Bob Berg\" \"Calling\"", "screen"), "@btnFocusedCall\n +InCallLayout\n +InCallLayoutDetails \"[^\"]*\" \"Bob Berg\" \"Calling\""), "no focused call");
             }
         }
 
@@ -131,16 +112,16 @@ namespace PeldaTro.Tests
             {
                 LogIn(phone);
                 DialBy(phone, "PBX calls you");
-                Sees(phone, "dat=tel:+4681000050", "type numberDisplay 203", "tap buttonGotoPhonebook");
-                Eventually(pbx, d => CallTo(d, "203") != null);
+                phone.Sees("dat=tel:+4681000050", "type numberDisplay 203", "tap buttonGotoPhonebook");
+                pbx.Eventually(d => CallTo(d, "203") != null);
 
                 DialBy(phone, "Direct call");
-                Sees(phone, "dat=tel:204 ", "type numberDisplay 204", "tap buttonGotoPhonebook");
-                Assert.Equal(1, Requests(pbx, "soap:preload_call"));
+                phone.Sees("dat=tel:204 ", "type numberDisplay 204", "tap buttonGotoPhonebook");
+                Assert.Equal(1, pbx.Requests("soap:preload_call"));
 
                 DialBy(phone, "You call the PBX");
-                Sees(phone, "dat=tel://+4681000099,205 ", "network off", "type numberDisplay 205", "tap buttonGotoPhonebook");   // offline: the DTMF number
-                Assert.Equal(1, Requests(pbx, "soap:preload_call"));
+                phone.Sees("dat=tel://+4681000099,205 ", "network off", "type numberDisplay 205", "tap buttonGotoPhonebook");   // offline: the DTMF number
+                Assert.Equal(1, pbx.Requests("soap:preload_call"));
             }
         }
 
@@ -165,30 +146,30 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
-                string s = Sees(phone, "\"Eve External\" \"In queue q1\"", "tap MainMenuButton", "tap menuActiveCalls");
+                string s = phone.Sees("\"Eve External\" \"In queue q1\"", "tap MainMenuButton", "tap menuActiveCalls");
                 Assert.Contains("@OffCallsLayout", s);
 
                 Tap(phone, "Eve External", "items [Answer] [Hang up] [Transfer]");
-                Sees(phone, "\"Eve External\" \"Active", "dialog Answer");
-                Eventually(pbx, d => (string)Call(d, "call-1002")["status"] == "Up" && (string)Call(d, "call-1002")["other_number"] == "201");
+                phone.Sees("\"Eve External\" \"Active", "dialog Answer");
+                pbx.Eventually(d => (string)Call(d, "call-1002")["status"] == "Up" && (string)Call(d, "call-1002")["other_number"] == "201");
 
                 // an answered queue call puts the app in transfer mode: the call offers hold, no transfer
                 Tap(phone, "Eve External#2", "items [Hang up] [Hold] [Cancel transfer]");   // #1: the transfer label
-                Sees(phone, "\"Eve External\" \"On hold", "dialog Hold");
-                Eventually(pbx, d => (string)Call(d, "call-1002")["status"] == "Hold");
+                phone.Sees("\"Eve External\" \"On hold", "dialog Hold");
+                pbx.Eventually(d => (string)Call(d, "call-1002")["status"] == "Hold");
 
                 // in transfer mode only the transfer call is on the transfer page: the other calls on the active-calls page
                 string gus = NewCall(pbx, "0707000001", "Gus External", "Ringing");
-                Sees(phone, "\"Gus External\" \"Calling", "intent OPEN_PAGE_ActiveCalls");
+                phone.Sees("\"Gus External\" \"Calling", "intent OPEN_PAGE_ActiveCalls");
                 Tap(phone, "Gus External", "items [Hang up] [Connect]");
                 phone.Do("dialog Hang up");
-                Eventually(pbx, d => Call(d, gus) == null);
+                pbx.Eventually(d => Call(d, gus) == null);
                 Gone(phone, "Gus External");
 
                 string hal = NewCall(pbx, "0707000002", "Hal External", "Ringing");
                 Tap(phone, "Hal External", "items [Hang up] [Connect]");
-                Sees(phone, "The transfer has been completed", "dialog Connect");
-                Eventually(pbx, d => Call(d, hal) == null && (string)Call(d, "call-1002")["other_number"] == "0707000002");
+                phone.Sees("The transfer has been completed", "dialog Connect");
+                pbx.Eventually(d => Call(d, hal) == null && (string)Call(d, "call-1002")["other_number"] == "0707000002");
             }
         }
 
@@ -201,21 +182,21 @@ namespace PeldaTro.Tests
                 LogIn(phone);
                 DialBy(phone, "You call the PBX");
                 Tap(phone, "Eve External", "items [Answer]");
-                Sees(phone, "tap a call to transfer to it", "dialog Answer");
+                phone.Sees("tap a call to transfer to it", "dialog Answer");
                 Tap(phone, "offlineImage", "The transfer has been cancelled");
 
                 Tap(phone, "Eve External#2", "items [Hang up] [Hold] [Transfer]");   // #1: the transfer label keeps the name
-                Sees(phone, "@headerTitle \"Transfer\"", "dialog Transfer");
+                phone.Sees("@headerTitle \"Transfer\"", "dialog Transfer");
                 Tap(phone, "Carol Carlsson", "items [Blind transfer] [Attended transfer]");
-                Sees(phone, "dat=tel:+4681000050", "dialog Attended transfer");   // Eve is held, then 203 is called
-                Eventually(pbx, d => (string)Call(d, "call-1002")["status"] == "Hold" && CallTo(d, "203") != null);
+                phone.Sees("dat=tel:+4681000050", "dialog Attended transfer");   // Eve is held, then 203 is called
+                pbx.Eventually(d => (string)Call(d, "call-1002")["status"] == "Hold" && CallTo(d, "203") != null);
 
                 string carol;
                 lock (pbx.Server.Sync) carol = (string)CallTo(pbx.Server.Data, "203")["id"];
                 Answered(pbx, carol);
-                Sees(phone, "Do you want to connect Eve External with Carol Carlsson", "screen");
-                Sees(phone, "The transfer has been completed", "dialog Transfer");
-                Eventually(pbx, d => Call(d, carol) == null && (string)Call(d, "call-1002")["other_number"] == "203" && (string)Call(d, "call-1002")["status"] == "Up");
+                phone.Sees("Do you want to connect Eve External with Carol Carlsson", "screen");
+                phone.Sees("The transfer has been completed", "dialog Transfer");
+                pbx.Eventually(d => Call(d, carol) == null && (string)Call(d, "call-1002")["other_number"] == "203" && (string)Call(d, "call-1002")["status"] == "Up");
             }
         }
 
@@ -228,31 +209,31 @@ namespace PeldaTro.Tests
                 LogIn(phone);
                 // an answered call from outside puts the app in transfer mode on the transfer page
                 string a = NewCall(pbx, "0707000001", "Gus External", "Up");
-                Sees(phone, "\"Gus External\" \"Active - tap a call", "screen");
+                phone.Sees("\"Gus External\" \"Active - tap a call", "screen");
                 Tap(phone, "Carol Carlsson", "items [Blind transfer] [Attended transfer]");
-                Sees(phone, "The transfer has been completed", "dialog Blind transfer");
-                Eventually(pbx, d => (string)Call(d, a)["other_number"] == "203");
+                phone.Sees("The transfer has been completed", "dialog Blind transfer");
+                pbx.Eventually(d => (string)Call(d, a)["other_number"] == "203");
 
                 // the call log (its notification's page), a queue and the keypad (a dial intent) in transfer mode
                 string b = NewCall(pbx, "0707000002", "Hal External", "Up");
-                Sees(phone, "\"Hal External\" \"Active - tap a call", "screen");
+                phone.Sees("\"Hal External\" \"Active - tap a call", "screen");
                 phone.Do("intent OPEN_PAGE_CallLog");
                 Tap(phone, "Acme Support", "dialog \"Transfer to +4681234567\"");
                 phone.Do("dialog Transfer");
-                Eventually(pbx, d => (string)Call(d, b)["other_number"] == "+4681234567");
+                pbx.Eventually(d => (string)Call(d, b)["other_number"] == "+4681234567");
 
                 string c = NewCall(pbx, "0707000003", "Ivy External", "Up");
-                Sees(phone, "\"Ivy External\" \"Active - tap a call", "screen");
+                phone.Sees("\"Ivy External\" \"Active - tap a call", "screen");
                 phone.Do("intent OPEN_PAGE_Queues");
                 Tap(phone, "Sales queue", "dialog \"Transfer to Sales queue\"");
                 phone.Do("dialog Transfer");
-                Eventually(pbx, d => (string)Call(d, c)["other_number"] == "801");
+                pbx.Eventually(d => (string)Call(d, c)["other_number"] == "801");
 
                 string e = NewCall(pbx, "0707000004", "Jon External", "Up");
-                Sees(phone, "\"Jon External\" \"Active - tap a call", "screen");
-                Sees(phone, "@numberDisplay \"205\"", "intent android.intent.action.CALL_PRIVILEGED tel:205");
+                phone.Sees("\"Jon External\" \"Active - tap a call", "screen");
+                phone.Sees("@numberDisplay \"205\"", "intent android.intent.action.CALL_PRIVILEGED tel:205");
                 phone.Do("tap buttonTransferNumber");
-                Eventually(pbx, d => (string)Call(d, e)["other_number"] == "205");
+                pbx.Eventually(d => (string)Call(d, e)["other_number"] == "205");
             }
         }
 
@@ -264,11 +245,11 @@ namespace PeldaTro.Tests
             {
                 LogIn(phone);
                 string id = NewCall(pbx, "0707000001", "Gus External", "Up", "201");   // my own call: no transfer mode
-                Sees(phone, "\"Gus External\" \"Active\"", "screen");
-                string s = Sees(phone, "@inProgressCallList_info", "type numberDisplay 203", "tap buttonTransferNumber");
+                phone.Sees("\"Gus External\" \"Active\"", "screen");
+                string s = phone.Sees("@inProgressCallList_info", "type numberDisplay 203", "tap buttonTransferNumber");
                 Assert.Contains("@OffCallsLayout", s);
                 Tap(phone, "Gus External", "The transfer has been completed");
-                Eventually(pbx, d => (string)Call(d, id)["other_number"] == "203");
+                pbx.Eventually(d => (string)Call(d, id)["other_number"] == "203");
             }
         }
 
@@ -278,9 +259,12 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
+                // on the login screen, Main comes to the front and goes on to the login screen again
+                phone.Sees("@txtUsername", "screen");
+                phone.Sees("@txtUsername", "wait 1000", "intent android.intent.action.CALL_PRIVILEGED tel:0701234567");   // as a user, not while the login screen opens
                 LogIn(phone);
-                Sees(phone, "@PageExtensionView", "tap MainMenuButton", "tap menuContacts");
-                string s = Sees(phone, "@numberDisplay \"201\"", "intent android.intent.action.CALL_PRIVILEGED tel:201");
+                phone.Sees("@PageExtensionView", "tap MainMenuButton", "tap menuContacts");
+                string s = phone.Sees("@numberDisplay \"201\"", "intent android.intent.action.CALL_PRIVILEGED tel:201");
                 Assert.Contains("@titleBar \"Call\"", s);
             }
         }

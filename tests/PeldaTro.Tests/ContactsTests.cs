@@ -18,41 +18,6 @@ namespace PeldaTro.Tests
 {
     public class ContactsTests
     {
-        // Runs the commands, waits for the text on the screen and fails without it.
-        static string Sees(Phone phone, string text, params string[] commands)
-        {
-            string screen = phone.Until(text, commands);
-            Assert.True(screen.Contains(text), "not seen: " + text + "\n" + screen);
-            return screen;
-        }
-
-        // Logs in once the login screen shows.
-        static void LogIn(Phone phone, string user = "201", string password = "s3cret")
-        {
-            Sees(phone, "@txtUsername", "screen");
-            string screen = phone.LogIn(user, password);
-            Assert.True(screen.Contains("@numberDisplay"), "not logged in\n" + screen);
-        }
-
-        // Waits up to 30 s for the screen to lose the text.
-        static void LosesSight(Phone phone, string text)
-        {
-            string screen = phone.Do("screen");
-            for (int i = 0; i < 60 && screen.Contains(text); i++) screen = phone.Do("wait 500", "screen");
-            Assert.DoesNotContain(text, screen);
-        }
-
-        // Waits up to 30 s for the stand-in's data to meet the condition.
-        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
-                Thread.Sleep(500);
-            }
-            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
-        }
-
         static JToken User(JObject data, string ext) => data["users"].First(u => (string)u["extension"] == ext);
 
         // The tap on the info button of the first row showing the text.
@@ -90,8 +55,8 @@ namespace PeldaTro.Tests
                     "[{\"name\": \"Mom\", \"numbers\": [\"0701234567\"]}, {\"name\": \"Plumber Pete\", \"numbers\": [\"+46709876543\"]}]");
                 using (var phone = new Phone(pbx, dir))
                 {
-                    LogIn(phone);
-                    string users = Sees(phone, "\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
+                    phone.LogInOnceShown();
+                    string users = phone.Sees("\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
                     string[] headers = { "StringHeader \"Favorites\"", "StringHeader \"Sales\"", "StringHeader \"Support\"", "StringHeader \"All\"" };
                     Assert.True(headers.All(users.Contains) && headers.Select(h => users.IndexOf(h)).SequenceEqual(headers.Select(h => users.IndexOf(h)).OrderBy(i => i)));
                     Assert.Contains("\"Bob Berg\" \"202\" \"Lunch\"", users);
@@ -100,18 +65,18 @@ namespace PeldaTro.Tests
                     for (int i = 0; i < 60 && string.Join(",", AllGroup(users)) != string.Join(",", sorted); i++) users = phone.Do("wait 500", "screen");
                     Assert.Equal(sorted, AllGroup(users));
 
-                    string phonebook = Sees(phone, "ContactView \"Dentist (private)\"", "tap Phonebook");
+                    string phonebook = phone.Sees("ContactView \"Dentist (private)\"", "tap Phonebook");
                     Assert.True(phonebook.IndexOf("StringHeader \"Private\"") < phonebook.IndexOf("ContactView \"Dentist")
                         && phonebook.IndexOf("ContactView \"Dentist") < phonebook.IndexOf("StringHeader \"Shared\""));
                     Assert.Contains("\"Acme Support\" \"PBX contact\"", phonebook);
                     Assert.DoesNotContain("ContactView \"Bob's plumber", phonebook);   // someone else's private entry
 
-                    Assert.Contains("\"Plumber Pete\"", Sees(phone, "PhoneContactView \"Mom\"", "tap Phone"));
+                    Assert.Contains("\"Plumber Pete\"", phone.Sees("PhoneContactView \"Mom\"", "tap Phone"));
 
-                    string found = Sees(phone, "PhoneContactView \"Plumber Pete\"", "tap Search", "type Search Pl");
+                    string found = phone.Sees("PhoneContactView \"Plumber Pete\"", "tap Search", "type Search Pl");
                     Assert.DoesNotContain("PhoneContactView \"Mom\"", found);
-                    Sees(phone, "\"Erik Ek\" \"205\"", "type Search Erik");
-                    Sees(phone, "@calls_popup_other_part_name \"Erik Ek\"", "tap Erik Ek");
+                    phone.Sees("\"Erik Ek\" \"205\"", "type Search Erik");
+                    phone.Sees("@calls_popup_other_part_name \"Erik Ek\"", "tap Erik Ek");
                 }
             }
         }
@@ -122,9 +87,9 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
-                string list = Sees(phone, "\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
-                string card = Sees(phone, "@popupcontactname \"Bob Berg\"", InfoOf(list, "ContactView \"Bob Berg\""));
+                phone.LogInOnceShown();
+                string list = phone.Sees("\"David Dahl\" \"204\" \"Offline\"", "tap MainMenuButton", "tap menuContacts");
+                string card = phone.Sees("@popupcontactname \"Bob Berg\"", InfoOf(list, "ContactView \"Bob Berg\""));
                 Assert.Contains("@popstatustext \"Lunch\"", card);
                 Assert.Contains("@note_text \"Back at 14\"", card);
                 Assert.Contains("@return_time_text", card);
@@ -132,17 +97,17 @@ namespace PeldaTro.Tests
                 Assert.Contains("ContactFieldView \"Mobile\" \"+46702222222\"", card);
 
                 phone.Do("tap FavBtn");
-                Eventually(pbx, d => !User(d, "201")["favorites"].Any(f => (string)f == "202"));
-                Sees(phone, "TextView \"Lunch?\"", "tap ChatBtn");   // the conversation with Bob
+                pbx.Eventually(d => !User(d, "201")["favorites"].Any(f => (string)f == "202"));
+                phone.Sees("TextView \"Lunch?\"", "tap ChatBtn");   // the conversation with Bob
 
-                list = Sees(phone, "StringHeader \"Sales\"", "back", "back");
+                list = phone.Sees("StringHeader \"Sales\"", "back", "back");
                 Assert.Equal(3, Regex.Matches(list, "\"Bob Berg\" \"202\"").Count);   // Sales, Support, All: no longer a favourite
 
-                card = Sees(phone, "@forward_text \"0703333333\"", InfoOf(list, "ContactView \"Carol Carlsson\""));
+                card = phone.Sees("@forward_text \"0703333333\"", InfoOf(list, "ContactView \"Carol Carlsson\""));
                 Assert.Contains("@popstatustext \"Forwarded\"", card);
                 phone.Do("tap FavBtn");
-                Eventually(pbx, d => User(d, "201")["favorites"].Any(f => (string)f == "203"));
-                string favourites = Sees(phone, "StringHeader \"Sales\"", "back");
+                pbx.Eventually(d => User(d, "201")["favorites"].Any(f => (string)f == "203"));
+                string favourites = phone.Sees("StringHeader \"Sales\"", "back");
                 Assert.Contains("ContactView \"Carol Carlsson\"", favourites.Substring(0, favourites.IndexOf("StringHeader \"Sales\"")));
             }
         }
@@ -153,25 +118,25 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
-                Sees(phone, AliceAvailable, "tap MainMenuButton", "tap menuContacts");   // the session is in
-                Sees(phone, "@popupcontactname \"Alice Andersson\"", "tap MyStatusButton");
-                Sees(phone, "items [Available] [Forwarding] [Lunch] [Meeting (do not disturb)] [Vacation]", "tap smallstatus");
-                Sees(phone, "dialog \"Return time\"", "dialog Meeting (do not disturb)");
-                Sees(phone, "@return_time_text", "dialog In 1 hour");
+                phone.LogInOnceShown();
+                phone.Sees(AliceAvailable, "tap MainMenuButton", "tap menuContacts");   // the session is in
+                phone.Sees("@popupcontactname \"Alice Andersson\"", "tap MyStatusButton");
+                phone.Sees("items [Available] [Forwarding] [Lunch] [Meeting (do not disturb)] [Vacation]", "tap smallstatus");
+                phone.Sees("dialog \"Return time\"", "dialog Meeting (do not disturb)");
+                phone.Sees("@return_time_text", "dialog In 1 hour");
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                Eventually(pbx, d => (string)User(d, "201")["status_raw"] == "2" && (string)User(d, "201")["settings_profile"] == "2"
+                pbx.Eventually(d => (string)User(d, "201")["status_raw"] == "2" && (string)User(d, "201")["settings_profile"] == "2"
                     && long.TryParse((string)User(d, "201")["return_time_epoch"], out long back) && back > now + 1500 && back < now + 5400);
 
-                Sees(phone, "@note_text \"Gone fishing\"", "tap note", "type EditText Gone fishing", "dialog Save");
-                Sees(phone, "dialog \"Change forward number\"", "tap smallstatus", "dialog Forwarding");
-                string card = Sees(phone, "@forward_text \"0709999999\"", "type EditText 0709999999", "dialog Save");
+                phone.Sees("@note_text \"Gone fishing\"", "tap note", "type EditText Gone fishing", "dialog Save");
+                phone.Sees("dialog \"Change forward number\"", "tap smallstatus", "dialog Forwarding");
+                string card = phone.Sees("@forward_text \"0709999999\"", "type EditText 0709999999", "dialog Save");
                 Assert.Contains("@popstatustext \"Forwarded\"", card);
                 Assert.Contains("@note_text \"Gone fishing\"", card);
 
-                LosesSight(phone, "\ndialog");   // the profile went back to the main one: a note shows for 5 s
-                Sees(phone, "\"Alice Andersson\" \"201\" \"Forward - 0709999999\"", "tap Close");
-                Sees(phone, AliceAvailable, "tap MyStatusButton", "tap Clear status");
+                phone.LosesSight("\ndialog");   // the profile went back to the main one: a note shows for 5 s
+                phone.Sees("\"Alice Andersson\" \"201\" \"Forward - 0709999999\"", "tap Close");
+                phone.Sees(AliceAvailable, "tap MyStatusButton", "tap Clear status");
                 lock (pbx.Server.Sync)
                 {
                     JToken me = User(pbx.Server.Data, "201");
@@ -187,13 +152,13 @@ namespace PeldaTro.Tests
             using (var alice = new Phone(pbx))
             using (var carol = new Phone(pbx))
             {
-                LogIn(carol, "203", "carolpw");
-                Sees(carol, AliceAvailable, "tap MainMenuButton", "tap menuContacts");
-                LogIn(alice);
-                Sees(alice, AliceAvailable, "tap MainMenuButton", "tap menuContacts");   // the session is in
-                Sees(alice, "dialog \"Return time\"", "tap MyStatusButton", "tap smallstatus", "dialog Lunch");
+                carol.LogInOnceShown("203", "carolpw");
+                carol.Sees(AliceAvailable, "tap MainMenuButton", "tap menuContacts");
+                alice.LogInOnceShown();
+                alice.Sees(AliceAvailable, "tap MainMenuButton", "tap menuContacts");   // the session is in
+                alice.Sees("dialog \"Return time\"", "tap MyStatusButton", "tap smallstatus", "dialog Lunch");
                 alice.Do("dialog Until further notice");
-                Sees(carol, "\"Alice Andersson\" \"201\" \"Lunch\"", "screen");
+                carol.Sees("\"Alice Andersson\" \"201\" \"Lunch\"", "screen");
             }
         }
 
@@ -208,15 +173,15 @@ namespace PeldaTro.Tests
                 string picked = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
                 File.WriteAllBytes(picked, png);
 
-                LogIn(phone);
-                Sees(phone, "ContactView \"Bob Berg\"", "tap MainMenuButton", "tap menuContacts");
+                phone.LogInOnceShown();
+                phone.Sees("ContactView \"Bob Berg\"", "tap MainMenuButton", "tap menuContacts");
                 for (int i = 0; i < 60 && !File.Exists(Path.Combine(userphoto, "bob.png")); i++) Thread.Sleep(500);
                 Assert.True(File.Exists(Path.Combine(userphoto, "bob.png")));   // Bob has a photo: download_images
-                Sees(phone, "ContactFieldView \"Direct line\" \"201\"", "tap MyStatusButton");
-                Sees(phone, "(for result 101)", "tap MainPhotoHolder");
+                phone.Sees("ContactFieldView \"Direct line\" \"201\"", "tap MyStatusButton");
+                phone.Sees("(for result 101)", "tap MainPhotoHolder");
                 phone.Do("answer " + picked);
                 string name = null;
-                Eventually(pbx, d => (name = (string)User(d, "201")["photo_filename"]) != "" && (string)d["photos"][name] == Convert.ToBase64String(png));
+                pbx.Eventually(d => (name = (string)User(d, "201")["photo_filename"]) != "" && (string)d["photos"][name] == Convert.ToBase64String(png));
                 for (int i = 0; i < 60 && !File.Exists(Path.Combine(userphoto, name)); i++) Thread.Sleep(500);
                 Assert.Equal(png, File.ReadAllBytes(Path.Combine(userphoto, name)));   // and down again with download_images
             }
@@ -231,28 +196,28 @@ namespace PeldaTro.Tests
                 lock (pbx.Server.Sync)
                     ((JArray)pbx.Server.Data["calllog"]).Add(new JObject { ["callid"] = "cl-4000", ["extension"] = "201", ["state"] = "incoming", ["init_epoch"] = 1699900000,
                         ["duration"] = "40", ["other_party_name"] = "Carol Carlsson", ["other_party_number"] = "203", ["answered_by_name"] = "Alice Andersson", ["answered_by_number"] = "201" });
-                LogIn(phone);
-                string log = Sees(phone, "CallLogView \"Carol Carlsson\"", "tap MainMenuButton", "tap menuCallLog");
+                phone.LogInOnceShown();
+                string log = phone.Sees("CallLogView \"Carol Carlsson\"", "tap MainMenuButton", "tap menuCallLog");
                 string newer = "StringHeader \"" + CallLog.InitEpochToDate(1699999990).Split(' ')[0] + "\"";
                 string older = "StringHeader \"" + CallLog.InitEpochToDate(1699900000).Split(' ')[0] + "\"";
                 Assert.True(log.IndexOf(newer) >= 0 && log.IndexOf(newer) < log.IndexOf("CallLogView \"Acme Support\"")
                     && log.IndexOf("CallLogView \"Acme Support\"") < log.IndexOf(older) && log.IndexOf(older) < log.IndexOf("CallLogView \"Carol Carlsson\""));
 
-                string outgoing = Sees(phone, "@CallLogListName \"+4681234567\"", InfoOf(log, "CallLogView \"Acme Support\""));
+                string outgoing = phone.Sees("@CallLogListName \"+4681234567\"", InfoOf(log, "CallLogView \"Acme Support\""));
                 Assert.Contains("@CallLogListFromTo \"To\"", outgoing);
                 Assert.DoesNotContain("BarButton \"Add\"", outgoing);   // the number has a name
 
-                string missed = Sees(phone, "@CallLogListName \"0704444444\"", "back", InfoOf(log, "CallLogView \"0704444444\""));
+                string missed = phone.Sees("@CallLogListName \"0704444444\"", "back", InfoOf(log, "CallLogView \"0704444444\""));
                 Assert.Contains("@CallLogListCallState \"Missed\"", missed);
                 Assert.Contains("@CallLogListFromTo \"From\"", missed);
                 Assert.Contains("BarButton \"Call\"", missed);
-                Sees(phone, "TextView \"201 - 0\"", "screen");   // the detail from get_detail_call_log
-                Sees(phone, "(for result 100)", "tap Add");
+                phone.Sees("TextView \"201 - 0\"", "screen");   // the detail from get_detail_call_log
+                phone.Sees("(for result 100)", "tap Add");
                 phone.Do("answer Dave Mobile");
-                LosesSight(phone, "BarButton \"Add\"");
+                phone.LosesSight("BarButton \"Add\"");
                 Assert.Contains("{\"name\": \"Dave Mobile\", \"numbers\": [\"0704444444\"]}", File.ReadAllText(Path.Combine(phone.DataDir, "contacts.json")));
 
-                Sees(phone, "@calls_popup_other_part_name \"Acme Support\"", "back", "tap Acme Support");
+                phone.Sees("@calls_popup_other_part_name \"Acme Support\"", "back", "tap Acme Support");
             }
         }
 

@@ -10,20 +10,12 @@ namespace PeldaTro.Tests
 {
     public class LoginTests
     {
-        // Runs the commands, waits for the text on the screen and fails without it.
-        static string Sees(Phone phone, string text, params string[] commands)
-        {
-            string screen = phone.Until(text, commands);
-            Assert.True(screen.Contains(text), "not on the screen: " + text + "\n" + screen);
-            return screen;
-        }
-
         // Logs in once the login screen is up (Phone.LogIn types at once, before a slow start has shown it).
         static string LogIn(Phone phone, string user = "201", string password = "s3cret")
         {
-            Sees(phone, "@txtUsername", "screen");
+            phone.Sees("@txtUsername", "screen");
             phone.LogIn(user, password);
-            return Sees(phone, "@numberDisplay", "screen");
+            return phone.Sees("@numberDisplay", "screen");
         }
 
         // Waits (up to 30 s) until the stand-in has served a request that starts with the text.
@@ -53,7 +45,7 @@ namespace PeldaTro.Tests
                 Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=203&password=carolpw&"));
                 Assert.Contains("GET /prov/step3.php", r);
                 Assert.Contains("soap:create_session_version", r);
-                string menu = Sees(phone, "@menuContacts", "tap MainMenuButton");
+                string menu = phone.Sees("@menuContacts", "tap MainMenuButton");
                 Assert.Contains("@menuQueues", menu);       // queues_member
                 Assert.Contains("@menuMessages", menu);     // chat
                 Assert.DoesNotContain("@menuDevices", menu);
@@ -84,12 +76,12 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                Sees(phone, "@txtUsername", "screen");
-                Sees(phone, "@txtPassword", "type txtUsername 201", "tap btnContinue");
-                Sees(phone, "\"Wrong password\"", "type txtPassword nope", "tap btnLogin");
-                Sees(phone, "@txtPassword", "tap btnBack", "type txtUsername 299", "tap btnContinue");
-                Sees(phone, "\"Unknown extension 299\"", "type txtPassword nope", "tap btnLogin");
-                Sees(phone, "\"Invalid username\"", "tap btnBack", "type txtUsername nobody@example.com", "tap btnContinue");
+                phone.Sees("@txtUsername", "screen");
+                phone.Sees("@txtPassword", "type txtUsername 201", "tap btnContinue");
+                phone.Sees("\"Wrong password\"", "type txtPassword nope", "tap btnLogin");
+                phone.Sees("@txtPassword", "tap btnBack", "type txtUsername 299", "tap btnContinue");
+                phone.Sees("\"Unknown extension 299\"", "type txtPassword nope", "tap btnLogin");
+                phone.Sees("\"Invalid username\"", "tap btnBack", "type txtUsername nobody@example.com", "tap btnContinue");
                 Assert.Contains("activity Authentication", phone.Do("screen"));
                 Assert.DoesNotContain("soap:create_session_version", Requests(pbx));
             }
@@ -101,10 +93,10 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                Sees(phone, "@txtUsername", "screen");
-                string token = IdTokenOnScreen(Sees(phone, "@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue"));
+                phone.Sees("@txtUsername", "screen");
+                string token = IdTokenOnScreen(phone.Sees("@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue"));
                 Assert.NotEqual("", token);
-                Sees(phone, "activity Main", "js jsTokenInterface.sendToken " + token);   // 202 has a call: his first page may be Transfer
+                phone.Sees("activity Main", "js jsTokenInterface.sendToken " + token);   // 202 has a call: his first page may be Transfer
                 string[] r = Requests(pbx);
                 Assert.Contains("POST /login.php", r);
                 Assert.Contains("POST /login_sso.php", r);
@@ -118,9 +110,9 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                Sees(phone, "@txtUsername", "screen");
-                Sees(phone, "@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue");
-                Sees(phone, "\"SSO Error\"", "js jsTokenInterface.sendToken " + PbxServer.MakeIdToken("bob@example.com", "0123456789abcdef"));
+                phone.Sees("@txtUsername", "screen");
+                phone.Sees("@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue");
+                phone.Sees("\"SSO Error\"", "js jsTokenInterface.sendToken " + PbxServer.MakeIdToken("bob@example.com", "0123456789abcdef"));
                 Assert.Contains("POST /login_sso.php", Requests(pbx));
                 Assert.DoesNotContain(Requests(pbx), x => x.StartsWith("GET /prov/"));
             }
@@ -136,7 +128,7 @@ namespace PeldaTro.Tests
                 lock (pbx.Server.Requests) pbx.Server.Requests.Clear();
                 using (var phone = new Phone(pbx, dataDir))
                 {
-                    string screen = Sees(phone, "@numberDisplay", "screen");
+                    string screen = phone.Sees("@numberDisplay", "screen");
                     Assert.DoesNotContain("@txtUsername", screen);
                     Served(phone, pbx, "GET /prov/step3.php");
                     Assert.Contains("soap:create_session_version", Requests(pbx));
@@ -155,7 +147,7 @@ namespace PeldaTro.Tests
                 using (var phone = new Phone(moved, dataDir))   // provisioning now answers the other stand-in's address
                 {
                     Served(phone, moved, "soap:create_session_version");
-                    Sees(phone, "@numberDisplay", "screen");
+                    phone.Sees("@numberDisplay", "screen");
                     Assert.Contains("WsUrl=\"" + moved.Server.BaseUrl + "/api/ws/ws_sha1.php\"", File.ReadAllText(Path.Combine(dataDir, "authentication.xml")));
                 }
             }
@@ -170,7 +162,7 @@ namespace PeldaTro.Tests
                 using (var phone = new Phone(pbx)) { dataDir = phone.DataDir; LogIn(phone, "alice@example.com", "s3cret"); }
                 lock (pbx.Server.Sync) pbx.Server.Idents.Clear();   // the ident the app keeps is no longer valid
                 using (var phone = new Phone(pbx, dataDir))
-                    Sees(phone, "@txtUsername", "screen");
+                    phone.Sees("@txtUsername", "screen");
             }
         }
 
@@ -181,13 +173,18 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(phone);
-                Sees(phone, "@settings_logout", "tap MainMenuButton", "tap menuSettings");
-                Sees(phone, "[Yes]", "tap settings_logout");
-                Sees(phone, "@txtUsername", "dialog Yes");
+                phone.Sees("@settings_logout", "tap MainMenuButton", "tap menuSettings");
+                phone.Sees("[Yes]", "tap settings_logout");
+                phone.Sees("@txtUsername", "dialog Yes");
                 Assert.Contains("soap:delete_device_push_token", Requests(pbx));
                 var auth = XDocument.Load(Path.Combine(phone.DataDir, "authentication.xml")).Root;
                 Assert.Equal("", (string)auth.Attribute("LoginExtension"));
                 Assert.Equal("", (string)auth.Attribute("HttpPassword"));
+
+                // a second login in the same running app completes its init: the messages page builds 203's conversation list
+                LogIn(phone, "203", "carolpw");
+                string s = phone.Sees("\"Alice Andersson\"", "tap MainMenuButton", "tap menuMessages");
+                Assert.True(Regex.IsMatch(s, "ListView\n +ConversationCell\n +ConversationView \"Alice Andersson\""), "no list of 203's conversations");
             }
         }
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Json;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using GarneMex.Messages;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -47,25 +46,9 @@ namespace PeldaTro.Tests
             Sees(phone, "@MainMenuButton");
         }
 
-        // Waits up to 30 s for the stand-in's data to meet the condition.
-        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
-                Thread.Sleep(500);
-            }
-            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
-        }
-
         static void Change(Pbx pbx, Action<JObject> change)
         {
             lock (pbx.Server.Sync) change(pbx.Server.Data);
-        }
-
-        static int Requests(Pbx pbx, string request)
-        {
-            lock (pbx.Server.Requests) return pbx.Server.Requests.Count(r => r == request);
         }
 
         // The lines of the list row (from one `cell` line to the next) that shows the text.
@@ -161,13 +144,13 @@ namespace PeldaTro.Tests
                     phone.Do("tap sendMessageButton");
                     string thread = Sees(phone, "\"Hello there\"", "type writeMessageField Hello there", "tap sendMessageButton");
                     Assert.Contains("image=accept_message_icon", Row(thread, "MessageCell", "\"Hello there\""));
-                    Assert.Equal(1, Requests(pbx, "soap:send_chat"));
+                    Assert.Equal(1, pbx.Requests("soap:send_chat"));
 
                     Sees(phone, "ConversationView \"Dave External\"", "back");
                     Sees(phone, "\"Please call me back\"", "tap Dave External");
                     thread = Sees(phone, "\"Call you soon\"", "type writeMessageField Call you soon", "tap sendMessageButton");
                     Assert.DoesNotContain("failed_message_icon", Row(thread, "MessageCell", "\"Call you soon\""));
-                    Eventually(pbx, d => d["messages"].Any(m => (int)m["conversation"] == 13 && (string)m["message"] == "Call you soon"));
+                    pbx.Eventually(d => d["messages"].Any(m => (int)m["conversation"] == 13 && (string)m["message"] == "Call you soon"));
 
                     Sees(phone, "ConversationView \"David Dahl\"", "back");
                     Sees(phone, "@titleBar \"David Dahl\"", "tap David Dahl");
@@ -196,7 +179,7 @@ namespace PeldaTro.Tests
                 phone.Do(CheckOf(users, "\"Erik Ek\""), CheckOf(users, "\"Carol Carlsson\""), "type writeMessageField Team meeting at 3", "tap sendMessageButton");
                 SeesRow(phone, "ConversationCell", "ConversationView \"Erik Ek\"", "\"You: Team meeting at 3\" \"CHAT\"");
                 SeesRow(phone, "ConversationCell", "ConversationView \"Carol Carlsson\"", "\"You: Team meeting at 3\" \"CHAT\"");
-                Assert.Equal(1, Requests(pbx, "soap:send_chat"));   // one request for both
+                Assert.Equal(1, pbx.Requests("soap:send_chat"));   // one request for both
             }
         }
 
@@ -282,24 +265,24 @@ namespace PeldaTro.Tests
             {
                 OpenVoicemail(phone, "\"Dave External\"");
 
-                Offers(phone, "Dave External", "items [Play] [Call back] [Send SMS] [Mark as read] [Delete]");
+                Offers(phone, "Dave External", "items [Play] [Call back] [Cancel] [Mark as read] [Delete]");
                 Assert.Contains("Playing voicemail", Sees(phone, "vm-1.wav\"", "dialog Play"));
-                Assert.True(Requests(pbx, "GET /api/vm/vm-1.wav") > 0);
-                Eventually(pbx, d => Status(d, "vm-1") == "read");
+                Assert.True(pbx.Requests("GET /api/vm/vm-1.wav") > 0);
+                pbx.Eventually(d => Status(d, "vm-1") == "read");
                 phone.Do("dialog Stop");
                 Offers(phone, "Dave External", "[Mark as unread]");
                 phone.Do("dialog Mark as unread");
-                Eventually(pbx, d => Status(d, "vm-1") == "unread");
+                pbx.Eventually(d => Status(d, "vm-1") == "unread");
                 Offers(phone, "Dave External", "[Mark as read]");
                 phone.Do("back");
 
                 Offers(phone, "Bob Berg", "[Delete]");
                 phone.Do("dialog Delete");
                 Assert.Contains("\"Dave External\"", LosesSight(phone, "\"Bob Berg\""));
-                Eventually(pbx, d => Status(d, "vm-2") == null);
+                pbx.Eventually(d => Status(d, "vm-2") == null);
 
-                Offers(phone, "Dave External", "[Send SMS]");
-                Assert.Contains("@titleBar \"Dave External\"", Sees(phone, "\"Please call me back\"", "dialog Send SMS#2"));
+                Offers(phone, "Dave External", "[Cancel]");
+                Assert.Contains("@titleBar \"Dave External\"", Sees(phone, "\"Please call me back\"", "dialog Cancel#2"));
                 Sees(phone, "@VoicemailList", "back");
                 Offers(phone, "Dave External", "[Call back]");
                 Sees(phone, "@calls_popup_other_part_name \"Dave External\"", "dialog Call back");

@@ -2,8 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
 using Wx3Server;
+using Xunit;
 
 namespace PeldaTro.Tests
 {
@@ -15,7 +19,25 @@ namespace PeldaTro.Tests
         public Pbx()
         {
             Server.CertificatePath = Environment.GetEnvironmentVariable("WX3_CERT");
+            Server.AnswerSeconds = 0;   // the tests answer the calls that the PBX places themselves
             Server.Start(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pbx.json"));
+        }
+
+        // Waits up to 30 s for the stand-in's data to meet the condition.
+        public void Eventually(Func<JObject, bool> condition)
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                lock (Server.Sync) if (condition(Server.Data)) return;
+                Thread.Sleep(500);
+            }
+            lock (Server.Sync) Assert.True(condition(Server.Data), "the stand-in's data did not change");
+        }
+
+        // How many times the stand-in has served the request so far.
+        public int Requests(string request)
+        {
+            lock (Server.Requests) return Server.Requests.Count(r => r == request);
         }
 
         public void Dispose() => Server.Stop();
@@ -68,6 +90,30 @@ namespace PeldaTro.Tests
             Until("@txtUsername", "screen");
             Until("@txtPassword", "type txtUsername " + user, "tap btnContinue");
             return Until("@numberDisplay", "type txtPassword " + password, "tap btnLogin");
+        }
+
+        // Runs the commands, waits for the text on the screen and fails without it.
+        public string Sees(string text, params string[] commands)
+        {
+            string screen = Until(text, commands);
+            Assert.True(screen.Contains(text), "not on the screen: " + text + "\n" + screen);
+            return screen;
+        }
+
+        // Waits up to 30 s for the screen to lose the text.
+        public void LosesSight(string text)
+        {
+            string screen = Do("screen");
+            for (int i = 0; i < 60 && screen.Contains(text); i++) screen = Do("wait 500", "screen");
+            Assert.DoesNotContain(text, screen);
+        }
+
+        // Logs in once the login screen shows and fails unless the session's first page shows.
+        public void LogInOnceShown(string user = "201", string password = "s3cret")
+        {
+            Sees("@txtUsername", "screen");
+            string screen = LogIn(user, password);
+            Assert.True(screen.Contains("@numberDisplay"), "not logged in\n" + screen);
         }
 
         public void Dispose()

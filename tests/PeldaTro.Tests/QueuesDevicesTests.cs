@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Json;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using GarneMex.Queues;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -12,45 +11,11 @@ namespace PeldaTro.Tests
 {
     public class QueuesDevicesTests
     {
-        // Runs the commands, waits for the text on the screen and fails without it.
-        static string Sees(Phone phone, string text, params string[] commands)
-        {
-            string screen = phone.Until(text, commands);
-            Assert.Contains(text, screen);
-            return screen;
-        }
-
-        // Waits up to 30 s for the screen to lose the text.
-        static void LosesSight(Phone phone, string text)
-        {
-            string screen = phone.Do("screen");
-            for (int i = 0; i < 60 && screen.Contains(text); i++) screen = phone.Do("wait 500", "screen");
-            Assert.DoesNotContain(text, screen);
-        }
-
-        // Waits up to 30 s for the stand-in's data to meet the condition.
-        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
-                Thread.Sleep(500);
-            }
-            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
-        }
-
-        // Logs in once the login screen shows (the first start of the app may take a while).
-        static void LogIn(Phone phone)
-        {
-            Sees(phone, "@txtUsername", "screen");
-            Assert.Contains("@numberDisplay", phone.LogIn());
-        }
-
         // Opens a page of the main menu (its entry shows once the session's rights are known) and waits for the text.
         static string Open(Phone phone, string menu, string text)
         {
             for (int i = 0; i < 60 && phone.Do("tap MainMenuButton", "tap " + menu).Contains("no visible view " + menu); i++) phone.Do("wait 500");
-            return Sees(phone, text);
+            return phone.Sees(text);
         }
 
         // Taps until the action sheet that opens offers the items (a sheet opened before the app refreshed is closed).
@@ -89,15 +54,15 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Open(phone, "menuQueues", "\"Switchboard\"");
                 Rows(phone, Start, "screen");
 
-                Sees(phone, "items [Pause] [Log out]", "tap 800");
+                phone.Sees("items [Pause] [Log out]", "tap 800");
                 Rows(phone, "800=Paused 801=Offline 802=Paused", "dialog Pause");
-                Sees(phone, "items [Resume] [Log out]", "tap 802");
+                phone.Sees("items [Resume] [Log out]", "tap 802");
                 Rows(phone, "800=Paused 801=Offline 802=Online", "dialog Resume");
-                Sees(phone, "items [Log in]", "tap 801");
+                phone.Sees("items [Log in]", "tap 801");
                 Rows(phone, "800=Paused 801=Online 802=Online", "dialog Log in");
                 phone.Do("tap 800");
                 Rows(phone, "800=Offline 801=Online 802=Online", "dialog Log out");
@@ -119,19 +84,19 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Open(phone, "menuQueues", "\"Switchboard\"");
                 Rows(phone, Start, "screen");
 
-                Sees(phone, "items [Log in] [Log out] [Pause] [Resume]", "tap All queues");    // online, offline and paused
+                phone.Sees("items [Log in] [Log out] [Pause] [Resume]", "tap All queues");    // online, offline and paused
                 Rows(phone, "800=Online 801=Online 802=Paused", "dialog Log in");             // logging in leaves a pause
-                Sees(phone, "items [Log out] [Pause] [Resume]", "tap All queues");
+                phone.Sees("items [Log out] [Pause] [Resume]", "tap All queues");
                 Rows(phone, "800=Paused 801=Paused 802=Paused", "dialog Pause");
-                Sees(phone, "items [Log out] [Resume]", "tap All queues");
+                phone.Sees("items [Log out] [Resume]", "tap All queues");
                 Rows(phone, "800=Online 801=Online 802=Online", "dialog Resume");
-                Sees(phone, "items [Log out] [Pause]", "tap All queues");
+                phone.Sees("items [Log out] [Pause]", "tap All queues");
                 Rows(phone, "800=Offline 801=Offline 802=Offline", "dialog Log out");
-                Sees(phone, "items [Log in]\n", "tap All queues");
+                phone.Sees("items [Log in]\n", "tap All queues");
 
                 lock (pbx.Server.Sync) Assert.All(new[] { "q1", "q2", "q3" }, q => Assert.Null(Member(pbx.Server.Data, q, "201")));
             }
@@ -143,36 +108,36 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Open(phone, "menuQueues", "\"Switchboard\"");
-                string info = Sees(phone, "@view_popup_queue_status \"Online\"", "tap infoButtonView#1");
+                string info = phone.Sees("@view_popup_queue_status \"Online\"", "tap infoButtonView#1");
                 Assert.Contains("@view_popup_queue_number \"800\"", info);
                 Assert.Contains("@view_popup_queue_calls \"1\"", info);
                 Assert.Contains("@view_popup_queue_members \"2\"", info);
                 Assert.Contains("@view_popup_queue_members_two \"1\"", info);
 
-                Sees(phone, "items [Pause] [Log out]", "tap Status#2");
-                Sees(phone, "@view_popup_queue_status \"Paused\"", "dialog Pause");
+                phone.Sees("items [Pause] [Log out]", "tap Status#2");
+                phone.Sees("@view_popup_queue_status \"Paused\"", "dialog Pause");
 
                 string calls = phone.Do("tap Calls", "screen");
                 Assert.DoesNotContain("@view_popup_queue_number", calls);
                 Assert.Contains("\"Eve External\" \"In queue q1\"", calls.Substring(calls.IndexOf("wx3TabView")));
 
-                string members = Sees(phone, "\"Add member\"", "tap Members");
+                string members = phone.Sees("\"Add member\"", "tap Members");
                 Assert.Contains("\"Bob Berg\"", members.Substring(members.IndexOf("\"Paused members\"")));
-                Sees(phone, "items [Resume] [Log out] [Call]", "tap Bob Berg");   // a member of the queue, by its action sheet
+                phone.Sees("items [Resume] [Log out] [Call]", "tap Bob Berg");   // a member of the queue, by its action sheet
                 phone.Do("dialog Resume");
-                Eventually(pbx, d => !(bool)Member(d, "q1", "202")["paused"]);
+                pbx.Eventually(d => !(bool)Member(d, "q1", "202")["paused"]);
                 Func<string, bool> bobActive = screen => screen.Contains("\"Bob Berg\"") && screen.IndexOf("\"Bob Berg\"") < screen.IndexOf("\"Paused members\"");
                 members = phone.Do("screen");
                 for (int i = 0; i < 60 && !bobActive(members); i++) members = phone.Do("wait 500", "screen");
                 Assert.True(bobActive(members));
 
-                Sees(phone, "[203 - Carol Carlsson]", "tap Add member");
-                Sees(phone, "\"Carol Carlsson\" \"203\"", "dialog 203 - Carol Carlsson");
-                Eventually(pbx, d => Member(d, "q1", "203") != null);
+                phone.Sees("[203 - Carol Carlsson]", "tap Add member");
+                phone.Sees("\"Carol Carlsson\" \"203\"", "dialog 203 - Carol Carlsson");
+                pbx.Eventually(d => Member(d, "q1", "203") != null);
 
-                Sees(phone, "@calls_popup_other_part_name \"800\"", "tap Info", "tap BarButton#1");   // the call button of the bar
+                phone.Sees("@calls_popup_other_part_name \"800\"", "tap Info", "tap BarButton#1");   // the call button of the bar
             }
         }
 
@@ -182,13 +147,13 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Sheet(phone, "tap Eve External", "[Answer]");
-                Sees(phone, "tap a call to transfer to it", "dialog Answer");   // an answered call puts the app in transfer mode
-                Sees(phone, "\"Switchboard\"", "intent OPEN_PAGE_Queues");
+                phone.Sees("tap a call to transfer to it", "dialog Answer");   // an answered call puts the app in transfer mode
+                phone.Sees("\"Switchboard\"", "intent OPEN_PAGE_Queues");
                 Sheet(phone, "tap 801", "dialog \"Transfer to Sales queue\"");
                 phone.Do("dialog Transfer");
-                Eventually(pbx, d => d["calls"].Any(c => (string)c["id"] == "call-1002" && ((string)c["number"] == "801" || (string)c["other_number"] == "801")));
+                pbx.Eventually(d => d["calls"].Any(c => (string)c["id"] == "call-1002" && ((string)c["number"] == "801" || (string)c["other_number"] == "801")));
                 lock (pbx.Server.Requests) Assert.Contains("soap:call_transfer", pbx.Server.Requests);
             }
         }
@@ -199,21 +164,21 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 string page = Open(phone, "menuDevices", OfficeApplied);
                 Assert.Contains("DeviceView \"Desk phone\" \"sip\" \"Online\"", page);
                 Assert.Contains("DeviceProfileView \"Out of office\"", page);
 
                 phone.Do("tap Out of office");
-                Eventually(pbx, d => (string)d["users"].First(u => (string)u["extension"] == "201")["device_profile"] == "2");
-                LosesSight(phone, "\"Delay 10\"");
-                Sees(phone, "\"Mobile\" \"OK\" \"Delay 15\"", "tap My own");   // the custom profile's own delay
+                pbx.Eventually(d => (string)d["users"].First(u => (string)u["extension"] == "201")["device_profile"] == "2");
+                phone.LosesSight("\"Delay 10\"");
+                phone.Sees("\"Mobile\" \"OK\" \"Delay 15\"", "tap My own");   // the custom profile's own delay
 
                 Sheet(phone, "tap Desk phone", "items [Do not receive calls] [No delay]");
                 phone.Do("dialog Do not receive calls");
-                Eventually(pbx, d => (string)Setting(d, "10", "sip")["receive_calls"] == "0");
+                pbx.Eventually(d => (string)Setting(d, "10", "sip")["receive_calls"] == "0");
                 Sheet(phone, "tap Desk phone", "items [Receive calls] [No delay]");
-                Sees(phone, "DeviceView \"Desk phone\" \"sip\" \"Online\" \"Delay 5\"", "dialog 5 seconds delay");
+                phone.Sees("DeviceView \"Desk phone\" \"sip\" \"Online\" \"Delay 5\"", "dialog 5 seconds delay");
                 lock (pbx.Server.Sync)
                 {
                     JToken sip = Setting(pbx.Server.Data, "10", "sip");
@@ -228,20 +193,20 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Open(phone, "menuDevices", "DeviceProfileView \"My own\"");
-                Sees(phone, "dialog \"New profile\"", "tap Add profile");
-                Sees(phone, "DeviceProfileView \"Home\"", "type EditText Home", "dialog Confirm");
-                Eventually(pbx, d => Custom(d).Any(p => (string)p["name"] == "Home"));
+                phone.Sees("dialog \"New profile\"", "tap Add profile");
+                phone.Sees("DeviceProfileView \"Home\"", "type EditText Home", "dialog Confirm");
+                pbx.Eventually(d => Custom(d).Any(p => (string)p["name"] == "Home"));
 
-                Sees(phone, "EditText \"Home\"", "longtap Home");
-                Sees(phone, "DeviceProfileView \"Cottage\"", "type EditText Cottage", "dialog Confirm");
-                Eventually(pbx, d => Custom(d).Any(p => (string)p["name"] == "Cottage") && !Custom(d).Any(p => (string)p["name"] == "Home"));
+                phone.Sees("EditText \"Home\"", "longtap Home");
+                phone.Sees("DeviceProfileView \"Cottage\"", "type EditText Cottage", "dialog Confirm");
+                pbx.Eventually(d => Custom(d).Any(p => (string)p["name"] == "Cottage") && !Custom(d).Any(p => (string)p["name"] == "Home"));
 
-                Sees(phone, "[Delete]", "longtap Cottage");
+                phone.Sees("[Delete]", "longtap Cottage");
                 phone.Do("dialog Delete");
-                LosesSight(phone, "DeviceProfileView \"Cottage\"");
-                Eventually(pbx, d => !Custom(d).Any(p => (string)p["name"] == "Cottage"));
+                phone.LosesSight("DeviceProfileView \"Cottage\"");
+                pbx.Eventually(d => !Custom(d).Any(p => (string)p["name"] == "Cottage"));
             }
         }
 
@@ -253,16 +218,16 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Open(phone, "menuDevices", OfficeApplied);
-                Sees(phone, "dialog \"You cannot change a global profile\"\n  items [New profile]", "tap Desk phone");   // Office is active
-                Sees(phone, "dialog \"New profile\"", "dialog New profile");
-                string refused = Sees(phone, "dialog \"You cannot change a global profile\"", "back", "longtap Office");
+                phone.Sees("dialog \"You cannot change a global profile\"\n  items [New profile]", "tap Desk phone");   // Office is active
+                phone.Sees("dialog \"New profile\"", "dialog New profile");
+                string refused = phone.Sees("dialog \"You cannot change a global profile\"", "back", "longtap Office");
                 Assert.DoesNotContain("[Delete]", refused);
 
-                Sees(phone, "\"Delay 15\"", "back", "tap My own");
-                Sees(phone, "[Delete]", "longtap My own");
-                Sees(phone, "dialog \"You cannot delete the active profile\"", "dialog Delete");
+                phone.Sees("\"Delay 15\"", "back", "tap My own");
+                phone.Sees("[Delete]", "longtap My own");
+                phone.Sees("dialog \"You cannot delete the active profile\"", "dialog Delete");
                 phone.Do("dialog Close", "wait 1000");
                 lock (pbx.Server.Requests) Assert.DoesNotContain("soap:delete_device_profile", pbx.Server.Requests);
                 lock (pbx.Server.Requests) Assert.DoesNotContain("soap:save_device_profile", pbx.Server.Requests);
@@ -276,18 +241,18 @@ namespace PeldaTro.Tests
             using (var pbx = new Pbx())
             using (var phone = new Phone(pbx))
             {
-                LogIn(phone);
+                phone.LogInOnceShown();
                 Open(phone, "menuQueues", "\"Switchboard\"");   // the mappings shown are those of the queues known
                 Open(phone, "menuDevices", "ListElementButton \"Office\" \"Support queue\"");   // get_device_profiles_for_queues
-                Sees(phone, "items [Sales queue] [Switchboard]", "tap Add queue mapping");     // the queues without a profile
-                Sees(phone, "items [Office] [Out of office] [My own]", "dialog Sales queue");
-                Sees(phone, "ListElementButton \"My own\" \"Sales queue\"", "dialog My own");
-                Eventually(pbx, d => (string)d["profile_queue_mappings"]["201"]["q2"]?["profileid"] == "10");
+                phone.Sees("items [Sales queue] [Switchboard]", "tap Add queue mapping");     // the queues without a profile
+                phone.Sees("items [Office] [Out of office] [My own]", "dialog Sales queue");
+                phone.Sees("ListElementButton \"My own\" \"Sales queue\"", "dialog My own");
+                pbx.Eventually(d => (string)d["profile_queue_mappings"]["201"]["q2"]?["profileid"] == "10");
 
-                Sees(phone, "items [Remove mapping] [Office]", "tap Sales queue");
+                phone.Sees("items [Remove mapping] [Office]", "tap Sales queue");
                 phone.Do("dialog Remove mapping");
-                LosesSight(phone, "\"Sales queue\"");
-                Eventually(pbx, d => d["profile_queue_mappings"]["201"]["q2"] == null && d["profile_queue_mappings"]["201"]["q1"] != null);
+                phone.LosesSight("\"Sales queue\"");
+                pbx.Eventually(d => d["profile_queue_mappings"]["201"]["q2"] == null && d["profile_queue_mappings"]["201"]["q1"] != null);
             }
         }
 

@@ -14,30 +14,11 @@ namespace PeldaTro.Tests
     [Collection("ProgramManager's statics")]
     public class SettingsTests
     {
-        // Runs the commands, waits for the text on the screen and fails without it.
-        static string Sees(Phone phone, string text, params string[] commands)
-        {
-            string screen = phone.Until(text, commands);
-            Assert.Contains(text, screen);
-            return screen;
-        }
-
-        // Waits up to 30 s for the stand-in's data to meet the condition.
-        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
-                Thread.Sleep(500);
-            }
-            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
-        }
-
         // Logs in once the login screen is up (a slow start would otherwise eat the username) and waits for the
         // session to be set up (rights, then the first event poll): the Settings page shows its rows by the rights.
         static void LogIn(Pbx pbx, Phone phone)
         {
-            Sees(phone, "@txtUsername", "screen");
+            phone.Sees("@txtUsername", "screen");
             phone.LogIn();
             for (int i = 0; i < 60; i++)
             {
@@ -53,8 +34,8 @@ namespace PeldaTro.Tests
         static void OpenPriorityList(Pbx pbx, Phone phone, string name)
         {
             LogIn(pbx, phone);
-            Sees(phone, "\"" + name + "\"", "tap MainMenuButton", "tap menuSettings", "tap settings_show_priority_numbers");
-            Sees(phone, "@priolistDetails_addNumber_button", "tap " + name);
+            phone.Sees("\"" + name + "\"", "tap MainMenuButton", "tap menuSettings", "tap settings_show_priority_numbers");
+            phone.Sees("@priolistDetails_addNumber_button", "tap " + name);
         }
 
         [Fact]
@@ -69,16 +50,16 @@ namespace PeldaTro.Tests
                 {
                     dataDir = phone.DataDir;
                     LogIn(pbx, phone);
-                    Sees(phone, "\"Alice tablet (+46709999999)\"", "tap MainMenuButton", "tap menuSettings");
-                    Sees(phone, "\"PBX calls you\" \"Type of dialing\"", "tap settings_change_dial_direction", "dialog PBX calls you");
-                    Sees(phone, "\"Desk phone\" \"Pickup device\"", "tap settings_change_pickup_device", "dialog Desk phone");
-                    Sees(phone, "\"Regular phone\" \"Start calls with\"", "tap settings_change_callout_setup", "dialog Regular phone");
-                    Sees(phone, "\"On\" \"Follow PBX status\"", "tap settings_change_follow_pbx");
-                    Sees(phone, "\"Off\" \"Mobile numbers private\"", "tap settings_change_mobiles_private");
-                    Sees(phone, "\"Off\" \"Show caller info\"", "tap settings_change_use_callinfo");
-                    Sees(phone, "\"+4681000000\" \"Outgoing number\"", "tap settings_change_outgoing_number", "dialog +4681000000");
-                    Sees(phone, "This changes which MEX device is active.", "tap Alice tablet (+46709999999)");
-                    Sees(phone, "\"On\" \"Alice tablet (+46709999999)\"", "dialog OK");
+                    phone.Sees("\"Alice tablet (+46709999999)\"", "tap MainMenuButton", "tap menuSettings");
+                    phone.Sees("\"PBX calls you\" \"Type of dialing\"", "tap settings_change_dial_direction", "dialog PBX calls you");
+                    phone.Sees("\"Desk phone\" \"Pickup device\"", "tap settings_change_pickup_device", "dialog Desk phone");
+                    phone.Sees("\"Regular phone\" \"Start calls with\"", "tap settings_change_callout_setup", "dialog Regular phone");
+                    phone.Sees("\"On\" \"Follow PBX status\"", "tap settings_change_follow_pbx");
+                    phone.Sees("\"Off\" \"Mobile numbers private\"", "tap settings_change_mobiles_private");
+                    phone.Sees("\"Off\" \"Show caller info\"", "tap settings_change_use_callinfo");
+                    phone.Sees("\"+4681000000\" \"Outgoing number\"", "tap settings_change_outgoing_number", "dialog +4681000000");
+                    phone.Sees("This changes which MEX device is active.", "tap Alice tablet (+46709999999)");
+                    phone.Sees("\"On\" \"Alice tablet (+46709999999)\"", "dialog OK");
                 }
 
                 lock (pbx.Server.Sync)
@@ -98,7 +79,7 @@ namespace PeldaTro.Tests
                 using (var phone = new Phone(pbx, dataDir))
                 {
                     phone.Until("@numberDisplay", "screen");
-                    string s = Sees(phone, "\"On\" \"Alice tablet (+46709999999)\"", "tap MainMenuButton", "tap menuSettings");
+                    string s = phone.Sees("\"On\" \"Alice tablet (+46709999999)\"", "tap MainMenuButton", "tap menuSettings");
                     Assert.Contains("\"Off\" \"Alice mobile (+46701111111)\"", s);
                     Assert.Contains("\"PBX calls you\" \"Type of dialing\"", s);
                     Assert.Contains("\"Desk phone\" \"Pickup device\"", s);
@@ -118,17 +99,17 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(pbx, phone);
-                Sees(phone, "TextView \"Support\"", "tap MainMenuButton", "tap menuSettings", "tap settings_show_groups");
+                phone.Sees("TextView \"Support\"", "tap MainMenuButton", "tap menuSettings", "tap settings_show_groups");
 
                 // Down on Support (priority 2) gives it priority 1; Sales takes 2, and Support can go up again
-                string s = Sees(phone, "Button \"Up\"", "tap Down");
+                string s = phone.Sees("Button \"Up\"", "tap Down");
                 Assert.True(s.IndexOf("\"Support\"") < s.IndexOf("\"Sales\""));
                 lock (pbx.Server.Sync) Assert.Equal(new[] { "2", "1" }, pbx.Server.Data["groups"].OrderBy(g => (int)g["priority"]).Select(g => (string)g["id"]));
 
-                Sees(phone, "Button \"Show\"", "tap Hide#2");
+                phone.Sees("Button \"Show\"", "tap Hide#2");
                 lock (pbx.Server.Sync) Assert.False((bool)pbx.Server.Data["groups"].First(g => (string)g["name"] == "Sales")["visible"]);
 
-                s = Sees(phone, "StringHeader \"Support\"", "back", "tap MainMenuButton", "tap menuContacts");
+                s = phone.Sees("StringHeader \"Support\"", "back", "tap MainMenuButton", "tap menuContacts");
                 Assert.DoesNotContain("StringHeader \"Sales\"", s);
             }
         }
@@ -144,12 +125,12 @@ namespace PeldaTro.Tests
                 int before = sessions();
                 lock (pbx.Server.Sync) pbx.Server.Data["groups"].First(g => (string)g["name"] == "Sales")["name"] = "Key accounts";   // no event: only a reload shows it
 
-                Sees(phone, "Do you want to restart the app?", "tap MainMenuButton", "tap menuSettings", "tap settings_resetandreload");
+                phone.Sees("Do you want to restart the app?", "tap MainMenuButton", "tap menuSettings", "tap settings_resetandreload");
                 phone.Do("dialog Yes");
                 for (int i = 0; i < 60 && sessions() == before; i++) Thread.Sleep(500);
                 Assert.True(sessions() > before);
 
-                string s = Sees(phone, "StringHeader \"Key accounts\"", "tap MainMenuButton", "tap menuContacts");
+                string s = phone.Sees("StringHeader \"Key accounts\"", "tap MainMenuButton", "tap menuContacts");
                 Assert.DoesNotContain("\"Sales\"", s);
             }
         }
@@ -161,15 +142,15 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogIn(pbx, phone);
-                Sees(phone, "\"Active\" \"VIP\"", "tap MainMenuButton", "tap menuSettings", "tap settings_show_priority_numbers");
-                Sees(phone, "New priority list", "tap New list");
-                Sees(phone, "\"Inactive\" \"Work\"", "type editText Work", "dialog OK");
+                phone.Sees("\"Active\" \"VIP\"", "tap MainMenuButton", "tap menuSettings", "tap settings_show_priority_numbers");
+                phone.Sees("New priority list", "tap New list");
+                phone.Sees("\"Inactive\" \"Work\"", "type editText Work", "dialog OK");
 
-                Sees(phone, "@priolistDetails_addNumber_button", "tap Work");
-                Sees(phone, "\"Active\" \"Status\"", "tap priolistDetails_enabledList_button");
-                Sees(phone, "@prioListDetails_infoTV", "tap priolistDetails_automaticPbxPriority_button");
-                Sees(phone, "@editNameDialog_name", "tap Rename");
-                Sees(phone, "@btnPriorityListName \"Office\"", "type editNameDialog_name Office", "dialog Add");
+                phone.Sees("@priolistDetails_addNumber_button", "tap Work");
+                phone.Sees("@priolistDetails_enabledList_button \"Active\" \"List active\"", "tap priolistDetails_enabledList_button");
+                Assert.Contains("@prioListDetails_infoTV", phone.Sees("@priolistDetails_automaticPbxPriority_button \"On\"", "tap priolistDetails_automaticPbxPriority_button"));
+                phone.Sees("@editNameDialog_name", "tap Rename");
+                phone.Sees("@btnPriorityListName \"Office\"", "type editNameDialog_name Office", "dialog Add");
                 lock (pbx.Server.Sync)
                 {
                     Assert.Equal(1, (int)List(pbx.Server.Data, "Office")["active"]);
@@ -177,11 +158,11 @@ namespace PeldaTro.Tests
                     Assert.Equal(0, (int)List(pbx.Server.Data, "VIP")["active"]);
                 }
 
-                string s = Sees(phone, "\"Active\" \"Office\"", "back");
+                string s = phone.Sees("\"Active\" \"Office\"", "back");
                 Assert.Contains("\"Inactive\" \"VIP\"", s);
 
-                Sees(phone, "Delete list", "tap Office", "tap Delete");
-                s = Sees(phone, "\"Inactive\" \"VIP\"", "dialog Delete");
+                phone.Sees("Delete list", "tap Office", "tap Delete");
+                s = phone.Sees("\"Inactive\" \"VIP\"", "dialog Delete");
                 Assert.DoesNotContain("Office", s);
                 lock (pbx.Server.Sync) Assert.Null(List(pbx.Server.Data, "Office"));
             }
@@ -194,12 +175,12 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 OpenPriorityList(pbx, phone, "VIP");
-                Sees(phone, "CheckBoxCell", "tap priolistDetails_addUser_button");
-                Sees(phone, "\"203\" \"Carol Carlsson\"", "tap Carol Carlsson", "dialog Add");
+                phone.Sees("CheckBoxCell", "tap priolistDetails_addUser_button");
+                phone.Sees("\"203\" \"Carol Carlsson\"", "tap Carol Carlsson", "dialog Add");
 
-                Sees(phone, "dialog \"Bob Berg\"", "tap Bob Berg");
+                phone.Sees("dialog \"Bob Berg\"", "tap Bob Berg");
                 phone.Do("dialog Delete");
-                Eventually(pbx, d => List(d, "VIP")["users"].Select(u => (string)u).SequenceEqual(new[] { "203" }));
+                pbx.Eventually(d => List(d, "VIP")["users"].Select(u => (string)u).SequenceEqual(new[] { "203" }));
                 Assert.DoesNotContain("\"Bob Berg\"", phone.Do("screen"));
             }
         }
@@ -215,22 +196,22 @@ namespace PeldaTro.Tests
                 using (var phone = new Phone(pbx, dir))
                 {
                     OpenPriorityList(pbx, phone, "VIP");
-                    Sees(phone, "@editNumberDialog_resetStatus", "tap priolistDetails_addNumber_button");
-                    Sees(phone, "\"+46706666666\" \"Frank\"", "type editNumberDialog_statusMessage Frank", "type editNumberDialog_resetStatus +46 70-666 66 66", "dialog Add");
+                    phone.Sees("@editNumberDialog_resetStatus", "tap priolistDetails_addNumber_button");
+                    phone.Sees("\"+46706666666\" \"Frank\"", "type editNumberDialog_statusMessage Frank", "type editNumberDialog_resetStatus +46 70-666 66 66", "dialog Add");
 
-                    Sees(phone, "@editNumberDialog_resetStatus", "tap priolistDetails_addNumber_button");
-                    Sees(phone, "The number: 12", "type editNumberDialog_statusMessage Shorty", "type editNumberDialog_resetStatus 12", "dialog Add");
-                    Sees(phone, "\"Shorty\"", "dialog Add anyway");
+                    phone.Sees("@editNumberDialog_resetStatus", "tap priolistDetails_addNumber_button");
+                    phone.Sees("The number: 12", "type editNumberDialog_statusMessage Shorty", "type editNumberDialog_resetStatus 12", "dialog Add");
+                    phone.Sees("\"Shorty\"", "dialog Add anyway");
 
-                    Sees(phone, "Edit number", "tap Frank");
-                    Sees(phone, "\"+46706666666\" \"Frankie\"", "type editNumberDialog_statusMessage Frankie", "dialog Save");
-                    Sees(phone, "Edit number", "tap Shorty");
-                    Sees(phone, "\"+46707777777\" \"Shorty\"", "type editNumberDialog_resetStatus +46707777777", "dialog Save");
-                    Sees(phone, "Edit number", "tap Dave");
+                    phone.Sees("Edit number", "tap Frank");
+                    phone.Sees("\"+46706666666\" \"Frankie\"", "type editNumberDialog_statusMessage Frankie", "dialog Save");
+                    phone.Sees("Edit number", "tap Shorty");
+                    phone.Sees("\"+46707777777\" \"Shorty\"", "type editNumberDialog_resetStatus +46707777777", "dialog Save");
+                    phone.Sees("Edit number", "tap Dave");
                     phone.Do("dialog Delete");
 
-                    Sees(phone, "for result 102", "tap priolistDetails_addContact_button");
-                    string s = Sees(phone, "\"+46705555555\" \"Greta Gran\"", "answer content://com.android.contacts/data/1");
+                    phone.Sees("for result 102", "tap priolistDetails_addContact_button");
+                    string s = phone.Sees("\"+46705555555\" \"Greta Gran\"", "answer content://com.android.contacts/data/1");
                     Assert.DoesNotContain("\"Dave\"", s);
                 }
                 lock (pbx.Server.Sync)

@@ -15,14 +15,6 @@ namespace PeldaTro.Tests
     {
         const string Connected = "@softphone_text \"Connected\"";
 
-        // Runs the commands, waits for the text on the screen and fails without it.
-        static string Sees(Phone phone, string text, params string[] commands)
-        {
-            string screen = phone.Until(text, commands);
-            Assert.Contains(text, screen);
-            return screen;
-        }
-
         // What the device printed (host lines "- ...") from the commands on, until every text showed (up to 30 s).
         static string Printed(Phone phone, string[] texts, params string[] commands)
         {
@@ -45,17 +37,6 @@ namespace PeldaTro.Tests
             Assert.DoesNotContain(text, screen);
         }
 
-        // Waits up to 30 s for the stand-in's data to meet the condition.
-        static void Eventually(Pbx pbx, Func<JObject, bool> condition)
-        {
-            for (int i = 0; i < 60; i++)
-            {
-                lock (pbx.Server.Sync) if (condition(pbx.Server.Data)) return;
-                Thread.Sleep(500);
-            }
-            lock (pbx.Server.Sync) Assert.True(condition(pbx.Server.Data), "the stand-in's data did not change");
-        }
-
         static bool PushRegistered(JObject data) =>
             data["push_registrations"] is JArray regs && regs.Any(r => (string)r["sip_user"] == "201mobile" && (string)r["platform"] == "android" && (string)r["uuid"] != "");
 
@@ -63,7 +44,7 @@ namespace PeldaTro.Tests
         static void LogInRegistered(Phone phone)
         {
             phone.LogIn();
-            Sees(phone, Connected, "tap MainMenuButton");
+            phone.Sees(Connected, "tap MainMenuButton");
             phone.Do("tap menuCall");
         }
 
@@ -77,18 +58,18 @@ namespace PeldaTro.Tests
             {
                 LogInRegistered(phone);
                 lock (pbx.Server.Requests) Assert.Contains("soap:get_webrtc_device", pbx.Server.Requests);
-                Eventually(pbx, PushRegistered);
+                pbx.Eventually(PushRegistered);
 
-                Sees(phone, "@settings_change_softphone_active", "tap MainMenuButton", "tap menuSettings");
-                Sees(phone, "deactivate the softphone", "tap settings_change_softphone_active");
-                Sees(phone, "\"Off\" \"Softphone\"", "dialog Yes");
-                Eventually(pbx, data => !PushRegistered(data));
-                Sees(phone, "@softphone_text \"Disconnected\"", "tap MainMenuButton");
+                phone.Sees("@settings_change_softphone_active", "tap MainMenuButton", "tap menuSettings");
+                phone.Sees("deactivate the softphone", "tap settings_change_softphone_active");
+                phone.Sees("\"Off\" \"Softphone\"", "dialog Yes");
+                pbx.Eventually(data => !PushRegistered(data));
+                phone.Sees("@softphone_text \"Disconnected\"", "tap MainMenuButton");
 
-                Sees(phone, "activate the softphone", "tap menuSettings", "tap settings_change_softphone_active");
-                Sees(phone, "\"On\" \"Softphone\"", "dialog Yes");
-                Eventually(pbx, PushRegistered);
-                Sees(phone, Connected, "tap MainMenuButton");
+                phone.Sees("activate the softphone", "tap menuSettings", "tap settings_change_softphone_active");
+                phone.Sees("\"On\" \"Softphone\"", "dialog Yes");
+                pbx.Eventually(PushRegistered);
+                phone.Sees(Connected, "tap MainMenuButton");
             }
         }
 
@@ -99,9 +80,9 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogInRegistered(phone);
-                string ringing = Sees(phone, "@calls_popup_other_part_status \"Ringing\"", "type numberDisplay 0701234567", "tap buttonGotoPhonebook");
+                string ringing = phone.Sees("@calls_popup_other_part_status \"Ringing\"", "type numberDisplay 0701234567", "tap buttonGotoPhonebook");
                 Assert.Contains("@calls_popup_other_part_name \"0701234567\"", ringing);
-                Assert.Contains("[End call]", Sees(phone, "@calls_popup_other_part_status \"In call\""));
+                Assert.Contains("[End call]", phone.Sees("@calls_popup_other_part_status \"In call\""));
                 phone.Do("tap call_popup_hangup");
                 Gone(phone, "@call_layout");
                 Assert.DoesNotContain("notification 101", phone.Do("screen"));
@@ -117,12 +98,12 @@ namespace PeldaTro.Tests
             {
                 LogInRegistered(phone);
                 Printed(phone, new[] { "- ringtone plays", "- vibrate" }, "sip-call 0701234567");
-                string ringing = Sees(phone, "@call_popup_answer");
+                string ringing = phone.Sees("@call_popup_answer");
                 Assert.Contains("notification 101: Incoming call -  [Answer] [Hang up]", ringing);
 
                 Printed(phone, new[] { "- ringtone stops" }, "notify Answer");
-                Sees(phone, "notification 101: In call -  [End call]");
-                Sees(phone, "@calls_popup_other_part_status \"In call\"");
+                phone.Sees("notification 101: In call -  [End call]");
+                phone.Sees("@calls_popup_other_part_status \"In call\"");
 
                 phone.Do("notify End call");
                 Gone(phone, "@call_layout");
@@ -137,14 +118,14 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogInRegistered(phone);
-                Sees(phone, "@call_popup_answer", "sip-call 0701234567");
-                Sees(phone, "@calls_popup_other_part_status \"In call\"", "tap call_popup_answer");
+                phone.Sees("@call_popup_answer", "sip-call 0701234567");
+                phone.Sees("@calls_popup_other_part_status \"In call\"", "tap call_popup_answer");
 
-                Sees(phone, "@textview_keypad_display \"5\"", "tap call_popup_dialpad", "tap btn_005");
-                Sees(phone, "@call_popup_output image=callscreen_speaker_on", "tap call_popup_output");
-                Sees(phone, "@call_popup_mic image=callscreen_mic_muted", "tap call_popup_mic");
-                Assert.Contains("notification 101: On hold", Sees(phone, "@calls_popup_other_part_status \"On hold\"", "tap call_popup_pause"));
-                Sees(phone, "@calls_popup_other_part_status \"In call\"", "tap call_popup_pause");
+                phone.Sees("@textview_keypad_display \"5\"", "tap call_popup_dialpad", "tap btn_005");
+                phone.Sees("@call_popup_output image=callscreen_speaker_on", "tap call_popup_output");
+                phone.Sees("@call_popup_mic image=callscreen_mic_muted", "tap call_popup_mic");
+                Assert.Contains("notification 101: On hold", phone.Sees("@calls_popup_other_part_status \"On hold\"", "tap call_popup_pause"));
+                phone.Sees("@calls_popup_other_part_status \"In call\"", "tap call_popup_pause");
 
                 phone.Do("tap call_popup_hangup");
                 Gone(phone, "@call_layout");
@@ -166,13 +147,13 @@ namespace PeldaTro.Tests
                         ["queue"] = "", ["pqueue"] = false, ["webrtc_callid"] = "ns-77",
                     });
                 LogInRegistered(phone);
-                Sees(phone, "@call_popup_answer", "sip-call sip:0701234567@127.0.0.1;NS_id=ns-77");
-                Sees(phone, "@calls_popup_other_part_status \"In call\"", "tap call_popup_answer");
+                phone.Sees("@call_popup_answer", "sip-call sip:0701234567@127.0.0.1;NS_id=ns-77");
+                phone.Sees("@calls_popup_other_part_status \"In call\"", "tap call_popup_answer");
 
-                Sees(phone, "@transferExtensionLabel \"0701234567\"", "tap call_popup_transfer");
-                Sees(phone, "Transfer to 205", "tap Erik Ek");
+                phone.Sees("@transferExtensionLabel \"0701234567\"", "tap call_popup_transfer");
+                phone.Sees("Transfer to 205", "tap Erik Ek");
                 phone.Do("dialog Blind transfer");
-                Eventually(pbx, data => data["calls"].Any(c => (string)c["id"] == "call-sip1" && (string)c["other_number"] == "205"));
+                pbx.Eventually(data => data["calls"].Any(c => (string)c["id"] == "call-sip1" && (string)c["other_number"] == "205"));
             }
         }
 
@@ -183,9 +164,9 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogInRegistered(phone);
-                Sees(phone, "@call_popup_answer", "sip-call 0701234567");
-                Sees(phone, "notification missed_call/102: Missed call", "tap call_popup_hangup");
-                Sees(phone, "@titleBar \"Call log\"", "notify Missed call");
+                phone.Sees("@call_popup_answer", "sip-call 0701234567");
+                phone.Sees("notification missed_call/102: Missed call", "tap call_popup_hangup");
+                phone.Sees("@titleBar \"Call log\"", "notify Missed call");
                 Assert.DoesNotContain("Missed call", phone.Do("screen"));
             }
         }
@@ -197,11 +178,11 @@ namespace PeldaTro.Tests
             using (var phone = new Phone(pbx))
             {
                 LogInRegistered(phone);
-                Sees(phone, "activity Main (in the background)", "back");
+                phone.Sees("activity Main (in the background)", "back");
 
                 Assert.Contains("SOFTPHONE_REGISTER", phone.Do("push action=register"));
-                Assert.DoesNotContain("(in the background)", Sees(phone, Connected, "tap MainMenuButton"));
-                Sees(phone, "activity Main (in the background)");   // after 10 s
+                Assert.DoesNotContain("(in the background)", phone.Sees(Connected, "tap MainMenuButton"));
+                phone.Sees("activity Main (in the background)");   // after 10 s
             }
         }
 

@@ -149,8 +149,9 @@ namespace solvelor.PeldaTro
             SetIntent(intent);
             softphoneHandler.HandleIntent(intent);
 
-            if (intent.Action == "AUTHENTICATED")
+            if (intent.Action == "AUTHENTICATED" || !ProgramManager.Init)
             {
+                // Signed in, or an intent closed the login screen before the start: go on as at the start
                 ProgramManager.MainHandler.InitApplication();
             }
             else if (ProgramManager.Init && intent.Action == "android.intent.action.CALL_PRIVILEGED")

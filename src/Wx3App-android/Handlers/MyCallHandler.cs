@@ -145,6 +145,7 @@ namespace PeldaTro.Handlers
                     InCallLayout inCallView = new InCallLayout(solvelor.PeldaTro.Main.MainActivity, call);
                     inCallView.IsFocusedCallLayout = true;
                     focusedCallsLayout.AddView(inCallView);
+                    focusedCallsLayout.Visibility = ViewStates.Visible;
                     
                 }
                 Console.WriteLine("Not current call");

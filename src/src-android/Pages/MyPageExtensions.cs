@@ -70,6 +70,7 @@ namespace PeldaTro.Pages
 
 		public override void InitAbstract()
 		{
+			StatusDrawableMap.Clear();
 			StatusDrawableMap.Add("available", Resource.Mipmap.status_icon_available);
 			StatusDrawableMap.Add("busy", Resource.Mipmap.status_icon_busy);
 			StatusDrawableMap.Add("offline", Resource.Mipmap.status_icon_offline);
@@ -197,8 +198,8 @@ namespace PeldaTro.Pages
 				PhoneBookAdapter.AddGroup(privateGroup);
 				PhoneBookAdapter.AddGroup(sharedGroup);
 
-				GroupExpanded.Add("all", true);
-				GroupExpanded.Add("favorite", true);
+				GroupExpanded["all"] = true;
+				GroupExpanded["favorite"] = true;
 
 				phonebooklist.ExpandGroup(0);
 				phonebooklist.ExpandGroup(1);
