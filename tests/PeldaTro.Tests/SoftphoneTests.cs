@@ -24,19 +24,6 @@ namespace PeldaTro.Tests
             return all;
         }
 
-        // Waits up to 30 s for the text to leave the screen.
-        static void Gone(Phone phone, string text)
-        {
-            string screen = "";
-            for (int i = 0; i < 60; i++)
-            {
-                screen = phone.Do("screen");
-                if (!screen.Contains(text)) return;
-                phone.Do("wait 500");
-            }
-            Assert.DoesNotContain(text, screen);
-        }
-
         static bool PushRegistered(JObject data) =>
             data["push_registrations"] is JArray regs && regs.Any(r => (string)r["sip_user"] == "201mobile" && (string)r["platform"] == "android" && (string)r["uuid"] != "");
 
@@ -84,7 +71,7 @@ namespace PeldaTro.Tests
                 Assert.Contains("@calls_popup_other_part_name \"0701234567\"", ringing);
                 Assert.Contains("[End call]", phone.Sees("@calls_popup_other_part_status \"In call\""));
                 phone.Do("tap call_popup_hangup");
-                Gone(phone, "@call_layout");
+                phone.LosesSight("@call_layout");
                 Assert.DoesNotContain("notification 101", phone.Do("screen"));
                 lock (pbx.Server.Requests) Assert.DoesNotContain("soap:preload_call", pbx.Server.Requests);   // not the phone's own dialler
             }
@@ -106,7 +93,7 @@ namespace PeldaTro.Tests
                 phone.Sees("@calls_popup_other_part_status \"In call\"");
 
                 phone.Do("notify End call");
-                Gone(phone, "@call_layout");
+                phone.LosesSight("@call_layout");
                 Assert.DoesNotContain("notification 101", phone.Do("screen"));
             }
         }
@@ -128,7 +115,7 @@ namespace PeldaTro.Tests
                 phone.Sees("@calls_popup_other_part_status \"In call\"", "tap call_popup_pause");
 
                 phone.Do("tap call_popup_hangup");
-                Gone(phone, "@call_layout");
+                phone.LosesSight("@call_layout");
             }
         }
 
