@@ -265,7 +265,7 @@ namespace PeldaTro.Tests
             {
                 OpenVoicemail(phone, "\"Dave External\"");
 
-                Offers(phone, "Dave External", "items [Play] [Call back] [Cancel] [Mark as read] [Delete]");
+                Offers(phone, "Dave External", "items [Play] [Call back] [Send SMS] [Mark as read] [Delete]\n  buttons [Cancel]");
                 Assert.Contains("Playing voicemail", Sees(phone, "vm-1.wav\"", "dialog Play"));
                 Assert.True(pbx.Requests("GET /api/vm/vm-1.wav") > 0);
                 pbx.Eventually(d => Status(d, "vm-1") == "read");
@@ -274,15 +274,16 @@ namespace PeldaTro.Tests
                 phone.Do("dialog Mark as unread");
                 pbx.Eventually(d => Status(d, "vm-1") == "unread");
                 Offers(phone, "Dave External", "[Mark as read]");
-                phone.Do("back");
+                phone.Do("dialog Cancel");
+                LosesSight(phone, "buttons [Cancel]");
 
                 Offers(phone, "Bob Berg", "[Delete]");
                 phone.Do("dialog Delete");
                 Assert.Contains("\"Dave External\"", LosesSight(phone, "\"Bob Berg\""));
                 pbx.Eventually(d => Status(d, "vm-2") == null);
 
-                Offers(phone, "Dave External", "[Cancel]");
-                Assert.Contains("@titleBar \"Dave External\"", Sees(phone, "\"Please call me back\"", "dialog Cancel#2"));
+                Offers(phone, "Dave External", "[Send SMS]");
+                Assert.Contains("@titleBar \"Dave External\"", Sees(phone, "\"Please call me back\"", "dialog Send SMS"));
                 Sees(phone, "@VoicemailList", "back");
                 Offers(phone, "Dave External", "[Call back]");
                 Sees(phone, "@calls_popup_other_part_name \"Dave External\"", "dialog Call back");

@@ -150,7 +150,7 @@ namespace PeldaTro.Handlers
                         break;
                 }
             });
-            builder.SetNegativeButton(Resource.String.voicemailActionDialogCancel, (sender, e) =>
+            builder.SetNegativeButton(Resource.String.ButtonCancel, (sender, e) =>
             {
             });
 
