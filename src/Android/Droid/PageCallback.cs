@@ -490,8 +490,8 @@ namespace PeldaTro
                     int totalCnt = categoryList.ChildCount;
                     for (int i = 0; i < totalCnt; i++)
                     {
-                        CallbackCategoryView cView = (CallbackCategoryView)categoryList.GetChildAt(i);
-                        if (cView.IsMember.Checked)
+                        CallbackCategoryView cView = categoryList.GetChildAt(i) as CallbackCategoryView;
+                        if (cView != null && cView.IsMember.Checked)
                         {
                             mem.Add(cView.lCallbackCategory.Id);
                         }
