@@ -196,7 +196,7 @@ namespace PeldaTro.Screens
              if (NavigationScreens.Count > 0)
              {
                  prevScreen = NavigationScreens[NavigationScreens.Count - 1];
-                 screen.WillDisappear();
+                 prevScreen.WillDisappear();
              }
 
              if (addToNavigation)
