@@ -134,7 +134,7 @@ namespace GarneMex.Voicemail {
         }
         public void DeleteVoicemail(VoicemailMessage vm, AsyncCallback callback = null)
         {
-            ProgramManager.WebService.Beginset_voicemail_message_status(vm.UniqueId, "todelete", null, null);
+            ProgramManager.WebService.Beginset_voicemail_message_status(vm.UniqueId, "todelete", callback, null);
         }
 
         public bool UpdateMessage(JsonValue json)
