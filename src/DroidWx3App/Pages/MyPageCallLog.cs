@@ -83,6 +83,7 @@ namespace PeldaTro.Pages
                         MainActivity.TransferCallDirectButtonAction(callLog.OtherPartyNumber);
                     };
                     BottomToolBarButtons.Add(newbtnTransfer);
+                    addbtn = null;
                 }
                 else
                 {
@@ -317,11 +318,11 @@ namespace PeldaTro.Pages
 
             if (String.IsNullOrEmpty(callLog.OtherPartyName) && !ProgramManager.ContactHandler.PhoneContactExistByNumber(callLog.OtherPartyNumber))
             {
-                addbtn.Visibility = ViewStates.Visible;
+                if (addbtn != null) addbtn.Visibility = ViewStates.Visible;
             }
             else
             {
-                addbtn.Visibility = ViewStates.Gone;
+                if (addbtn != null) addbtn.Visibility = ViewStates.Gone;
             }
            
         }
