@@ -94,6 +94,8 @@ namespace GarneMex.Priority
             {
                 ProgramManager.WebService.Beginwhitelists_get(ProgramManager.Extension, asyncResult =>
                 {
+                    try
+                    {
                     String data = ProgramManager.WebService.Endwhitelists_get(asyncResult);
                     JsonValue priorityListsJson = JsonValue.Parse(data);
                     if (priorityListsJson != null && priorityListsJson.ContainsKey("result"))
@@ -107,6 +109,12 @@ namespace GarneMex.Priority
                     }
                     else
                     {
+                        onFailure();
+                    }
+                    }
+                    catch (Exception callbackException)
+                    {
+                        ProgramManager.ReportException("GetListsFromWebservice", callbackException);
                         onFailure();
                     }
                 }, null);
@@ -192,6 +200,8 @@ namespace GarneMex.Priority
             {
                 ProgramManager.WebService.Beginwhitelist_create(ProgramManager.Extension, name, asyncResult =>
                 {
+                    try
+                    {
                     string data = ProgramManager.WebService.Endwhitelist_create(asyncResult);
                     JsonValue json = JsonValue.Parse(data);
                     if (json != null && !json.ContainsKey("error") && json.ContainsKey("list_id"))
@@ -203,6 +213,12 @@ namespace GarneMex.Priority
                     }
                     else
                     {
+                        OperationError?.Invoke(this, PriorityOperationType.ListAdd);
+                    }
+                    }
+                    catch (Exception callbackException)
+                    {
+                        ProgramManager.ReportException("AddPriorityList", callbackException);
                         OperationError?.Invoke(this, PriorityOperationType.ListAdd);
                     }
                 }, null);
@@ -225,6 +241,8 @@ namespace GarneMex.Priority
             {
                 ProgramManager.WebService.Beginwhitelist_delete(ProgramManager.Extension, list.Id.ToString(), asyncResult =>
                 {
+                    try
+                    {
                     string result = ProgramManager.WebService.Endwhitelist_delete(asyncResult);
                     JsonValue json = JsonValue.Parse(result);
                     if (json != null && !json.ContainsKey("error"))
@@ -234,6 +252,12 @@ namespace GarneMex.Priority
                     }
                     else
                     {
+                        OperationError?.Invoke(this, PriorityOperationType.ListRemove);
+                    }
+                    }
+                    catch (Exception callbackException)
+                    {
+                        ProgramManager.ReportException("RemovePriorityList", callbackException);
                         OperationError?.Invoke(this, PriorityOperationType.ListRemove);
                     }
                 }, null);
@@ -319,6 +343,8 @@ namespace GarneMex.Priority
             {
                 ProgramManager.WebService.Beginwhitelist_rename(Id.ToString(), newName, asyncResult =>
                 {
+                    try
+                    {
                     string result = ProgramManager.WebService.Endwhitelist_rename(asyncResult);
                     JsonValue json = JsonValue.Parse(result);
                     if (json != null && !json.ContainsKey("error"))
@@ -328,6 +354,12 @@ namespace GarneMex.Priority
                     }
                     else
                     {
+                        handler.OnOperationError(this, PriorityOperationType.ListRename);
+                    }
+                    }
+                    catch (Exception callbackException)
+                    {
+                        ProgramManager.ReportException("RenamePriorityList", callbackException);
                         handler.OnOperationError(this, PriorityOperationType.ListRename);
                     }
                 }, null);
@@ -354,6 +386,8 @@ namespace GarneMex.Priority
                 ProgramManager.WebService.Beginwhitelist_set_activation(Id.ToString(),
                     newToggleStatus, asyncResult =>
                     {
+                        try
+                        {
                         string result = ProgramManager.WebService.Endwhitelist_set_activation(asyncResult);
                         JsonValue json = JsonValue.Parse(result);
                         if (json != null && !json.ContainsKey("error"))
@@ -363,6 +397,12 @@ namespace GarneMex.Priority
                         }
                         else
                         {
+                            handler.OnOperationError(this, PriorityOperationType.ActiveStatusToggle);
+                        }
+                        }
+                        catch (Exception callbackException)
+                        {
+                            ProgramManager.ReportException("ToggleListActiveStatus", callbackException);
                             handler.OnOperationError(this, PriorityOperationType.ActiveStatusToggle);
                         }
                     }, null);
@@ -393,6 +433,8 @@ namespace GarneMex.Priority
                 ProgramManager.WebService.Beginwhitelist_set_autopbxpriority(Id.ToString(),
                     newToggleStatus, asyncResult =>
                     {
+                        try
+                        {
                         string result = ProgramManager.WebService.Endwhitelist_set_autopbxpriority(asyncResult);
                         JsonValue json = JsonValue.Parse(result);
                         if (json != null && !json.ContainsKey("error"))
@@ -402,6 +444,12 @@ namespace GarneMex.Priority
                         }
                         else
                         {
+                            handler.OnOperationError(this, PriorityOperationType.AutoPbxPrioToggle);
+                        }
+                        }
+                        catch (Exception callbackException)
+                        {
+                            ProgramManager.ReportException("ToggleAutoPbxPriority", callbackException);
                             handler.OnOperationError(this, PriorityOperationType.AutoPbxPrioToggle);
                         }
                     }, null);
@@ -432,6 +480,8 @@ namespace GarneMex.Priority
                     ProgramManager.WebService.Beginwhitelist_add_number(Id.ToString(), name, prefix, parsedNumber,
                         asyncResult =>
                         {
+                            try
+                            {
                             string data = ProgramManager.WebService.Endwhitelist_add_number(asyncResult);
                             JsonValue result = JsonValue.Parse(data);
                             if (result != null && !result.ContainsKey("error"))
@@ -442,6 +492,11 @@ namespace GarneMex.Priority
                             else
                             {
                                 handler.OnOperationError(this, PriorityOperationType.NumberAdd);
+                            }
+                            }
+                            catch (Exception callbackException)
+                            {
+                                ProgramManager.ReportException("AddPriorityNumber", callbackException);
                             }
                         }, null);
                 }
@@ -469,6 +524,8 @@ namespace GarneMex.Priority
                 ProgramManager.WebService.Beginwhitelist_remove_number(Id.ToString(), prefix, number,
                     asyncResult =>
                     {
+                        try
+                        {
                         String data = ProgramManager.WebService.Endwhitelist_remove_number(asyncResult);
                         JsonValue result = JsonValue.Parse(data);
                         if (result != null && !result.ContainsKey("error"))
@@ -478,6 +535,12 @@ namespace GarneMex.Priority
                         }
                         else
                         {
+                            handler.OnOperationError(this, PriorityOperationType.NumberRemove);
+                        }
+                        }
+                        catch (Exception callbackException)
+                        {
+                            ProgramManager.ReportException("RemovePriorityNumber", callbackException);
                             handler.OnOperationError(this, PriorityOperationType.NumberRemove);
                         }
                     }, null);
@@ -507,12 +570,16 @@ namespace GarneMex.Priority
                 {
                     ProgramManager.WebService.Beginwhitelist_remove_number(listId, oldPrefix, oldNumber, asyncResult =>
                         {
+                            try
+                            {
                             string args = ProgramManager.WebService.Endwhitelist_remove_number(asyncResult);
                             JsonValue result = JsonValue.Parse(args);
                             if (result != null && !result.ContainsKey("error"))
                             {
                                 ProgramManager.WebService.Beginwhitelist_add_number(listId, newName, newPrefix, parsedNumber, asyncResult2 =>
                                     {
+                                        try
+                                        {
                                         args = ProgramManager.WebService.Endwhitelist_add_number(asyncResult2);
                                         result = JsonValue.Parse(args);
                                         if (result != null && !result.ContainsKey("error"))
@@ -529,10 +596,22 @@ namespace GarneMex.Priority
                                             handler.OnOperationError(this, PriorityOperationType.NumberUpdate);
                                         }
 
+                                        }
+                                        catch (Exception callbackException)
+                                        {
+                                            ProgramManager.ReportException("UpdatePriorityNumber", callbackException);
+                                            handler.OnOperationError(this, PriorityOperationType.NumberUpdate);
+                                        }
                                     }, null);
                             }
                             else
                             {
+                                handler.OnOperationError(this, PriorityOperationType.NumberUpdate);
+                            }
+                            }
+                            catch (Exception callbackException)
+                            {
+                                ProgramManager.ReportException("UpdatePriorityNumber", callbackException);
                                 handler.OnOperationError(this, PriorityOperationType.NumberUpdate);
                             }
                         },
@@ -544,6 +623,8 @@ namespace GarneMex.Priority
                         newName,
                         asyncResult =>
                         {
+                            try
+                            {
                             String args = ProgramManager.WebService.Endwhitelist_rename_number(asyncResult);
                             JsonValue result = JsonValue.Parse(args);
                             if (result != null && !result.ContainsKey("error"))
@@ -554,6 +635,12 @@ namespace GarneMex.Priority
                             }
                             else
                             {
+                                handler.OnOperationError(this, PriorityOperationType.NumberUpdate);
+                            }
+                            }
+                            catch (Exception callbackException)
+                            {
+                                ProgramManager.ReportException("UpdatePriorityNumber", callbackException);
                                 handler.OnOperationError(this, PriorityOperationType.NumberUpdate);
                             }
                         }, null);
@@ -579,6 +666,8 @@ namespace GarneMex.Priority
                 string parseToJson = JsonConvert.SerializeObject(extensions);
                 ProgramManager.WebService.Beginwhitelist_add_extensions(Id.ToString(), parseToJson, asyncResult =>
                 {
+                    try
+                    {
                     string data = ProgramManager.WebService.Endwhitelist_add_extensions(asyncResult);
                     JsonValue result = JsonValue.Parse(data);
                     if (result != null && result.ContainsKey("result"))
@@ -603,6 +692,12 @@ namespace GarneMex.Priority
                     {
                         handler.OnOperationError(this, PriorityOperationType.UserAdd);
                     }
+                    }
+                    catch (Exception callbackException)
+                    {
+                        ProgramManager.ReportException("AddPriorityExtensions", callbackException);
+                        handler.OnOperationError(this, PriorityOperationType.UserAdd);
+                    }
                 }, null);
             }
             catch (Exception exception)
@@ -623,6 +718,8 @@ namespace GarneMex.Priority
             {
                 ProgramManager.WebService.Beginwhitelist_remove_extension(Id.ToString(), extension, asyncResult =>
                  {
+                     try
+                     {
                      string data = ProgramManager.WebService.Endwhitelist_remove_extension(asyncResult);
                      JsonValue result = JsonValue.Parse(data);
                      if (result != null && !result.ContainsKey("error"))
@@ -633,6 +730,12 @@ namespace GarneMex.Priority
                      }
                      else
                      {
+                         handler.OnOperationError(this, PriorityOperationType.UserRemove);
+                     }
+                     }
+                     catch (Exception callbackException)
+                     {
+                         ProgramManager.ReportException("RemovePriorityExtension", callbackException);
                          handler.OnOperationError(this, PriorityOperationType.UserRemove);
                      }
                  }, null);
@@ -655,7 +758,9 @@ namespace GarneMex.Priority
             {
                 ProgramManager.WebService.Beginwhitelist_get_extensions(Id.ToString(), asyncResult =>
                 {
-                    string data = ProgramManager.WebService.Endwhitelists_get(asyncResult);
+                    try
+                    {
+                    string data = ProgramManager.WebService.Endwhitelist_get_extensions(asyncResult);
                     JsonValue json = JsonValue.Parse(data);
                     if (json != null && json.ContainsKey("result"))
                     {
@@ -671,6 +776,11 @@ namespace GarneMex.Priority
                         }
 
                         handler.OnEntriesChanged(PriorityOperationType.UserAdd, this);
+                    }
+                    }
+                    catch (Exception callbackException)
+                    {
+                        ProgramManager.ReportException("ReloadPriorityExtensions", callbackException);
                     }
                 }, null);
             }
