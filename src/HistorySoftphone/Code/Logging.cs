@@ -110,9 +110,11 @@ namespace GarneMex
 
       ThreadPool.QueueUserWorkItem(o =>
       {
-        var sc = CreateClient();
-        var sevt = CreateEvent(message, level, data);
-        sc.CaptureEvent(sevt);
+        using (var sc = CreateClient())
+        {
+          var sevt = CreateEvent(message, level, data);
+          sc.CaptureEvent(sevt);
+        }
         return;
       });
     }
