@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Mono.Data.Sqlite;
-using Newtonsoft.Json;
 
 namespace GarneMex.Queues
 {
@@ -163,7 +162,11 @@ namespace GarneMex.Queues
 				{
 					if (strResult == "all")
 					{
-						ProgramManager.QueueHandler.QueueUpdateHandler (JsonConvert.SerializeObject (Queues));
+						MyJsonList ids = new MyJsonList ();
+						foreach (Queue q in Queues.ToList ())
+							ids.Add (q.ID);
+						ProgramManager.MainHandler.HideLoadingBar (false);
+						ProgramManager.WebService.Beginget_queues_info (ids.ToString (), "{\"get_timestamp\":1}", new AsyncCallback (get_queues_infoCompleted), null);
 					}
 					else
 					{
@@ -195,7 +198,11 @@ namespace GarneMex.Queues
 				{
 					if (strResult == "all")
 					{
-						ProgramManager.QueueHandler.QueueUpdateHandler (JsonConvert.SerializeObject (Queues));
+						MyJsonList ids = new MyJsonList ();
+						foreach (Queue q in Queues.ToList ())
+							ids.Add (q.ID);
+						ProgramManager.MainHandler.HideLoadingBar (false);
+						ProgramManager.WebService.Beginget_queues_info (ids.ToString (), "{\"get_timestamp\":1}", new AsyncCallback (get_queues_infoCompleted), null);
 					}
 					else
 					{
