@@ -243,7 +243,7 @@ namespace GarneMex.Messages
 				     */
 
                     bool cleanup = (smsRight != chatRight);
-                    DownloadConversations(false, cleanup, "", false, smsRight);
+                    DownloadConversations(false, cleanup, "", smsRight, false);
 
                 }
                 else
