@@ -50,7 +50,7 @@ namespace GarneMex
 
         public override string ToString()
         {
-            return jsonList.ToString();
+            return new JsonObject(jsonList).ToString();
         }
     }
 }
