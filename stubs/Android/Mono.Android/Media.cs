@@ -15,7 +15,7 @@ namespace Android.Media
     public enum AudioSource { Default = 0, Mic = 1, VoiceCommunication = 7 }
     public enum ChannelIn { Mono = 16, Stereo = 12 }
     public enum Encoding { Pcm16bit = 2, Pcm8bit = 3 }
-    public enum RecordState { Uninitialized = 0, Initialized = 1 }
+    public enum State { Uninitialized = 0, Initialized = 1 }
     public enum RecordStatus { Stopped = 1, Recording = 3 }
     public enum MediaError { Unknown = 1, ServerDied = 100 }
     public enum RingtoneType { Ringtone = 1, Notification = 2, Alarm = 4, All = 7 }
@@ -54,11 +54,11 @@ namespace Android.Media
             int channels = channelConfig == ChannelIn.Stereo ? 2 : 1;
             bytesPerSecond = Math.Max(1, sampleRateInHz * channels * (audioFormat == Encoding.Pcm8bit ? 1 : 2));
             SampleRate = sampleRateInHz;
-            State = RecordState.Initialized;
+            State = State.Initialized;
         }
 
         public int SampleRate { get; }
-        public RecordState State { get; private set; }
+        public State State { get; private set; }
         public RecordStatus RecordingState { get; private set; } = RecordStatus.Stopped;
 
         public static int GetMinBufferSize(int sampleRateInHz, ChannelIn channelConfig, Encoding audioFormat)
@@ -66,12 +66,12 @@ namespace Android.Media
 
         public void StartRecording() { RecordingState = RecordStatus.Recording; }
         public void Stop() { RecordingState = RecordStatus.Stopped; }
-        public void Release() { RecordingState = RecordStatus.Stopped; State = RecordState.Uninitialized; }
+        public void Release() { RecordingState = RecordStatus.Stopped; State = State.Uninitialized; }
 
         // Silence, delivered at the pace a microphone would deliver it.
         public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes)
         {
-            if (State != RecordState.Initialized) return -3;
+            if (State != State.Initialized) return -3;
             Array.Clear(audioData, offsetInBytes, sizeInBytes);
             Thread.Sleep((int)(1000L * sizeInBytes / bytesPerSecond));
             return sizeInBytes;

@@ -98,9 +98,18 @@ namespace baresipdotnet
                                     audioBuffer = new byte[readBytesSize];
                                 }
 
-                                audioRecorder = new AudioRecord(AudioSource.VoiceCommunication, smp_rate, channel_mode, Android.Media.Encoding.Pcm16bit, audioBuffer.Length);
+                                int minBufferSize = AudioRecord.GetMinBufferSize(smp_rate, channel_mode, Android.Media.Encoding.Pcm16bit);
+                                audioRecorder = new AudioRecord(AudioSource.VoiceCommunication, smp_rate, channel_mode, Android.Media.Encoding.Pcm16bit, System.Math.Max(audioBuffer.Length, minBufferSize));
 
-                                audioRecorder.StartRecording();
+                                if (audioRecorder.State != Android.Media.State.Initialized)
+                                {
+                                    audioRecorder.Release();
+                                    audioRecorder = null;
+                                }
+                                else
+                                {
+                                    audioRecorder.StartRecording();
+                                }
                             }
                         }
                         if ((audioRecorder == null) || (readBytesSize <= 0))
