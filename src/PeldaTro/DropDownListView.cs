@@ -34,6 +34,7 @@ namespace PeldaTro.CustomViews
             this.dropdownitems.Orientation = Android.Widget.Orientation.Vertical;
             this.dropdownitems.Visibility = ViewStates.Gone;
             this.AddView(this.dropdownitems);
+            header.Click += (sender, e) => this.dropdownitems.Visibility = this.dropdownitems.Visibility == ViewStates.Visible ? ViewStates.Gone : ViewStates.Visible;
         }
 
         public void AddDropDownItem(View view)
