@@ -504,7 +504,6 @@ namespace solvelor.PeldaTro
         [Android.Webkit.JavascriptInterface]
         public void sendToken(string id_token)
         {
-            Console.WriteLine(id_token);
             handler.AuthenticateWithIdToken(id_token);
         }
     }
