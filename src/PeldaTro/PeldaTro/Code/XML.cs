@@ -19,7 +19,7 @@ namespace GarneMex
 
         public void SetValue(string value) { element.Attribute(name).Value = value; }
         public void SetValue(int value) { element.Attribute(name).Value = value.ToString(); }
-        public void SetValue(float value) { element.Attribute(name).Value = value.ToString(); }
+        public void SetValue(float value) { element.Attribute(name).Value = value.ToString(CultureInfo.InvariantCulture); }
         public void SetValue(bool value) { element.Attribute(name).Value = value.ToString(); }
         public string Value() { return element.Attribute(name).Value; }
         public int ValueAsInt() { return int.Parse(element.Attribute(name).Value); }
@@ -93,7 +93,7 @@ namespace GarneMex
 
         public string Value() { return element.Value; }
         public int ValueAsInt() { return int.Parse(element.Value); }
-        public float ValueAsFloat() { return float.Parse(element.Value); }
+        public float ValueAsFloat() { return float.Parse(element.Value, CultureInfo.InvariantCulture); }
         public bool ValueAsBool() { return bool.Parse(element.Value); }
 
         public void Save(string filename) { element.Save(filename); }
