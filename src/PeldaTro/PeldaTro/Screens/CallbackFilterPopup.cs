@@ -142,18 +142,22 @@ namespace PeldaTro
             ShowMyStatusButton = false;
 
             all = new RadioButton(Activity);
+            all.Id = 1;
             all.Text = ProgramManager.MainHandler.GetStringByKeyName("all");
             all.SetTextColor(Android.Graphics.Color.Black);
 
             today = new RadioButton(Activity);
+            today.Id = 2;
             today.Text = ProgramManager.MainHandler.GetStringByKeyName("today");
             today.SetTextColor(Android.Graphics.Color.Black);
 
             yesterday = new RadioButton(Activity);
+            yesterday.Id = 3;
             yesterday.Text = ProgramManager.MainHandler.GetStringByKeyName("yesterday");
             yesterday.SetTextColor(Android.Graphics.Color.Black);
 
             adjusted = new RadioButton(Activity);
+            adjusted.Id = 4;
             adjusted.Text = ProgramManager.MainHandler.GetStringByKeyName("custom");
             adjusted.SetTextColor(Android.Graphics.Color.Black);
 
