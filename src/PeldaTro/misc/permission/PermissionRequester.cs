@@ -234,6 +234,7 @@ namespace PeldaTro.misc.permission
                 {
                     Android.Widget.Toast.MakeText(Main.MainActivity, ProgramManager.MainHandler.GetStringByKeyName("could_not_perform_insufficient_permissions"), Android.Widget.ToastLength.Long).Show();
                     requestCallbacks.Remove(requestCode);
+                    callback.Callback(false);
                 }
             }
 
