@@ -34,7 +34,7 @@ namespace PeldaTro.CustomViews
         }
 		public void AddItem(object obj, int index)
 		{
-			if (items[index].GetType() == typeof(string) && obj.GetType() == typeof(CallLog))
+			if (index < items.Count && items[index].GetType() == typeof(string) && obj.GetType() == typeof(CallLog))
 			{
 				++index;
 			}
