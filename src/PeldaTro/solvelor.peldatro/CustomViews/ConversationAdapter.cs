@@ -27,6 +27,8 @@ namespace PeldaTro.CustomViews
 		}
 		public void AddItem(Conversation c)
 		{
+			if (itemsMap.ContainsKey(c.UniqueId))
+				return;
 			items.Add(c);
 			itemsMap.Add(c.UniqueId, c);
 			NotifyDataSetChanged();
