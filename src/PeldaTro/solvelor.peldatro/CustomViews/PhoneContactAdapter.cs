@@ -45,6 +45,7 @@ namespace PeldaTro.CustomViews
         public void ClearItems()
         {
             items.Clear();
+            this.NotifyDataSetChanged();
         }
 
 
