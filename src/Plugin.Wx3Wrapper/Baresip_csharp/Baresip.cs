@@ -864,6 +864,10 @@ namespace baresipdotnet
 
             /* main init routine */
             int err = libre_init(); // enter onload and init libre
+            if (err != 0)
+            {
+                return false;
+            }
 
             /* initialize modules */
             mod_init();
@@ -888,8 +892,16 @@ namespace baresipdotnet
              * as we compiled module_app into baresip, we have to read our config files ourselfes
              */
             err = conf_configure();
+            if (err != 0)
+            {
+                return false;
+            }
 
             err = baresip_init(conf_config(), false);
+            if (err != 0)
+            {
+                return false;
+            }
             
             var sounds_path = conf_home + "/sounds";
             play_set_path(baresip_player(), Marshal.StringToHGlobalAuto(sounds_path));
