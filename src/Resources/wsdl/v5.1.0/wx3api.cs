@@ -2262,7 +2262,7 @@ namespace GarneMex.wx3api {
             catch (Exception e) {
                 Console.WriteLine(e.ToString());
                 Console.WriteLine(e.Message);
-                return e.Message;
+                throw;
             }
         }
         
@@ -2286,7 +2286,7 @@ namespace GarneMex.wx3api {
             catch (Exception e) {
                 Console.WriteLine(e.ToString());
                 Console.WriteLine(e.Message);
-                return e.Message;
+                throw;
             }
         }
         
