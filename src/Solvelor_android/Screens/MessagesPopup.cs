@@ -139,6 +139,9 @@ namespace PeldaTro.Screens
                     });
                     ((Main)Activity).FindViewById<Android.Widget.LinearLayout> (Resource.Id.messages_popup_other_parts_edit_container).Visibility = Android.Views.ViewStates.Visible;
                     ((Main)Activity).FindViewById<Android.Widget.LinearLayout> (Resource.Id.messages_popup_container).Visibility = Android.Views.ViewStates.Gone;
+                } else {
+                    ((Main)Activity).FindViewById<Android.Widget.LinearLayout> (Resource.Id.messages_popup_other_parts_edit_container).Visibility = Android.Views.ViewStates.Gone;
+                    ((Main)Activity).FindViewById<Android.Widget.LinearLayout> (Resource.Id.messages_popup_container).Visibility = Android.Views.ViewStates.Visible;
                 }
             }
             else {
