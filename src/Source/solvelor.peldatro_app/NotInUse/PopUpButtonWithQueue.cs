@@ -82,7 +82,7 @@ namespace PeldaTro.NotInUse
             AddView(dnbtn);
 
             objectContainer = new LinearLayout(context);
-            objectContainer.LayoutParameters = new LinearLayout.LayoutParams(0, LayoutParams.MatchParent);
+            objectContainer.LayoutParameters = new LinearLayout.LayoutParams(0, LayoutParams.MatchParent, 1f);
 
             AddView(objectContainer);
         }
