@@ -111,6 +111,8 @@ namespace PeldaTro.Handlers
         {
             PermissionRequester.Request(Android.Manifest.Permission.CallPhone, new Callback((bool allowed) =>
             {
+                if (!allowed)
+                    return;
                 Intent callIntent = new Intent(Intent.ActionCall);
                 callIntent.SetData(Android.Net.Uri.Parse(url));
                 solvelor.PeldaTro.Main.MainActivity.StartActivity(callIntent);
@@ -125,7 +127,13 @@ namespace PeldaTro.Handlers
 
             if (this.activeCalls.ContainsKey(call.ID))
             {
+                int index = this.activeCallList.IndexOfChild(this.activeCalls[call.ID]);
+                this.activeCallList.RemoveView(this.activeCalls[call.ID]);
                 this.activeCalls[call.ID] = inCallView;
+                if (index >= 0)
+                    this.activeCallList.AddView(inCallView, index);
+                else
+                    this.activeCallList.AddView(inCallView);
                 return;
             } 
             this.activeCalls.Add(call.ID, inCallView);
