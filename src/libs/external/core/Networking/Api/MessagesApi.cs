@@ -22,13 +22,13 @@ namespace GarneMex.Networking
             var exceptPhoneNumbers = new List<string>();
             var appliesTo = new List<string>();
 
-            if (json["ExceptPhoneNumbers"] != null)
+            if (json.ContainsKey("ExceptPhoneNumbers") && json["ExceptPhoneNumbers"] != null)
             {
                 var exceptPhoneNumbersList = json["ExceptPhoneNumbers"];
                 if (exceptPhoneNumbersList.Count > 0)
                     exceptPhoneNumbers.AddRange(exceptPhoneNumbersList);
             }
-            if (json["AppliesTo"] != null)
+            if (json.ContainsKey("AppliesTo") && json["AppliesTo"] != null)
             {
                 var appliesToList = json["AppliesTo"];
                 if (appliesToList.Count > 0)
@@ -52,7 +52,7 @@ namespace GarneMex.Networking
             MessagesFilter messages = new MessagesFilter();
             DisplayFilter filter = new DisplayFilter();
 
-            var filterList = dictionary["filter"];
+            var filterList = dictionary.ContainsKey("filter") ? dictionary["filter"] : new List<string>();
             if (filterList.Count > 0)
             {
                 if (filterList[0].Contains("serialized"))
@@ -61,13 +61,13 @@ namespace GarneMex.Networking
                 }
             }
 
-            var typeList = dictionary["type"];
+            var typeList = dictionary.ContainsKey("type") ? dictionary["type"] : new List<string>();
             if (typeList.Count > 0)
             {
                 messages.Type = typeList[0];
             }
 
-            var newmessageList = dictionary["messages"];
+            var newmessageList = dictionary.ContainsKey("messages") ? dictionary["messages"] : null;
             if (newmessageList != null)
             {
                 if (newmessageList.Count > 0)
@@ -188,7 +188,7 @@ namespace GarneMex.Networking
         {
             ConversationFilter filter = new ConversationFilter();
 
-            var filterList = json["filter"];
+            var filterList = json.ContainsKey("filter") ? json["filter"] : null;
 
             if (filterList != null)
             {
@@ -201,7 +201,7 @@ namespace GarneMex.Networking
                 }
             }
 
-            var newconvoList = json["conversations"];
+            var newconvoList = json.ContainsKey("conversations") ? json["conversations"] : null;
 
             if (newconvoList != null)
             {
