@@ -113,11 +113,16 @@ namespace PeldaTro
             mediaPlayer.Start();
             timer.Elapsed += delegate (object sen, System.Timers.ElapsedEventArgs eargs)
             {
-                int pos = mediaPlayer.CurrentPosition;
                 ProgramManager.MainHandler.Run(() =>
                 {
-                    current.Text = GetTimeString(mediaPlayer.CurrentPosition);
-                    seekbar.SetProgress(mediaPlayer.CurrentPosition, true);
+                    if (!alertDialog.IsShowing)
+                    {
+                        timer.Stop();
+                        return;
+                    }
+                    int pos = mediaPlayer.CurrentPosition;
+                    current.Text = GetTimeString(pos);
+                    seekbar.SetProgress(pos, true);
                 });
             };
             timer.Start();
