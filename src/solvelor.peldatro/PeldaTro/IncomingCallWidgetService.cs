@@ -157,7 +157,8 @@ namespace PeldaTro
                         NotificationChannel chan = new NotificationChannel("callWidget", "Call Widget Channel", NotificationImportance.Default);
                         notificationManager.CreateNotificationChannel(chan);
 
-                        NotificationCompat.Builder notificationBuilder = new NotificationCompat.Builder(this, "callWidget");
+                        NotificationCompat.Builder notificationBuilder = new NotificationCompat.Builder(this, "callWidget")
+                            .SetSmallIcon(Resource.Mipmap.outline_call_missed_outgoing_white_24);
 
                         StartForeground(1, notificationBuilder.Build());
                         MyMainHandler.ReportExceptionSafe(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffff") +  "WidgetService StartForeground called / done", new Exception("DebugCallWidget"), true);
