@@ -91,7 +91,14 @@ namespace GarneMex
                 if (responses != null && responses.status == "FOUND" && responses.type == "STANDARD")
                 {
                     var loginInfo = GetIdentFromUserName(responses, password);
-                    Continue(loginInfo.Extension, loginInfo.Ident);
+                    if (loginInfo.Success)
+                    {
+                        Continue(loginInfo.Extension, loginInfo.Ident);
+                    }
+                    else
+                    {
+                        Pdone("Error", false);
+                    }
                 }
                 else
                 {
@@ -157,13 +164,19 @@ namespace GarneMex
                         if (!String.IsNullOrEmpty(ident))
                         {
                             Continue(Extension, ident);
+                            return;
                         }
                     }
+                    Pdone("SSO Error", false);
                 }
                 catch (Exception ex)
                 {
                     Pdone("SSO Error", false);
                 }
+            }
+            else
+            {
+                Pdone("SSO Error", false);
             }
         }
 
@@ -206,7 +219,7 @@ namespace GarneMex
                             newRedirectUrl = node["RedirectURL"].InnerText;
                             if (node["SendCredentials"].InnerText == "true")
                             {
-                                newRedirectUrl += (node["RedirectURL"].InnerText.Contains("?") ? "&" : "?") + "username=" + Extension + "&password=" + Password;
+                                newRedirectUrl += (node["RedirectURL"].InnerText.Contains("?") ? "&" : "?") + "username=" + Uri.EscapeDataString(Extension) + "&password=" + Uri.EscapeDataString(Password);
                             }
 
                             if (node["SendUID"].InnerText == "true")
@@ -245,7 +258,7 @@ namespace GarneMex
             httpReq = (HttpWebRequest)HttpWebRequest.Create(new Uri(url));
             httpReq.Timeout = 30000;
             Console.WriteLine("Step 2");
-            Console.WriteLine(url);
+            Console.WriteLine(new Uri(url).GetLeftPart(UriPartial.Path));
             httpReq.BeginGetResponse(new AsyncCallback((IAsyncResult ar) =>
             {
                 try
@@ -284,7 +297,7 @@ namespace GarneMex
 
                                 if (node["SendCredentials"].InnerText == "true")
                                 {
-                                    newRedirectUrl += (node["RedirectURL"].InnerText.Contains("?") ? "&" : "?") + "username=" + Extension + "&password=" + Password;
+                                    newRedirectUrl += (node["RedirectURL"].InnerText.Contains("?") ? "&" : "?") + "username=" + Uri.EscapeDataString(Extension) + "&password=" + Uri.EscapeDataString(Password);
                                 }
 
                                 if (node["SendVersion"].InnerText == "true")
@@ -347,7 +360,7 @@ namespace GarneMex
         private void ProvisioningStep3(string url, string credName, string credPass)
         {
             Console.WriteLine("Woho step 3!");
-            Console.WriteLine("url:" + url + " credName:" + credName);
+            Console.WriteLine("url:" + new Uri(url).GetLeftPart(UriPartial.Path) + " credName:" + credName);
             httpReq = (HttpWebRequest)HttpWebRequest.Create(new Uri(url));
             httpReq.Timeout = 30000;
             NetworkCredential networkCredential = new NetworkCredential(credName, credPass);
@@ -457,7 +470,7 @@ namespace GarneMex
                 WebRequest getIdentReq;
                 getIdentReq = WebRequest.Create(new Uri("https://" + url + "/login.php"));
                 getIdentReq.Method = "POST";
-                String sPostData = String.Format("get_ident=\"{0}\"&username={1}&password={2}", "true", extension, password);
+                String sPostData = String.Format("get_ident=\"{0}\"&username={1}&password={2}", "true", Uri.EscapeDataString(extension), Uri.EscapeDataString(password));
                 byte[] bPostData = System.Text.Encoding.UTF8.GetBytes(sPostData);
                 getIdentReq.ContentType = "application/x-www-form-urlencoded";
                 getIdentReq.ContentLength = bPostData.Length;
