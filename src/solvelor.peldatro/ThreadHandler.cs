@@ -25,6 +25,7 @@ namespace GarneMex
 
         public readonly Object threadsLocker = new Object();
         public readonly Object mainLocker = new Object();
+        private readonly Object monitorLocker = new Object();
         public delegate void SystemCheckerDelegate(Object arg);
         public event SystemCheckerDelegate DayChanged;
 
@@ -184,36 +185,52 @@ namespace GarneMex
 
         public void ScheduleNotAuthorized()
         {
-            unauthorizedScheduled = true;
-            runMonitorThread();
+            lock (monitorLocker)
+            {
+                unauthorizedScheduled = true;
+                runMonitorThread();
+            }
         }
 
         public void ScheduleReload(Boolean reset = false)
         {
-            reloadScheduled = true;
-            if (!resetWithReload)
+            lock (monitorLocker)
             {
-                resetWithReload = reset;
+                reloadScheduled = true;
+                if (!resetWithReload)
+                {
+                    resetWithReload = reset;
+                }
+                runMonitorThread();
             }
-            runMonitorThread();
         }
 
         public void ScheduleExtensionChanged()
         {
             ProgramManager.PrepareExtensionChanged();
-            extensionChangedScheduled = true;
-            runMonitorThread();
+            lock (monitorLocker)
+            {
+                extensionChangedScheduled = true;
+                runMonitorThread();
+            }
         }
 
         public void ScheduleWebServiceReconnect()
         {
-            showLoadingScreen = false;
-            ScheduleReload(false);
+            lock (monitorLocker)
+            {
+                showLoadingScreen = false;
+                ScheduleReload(false);
+            }
         }
 
         public void ScheduleQueueToEvents()
         {
-            runMonitorThread();
+            lock (monitorLocker)
+            {
+                queueToEventsScheduled = true;
+                runMonitorThread();
+            }
         }
 
         void runMonitorThread()
@@ -235,22 +252,32 @@ namespace GarneMex
 
                     if (GetActiveThreadCount() == 0)
                     {
-                        if (unauthorizedScheduled)
+                        bool unauthorized, extensionChanged, reload, reset, queueToEvents;
+                        lock (monitorLocker)
+                        {
+                            unauthorized = unauthorizedScheduled;
+                            extensionChanged = extensionChangedScheduled;
+                            reload = reloadScheduled;
+                            reset = resetWithReload;
+                            queueToEvents = queueToEventsScheduled;
+                            ClearSchedules();
+                        }
+                        if (unauthorized)
                         {
                             ProgramManager.MainHandler.NotAuthorized();
                             break;
                         }
-                        else if (ProgramManager.Init && extensionChangedScheduled)
+                        else if (ProgramManager.Init && extensionChanged)
                         {
                             Console.WriteLine("extensionChangedScheduled");
                             ProgramManager.StartExtensionChanged();
                             break;
                         }
-                        else if (ProgramManager.Init && reloadScheduled)
+                        else if (ProgramManager.Init && reload)
                         {
                             Console.WriteLine("reloadScheduled");
 
-                            if (resetWithReload)
+                            if (reset)
                             {
                                 ProgramManager.ResetContent();
                             }
@@ -258,7 +285,7 @@ namespace GarneMex
                             ProgramManager.Reload();
                             break;
                         }
-                        else if (ProgramManager.Init && queueToEventsScheduled)
+                        else if (ProgramManager.Init && queueToEvents)
                         {
                             Console.WriteLine("queueToEventsScheduled");
                             ProgramManager.QueueToEvents();
@@ -274,6 +301,10 @@ namespace GarneMex
                 catch (Exception e)
                 {
                     ProgramManager.ReportException("monitorThread", e, true);
+                    lock (monitorLocker)
+                    {
+                        ClearSchedules();
+                    }
                     break;
                 }
                 finally
@@ -282,13 +313,24 @@ namespace GarneMex
                 }
             }
 
+            lock (monitorLocker)
+            {
+                monitor = null;
+                if (reloadScheduled || unauthorizedScheduled || extensionChangedScheduled || queueToEventsScheduled)
+                {
+                    runMonitorThread();
+                }
+            }
+        }
+
+        void ClearSchedules()
+        {
             reloadScheduled = false;
             unauthorizedScheduled = false;
             extensionChangedScheduled = false;
             queueToEventsScheduled = false;
             resetWithReload = false;
             showLoadingScreen = true;
-            monitor = null;
         }
 
         public void QueueAction(Action newAction)
@@ -306,8 +348,16 @@ namespace GarneMex
                 {
                     main = CreateThread(() =>
                     {
-                        while (mainActionQueue.Count != 0)
+                        while (true)
                         {
+                            lock (mainLocker)
+                            {
+                                if (mainActionQueue.Count == 0)
+                                {
+                                    main = null;
+                                    break;
+                                }
+                            }
                             try
                             {
                                 List<Action> tempQueue;
@@ -329,7 +379,6 @@ namespace GarneMex
                                 ProgramManager.ReportException("Main worker thread", e, true);
                             }
                         }
-                        main = null;
                     });
                     main.Start();
                 }
