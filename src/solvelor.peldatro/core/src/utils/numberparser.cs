@@ -92,7 +92,11 @@ namespace GarneMex
                     // Doesn't have international prefix                
                     nr.HadInternationalPrefix = false;
                     //We use CountryCode given or our own format
-                    nr.Prefix = CcPrefix[CountryCode];
+                    string prefix;
+                    if (CcPrefix.TryGetValue(CountryCode.ToUpperInvariant(), out prefix))
+                    {
+                        nr.Prefix = prefix;
+                    }
                     nr.Number = number;
                     return nr;
                 }            
