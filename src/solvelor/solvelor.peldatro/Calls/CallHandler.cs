@@ -93,11 +93,10 @@ namespace GarneMex.Calls
                 {
                     return;
                 }
-                Type resultType = result.GetType();
                 System.Console.WriteLine("call_bridgeCompleted");
                 dontCancelTransfer = true;
                 SetTransferMode(null);
-                if (resultType.GetProperty("Result") != null)
+                if (result.TrimStart().StartsWith("{"))
                 {
                     var parsedResult = JsonValue.Parse(result);
                     if (parsedResult.ContainsKey("error"))
@@ -106,6 +105,10 @@ namespace GarneMex.Calls
                         {
                             TransferMade();
                         }
+                    }
+                    else
+                    {
+                        TransferMade();
                     }
                 }
                 else
@@ -134,10 +137,9 @@ namespace GarneMex.Calls
                     return;
                 }
 
-                Type resultType = result.GetType();
                 dontCancelTransfer = true;
                 SetTransferMode(null);
-                if (resultType.GetProperty("Result") != null)
+                if (result.TrimStart().StartsWith("{"))
                 {
                     var parsedResult = JsonValue.Parse(result);
                     if (parsedResult.ContainsKey("error"))
@@ -146,6 +148,10 @@ namespace GarneMex.Calls
                         {
                             TransferMade();
                         }
+                    }
+                    else
+                    {
+                        TransferMade();
                     }
                 }
                 else
