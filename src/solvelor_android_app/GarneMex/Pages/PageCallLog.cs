@@ -98,7 +98,7 @@ namespace GarneMex.Pages
             {
                 callLogInPopup = callLog;
                 SetThePopup(callLog);
-                ProgramManager.WebService.Beginget_detail_call_log(callLog.CallId, get_detail_call_logCompleted, null);
+                ProgramManager.WebService.Beginget_detail_call_log(callLog.CallId, get_detail_call_logCompleted, callLog);
             }
             else
             {
@@ -116,13 +116,18 @@ namespace GarneMex.Pages
             {
                 Console.WriteLine("get_detail_call_logCompleted");
                 string Result = ProgramManager.WebService.Endget_detail_call_log(ar);
-                if (Result != null && callLogInPopup != null)
+                CallLog requested = ar.AsyncState as CallLog;
+                if (Result != null && requested != null)
                 {
                     Console.WriteLine("args: " + Result);
-                    callLogInPopup.UpdateDetailInfo(JsonValue.Parse(Result));
+                    JsonValue detail = JsonValue.Parse(Result);
                     ProgramManager.MainHandler.Run(delegate
                     {
-                        SetDetailInCallLog();
+                        requested.UpdateDetailInfo(detail);
+                        if (requested == callLogInPopup)
+                        {
+                            SetDetailInCallLog();
+                        }
                     });
                 }
             }
