@@ -1010,10 +1010,10 @@ namespace PeldaTro.Pages
 			{
 				ProgramManager.ThreadHandler.QueueAction(delegate
 				{
-					List<Contact> children = ExtensionAdapter.GetChildrenFromGroup(group);
-					children.Sort(new SortContactsOnStatus());
 					ProgramManager.MainHandler.Run(new MainHandlerDelegate(delegate
 					{
+						List<Contact> children = ExtensionAdapter.GetChildrenFromGroup(group);
+						children.Sort(new SortContactsOnStatus());
 						ExtensionAdapter.NotifyDataSetChanged();
 					}));
 				});
@@ -1065,12 +1065,12 @@ namespace PeldaTro.Pages
 			{
 				ProgramManager.ThreadHandler.QueueAction(delegate
 				{
-					foreach (var entry in ExtensionAdapter._listDataChild)
-					{
-						entry.Value.Sort(new SortContactsOnStatus());
-					}
 					ProgramManager.MainHandler.Run(new MainHandlerDelegate(delegate
 					{
+						foreach (var entry in ExtensionAdapter._listDataChild)
+						{
+							entry.Value.Sort(new SortContactsOnStatus());
+						}
 						ExtensionAdapter.NotifyDataSetChanged();
 					}));
 				});
@@ -1083,12 +1083,12 @@ namespace PeldaTro.Pages
 			{
 				ProgramManager.ThreadHandler.QueueAction(delegate
 				{
-					foreach (var entry in PhoneBookAdapter._listDataChild)
-					{
-						entry.Value.Sort(new SortContactsOnStatus());
-					}
 					ProgramManager.MainHandler.Run(new MainHandlerDelegate(delegate
 					{
+						foreach (var entry in PhoneBookAdapter._listDataChild)
+						{
+							entry.Value.Sort(new SortContactsOnStatus());
+						}
 						PhoneBookAdapter.NotifyDataSetChanged();
 					}));
 				});
