@@ -170,6 +170,22 @@ namespace PeldaTro.Tests
         }
 
         [Fact]
+        public void CategoryPopupWithoutCategoriesSavesNoMembership()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                lock (pbx.Server.Sync) pbx.Server.Data["callback_lists"] = new JArray();
+                phone.LogIn();
+                UntilScreen(phone, "@menuCallback", "tap MainMenuButton");
+                UntilScreen(phone, "BarButton \"Categories\"", "tap menuCallback");
+                UntilScreen(phone, "\"No categories\"", "tap Categories");
+                phone.Sees("@titleBar \"Callback\"", "tap Save");
+                Assert.Equal(1, pbx.Requests("soap:save_callback_lists_membership"));
+            }
+        }
+
+        [Fact]
         public void CaseIsTakenThenCalledAfterThePbxPreloadsTheCall()
         {
             using (var pbx = new Pbx())

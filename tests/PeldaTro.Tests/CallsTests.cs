@@ -254,6 +254,24 @@ namespace PeldaTro.Tests
         }
 
         [Fact]
+        public void TransferThatThePbxRefusesIsNotReportedAsMade()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                LogIn(phone);
+                string id = NewCall(pbx, "0707000001", "Gus External", "Up", "201");
+                phone.Sees("\"Gus External\" \"Active\"", "screen");
+                lock (pbx.Server.Sync) Call(pbx.Server.Data, id).Remove();   // the call has ended at the PBX
+                phone.Sees("@inProgressCallList_info", "type numberDisplay 203", "tap buttonTransferNumber");
+                string seen = phone.Do("tap Gus External");
+                for (int i = 0; i < 10; i++) seen += phone.Do("wait 500", "screen");   // the message shows for 1.2 s
+                Assert.Equal(1, pbx.Requests("soap:call_transfer"));
+                Assert.DoesNotContain("The transfer has been completed", seen);
+            }
+        }
+
+        [Fact]
         public void DialIntentPutsTheNumberOnTheDisplay()
         {
             using (var pbx = new Pbx())

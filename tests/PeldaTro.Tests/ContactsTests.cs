@@ -221,6 +221,26 @@ namespace PeldaTro.Tests
             }
         }
 
+        [Fact]
+        public void CallLogShowsTheOnlyCallAgainAfterItsStateChanged()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                lock (pbx.Server.Sync)
+                    pbx.Server.Data["calllog"] = new JArray(new JObject { ["callid"] = "cl-4000", ["extension"] = "201", ["state"] = "queue_call", ["init_epoch"] = Wx3Server.PbxServer.Now,
+                        ["duration"] = "0", ["other_party_name"] = "Carol Carlsson", ["other_party_number"] = "203", ["answered_by_name"] = "", ["answered_by_number"] = "" });
+                phone.LogInOnceShown();
+                phone.Sees("CallLogView \"Carol Carlsson\"", "tap MainMenuButton", "tap menuCallLog");
+                int downloads = pbx.Requests("soap:get_call_log");
+                lock (pbx.Server.Sync) pbx.Server.Data["calllog"][0]["state"] = "queue_call_other_answer";
+                pbx.Server.Emit("calllog_update", "201");
+                for (int i = 0; i < 20 && pbx.Requests("soap:get_call_log") == downloads; i++) phone.Do("wait 500");
+                phone.Do("wait 2000");
+                Assert.Contains("StringHeader", phone.Sees("CallLogView \"Carol Carlsson\"", "screen"));
+            }
+        }
+
         // ------------------------------------------------------------ the rules the jobs rest on
 
         static Contact Named(string name, string status) => new Contact("extension_" + name) { Name = name, Status = status };

@@ -28,6 +28,7 @@ namespace PeldaTro.Tests
             Assert.Equal("47", domestic.Prefix);
             Assert.Equal("701234567", domestic.Number);
             Assert.Equal(international, NumberParser.Parse("0701234567"));
+            Assert.Equal("701234567", NumberParser.Parse("070-1234567", "GP").Number);   // a country missing from the table
         }
 
         [Fact]

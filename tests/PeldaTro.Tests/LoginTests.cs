@@ -82,6 +82,8 @@ namespace PeldaTro.Tests
                 phone.Sees("@txtPassword", "tap btnBack", "type txtUsername 299", "tap btnContinue");
                 phone.Sees("\"Unknown extension 299\"", "type txtPassword nope", "tap btnLogin");
                 phone.Sees("\"Invalid username\"", "tap btnBack", "type txtUsername nobody@example.com", "tap btnContinue");
+                phone.Sees("@txtPassword", "type txtUsername alice@example.com", "tap btnContinue");
+                phone.Sees("\"Error\"", "type txtPassword nope", "tap btnLogin");   // no ident for the address
                 Assert.Contains("activity Authentication", phone.Do("screen"));
                 Assert.DoesNotContain("soap:create_session_version", Requests(pbx));
             }
@@ -101,6 +103,31 @@ namespace PeldaTro.Tests
                 Assert.Contains("POST /login.php", r);
                 Assert.Contains("POST /login_sso.php", r);
                 Assert.Contains(r, x => x.StartsWith("GET /prov/step2.php?username=202&"));
+            }
+        }
+
+        [Fact]
+        public void LogInWithAPasswordThatHoldsUrlCharacters()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                lock (pbx.Server.Sync) pbx.Server.Data["users"].First(u => (string)u["extension"] == "203")["password"] = "a&b+c";
+                LogIn(phone, "203", "a&b+c");
+            }
+        }
+
+        [Fact]
+        public void SingleSignOnRefusesATokenWithoutANonce()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                phone.Sees("@txtUsername", "screen");
+                phone.Sees("@ssoWebView url=https://mobileapp.example/sso/authorize", "type txtUsername bob@example.com", "tap btnContinue");
+                string claims = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"preferred_username\":\"bob@example.com\"}")).TrimEnd('=');
+                phone.Sees("\"SSO Error\"", "js jsTokenInterface.sendToken eyJhbGciOiJub25lIn0." + claims + ".");
+                Assert.DoesNotContain("POST /login_sso.php", Requests(pbx));
             }
         }
 

@@ -180,6 +180,12 @@ namespace PeldaTro.Tests
                 SeesRow(phone, "ConversationCell", "ConversationView \"Erik Ek\"", "\"You: Team meeting at 3\" \"CHAT\"");
                 SeesRow(phone, "ConversationCell", "ConversationView \"Carol Carlsson\"", "\"You: Team meeting at 3\" \"CHAT\"");
                 Assert.Equal(1, pbx.Requests("soap:send_chat"));   // one request for both
+
+                // an SMS to a number from the keypad afterwards shows the thread, not the recipients
+                phone.Do("tap MainMenuButton", "tap menuCall", "type numberDisplay 0701234567");
+                string thread = Sees(phone, "@messageToText \"To: 0701234567\"", "tap buttonPhoneNumberSms");
+                Assert.Contains("@messages_popup_container", thread);
+                Assert.DoesNotContain("@PageMessages_Recipients", thread);
             }
         }
 
