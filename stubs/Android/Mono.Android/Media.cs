@@ -16,7 +16,6 @@ namespace Android.Media
     public enum ChannelIn { Mono = 16, Stereo = 12 }
     public enum Encoding { Pcm16bit = 2, Pcm8bit = 3 }
     public enum State { Uninitialized = 0, Initialized = 1 }
-    public enum RecordStatus { Stopped = 1, Recording = 3 }
     public enum MediaError { Unknown = 1, ServerDied = 100 }
     public enum RingtoneType { Ringtone = 1, Notification = 2, Alarm = 4, All = 7 }
 
@@ -59,14 +58,13 @@ namespace Android.Media
 
         public int SampleRate { get; }
         public State State { get; private set; }
-        public RecordStatus RecordingState { get; private set; } = RecordStatus.Stopped;
 
         public static int GetMinBufferSize(int sampleRateInHz, ChannelIn channelConfig, Encoding audioFormat)
             => sampleRateInHz / 50 * (channelConfig == ChannelIn.Stereo ? 2 : 1) * 2;
 
-        public void StartRecording() { RecordingState = RecordStatus.Recording; }
-        public void Stop() { RecordingState = RecordStatus.Stopped; }
-        public void Release() { RecordingState = RecordStatus.Stopped; State = State.Uninitialized; }
+        public void StartRecording() { }
+        public void Stop() { }
+        public void Release() { State = State.Uninitialized; }
 
         // Silence, delivered at the pace a microphone would deliver it.
         public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes)
