@@ -181,7 +181,7 @@ namespace PeldaTro.Tests
                 phone.Sees("dialog \"Bob Berg\"", "tap Bob Berg");
                 phone.Do("dialog Delete");
                 pbx.Eventually(d => List(d, "VIP")["users"].Select(u => (string)u).SequenceEqual(new[] { "203" }));
-                Assert.DoesNotContain("\"Bob Berg\"", phone.Do("screen"));
+                phone.LosesSight("\"Bob Berg\"");   // once the app has the PBX's answer
             }
         }
 
