@@ -162,11 +162,7 @@ namespace GarneMex.Queues
 				{
 					if (strResult == "all")
 					{
-						MyJsonList ids = new MyJsonList ();
-						foreach (Queue q in Queues.ToList ())
-							ids.Add (q.ID);
-						ProgramManager.MainHandler.HideLoadingBar (false);
-						ProgramManager.WebService.Beginget_queues_info (ids.ToString (), "{\"get_timestamp\":1}", new AsyncCallback (get_queues_infoCompleted), null);
+						ProgramManager.QueueHandler.QueueUpdateHandler (Queues.ToList ().ConvertAll (q => q.ID).ToArray ());
 					}
 					else
 					{
@@ -198,11 +194,7 @@ namespace GarneMex.Queues
 				{
 					if (strResult == "all")
 					{
-						MyJsonList ids = new MyJsonList ();
-						foreach (Queue q in Queues.ToList ())
-							ids.Add (q.ID);
-						ProgramManager.MainHandler.HideLoadingBar (false);
-						ProgramManager.WebService.Beginget_queues_info (ids.ToString (), "{\"get_timestamp\":1}", new AsyncCallback (get_queues_infoCompleted), null);
+						ProgramManager.QueueHandler.QueueUpdateHandler (Queues.ToList ().ConvertAll (q => q.ID).ToArray ());
 					}
 					else
 					{
@@ -707,12 +699,13 @@ namespace GarneMex.Queues
 			sub.SendSubscriptions ();
 		}
 
-		public void QueueUpdateHandler (string queueID)
+		public void QueueUpdateHandler (params string[] queueIDs)
 		{
 			try
 			{
 				MyJsonList queues = new MyJsonList ();
-				queues.Add (queueID);
+				foreach (string queueID in queueIDs)
+					queues.Add (queueID);
 				ProgramManager.MainHandler.HideLoadingBar (false);
 				ProgramManager.WebService.Beginget_queues_info (queues.ToString (), "{\"get_timestamp\":1}", new AsyncCallback (get_queues_infoCompleted), null);
 			}
