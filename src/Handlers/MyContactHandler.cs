@@ -84,8 +84,8 @@ namespace PeldaTro.Handlers
                 return;
 
             Bitmap bmp = Android.Provider.MediaStore.Images.Media.GetBitmap(Main.MainActivity.ContentResolver, myUri);
-            Console.WriteLine("CacheContactImage bmp.Width=" + bmp.Width);
-            Console.WriteLine("CacheContactImage bmp.Height=" + bmp.Height);
+            Console.WriteLine("CacheContactImage bmp.Width=" + bmp?.Width);
+            Console.WriteLine("CacheContactImage bmp.Height=" + bmp?.Height);
 
             if (bmp != null)
             {

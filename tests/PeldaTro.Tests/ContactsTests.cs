@@ -10,6 +10,7 @@ using GarneMex;
 using GarneMex.Calls;
 using GarneMex.Contacts;
 using GarneMex.Pages;
+using Mono.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Group = GarneMex.Contacts.Group;
@@ -78,6 +79,39 @@ namespace PeldaTro.Tests
                     phone.Sees("\"Erik Ek\" \"205\"", "type Search Erik");
                     phone.Sees("@calls_popup_other_part_name \"Erik Ek\"", "tap Erik Ek");
                 }
+            }
+        }
+
+        [Fact]
+        public void UsersInManyGroupsAreStored()
+        {
+            using (var pbx = new Pbx())
+            using (var phone = new Phone(pbx))
+            {
+                lock (pbx.Server.Sync)
+                {
+                    var groups = (JArray)pbx.Server.Data["groups"];
+                    for (int i = 3; i <= 110; i++) groups.Add(new JObject { ["id"] = i.ToString(), ["name"] = "Team " + i, ["priority"] = i, ["visible"] = false });
+                    foreach (JToken u in pbx.Server.Data["users"]) u["groups"] = new JArray(groups.Select(g => g["id"]));
+                }
+                phone.LogInOnceShown();
+                // 5 users in 110 groups: more group mappings than one SQLite compound SELECT takes
+                Func<long> stored = () =>
+                {
+                    try
+                    {
+                        using (var db = new SqliteConnection("Data Source=" + Path.Combine(phone.DataDir, "items.db3")))
+                        using (var cmd = db.CreateCommand())
+                        {
+                            db.Open();
+                            cmd.CommandText = "SELECT COUNT(*) FROM user_group_mappings";
+                            return (long)cmd.ExecuteScalar();
+                        }
+                    }
+                    catch (SqliteException) { return 0; }   // not made yet, or locked by the app
+                };
+                for (int i = 0; i < 60 && stored() < 550; i++) Thread.Sleep(500);
+                Assert.Equal(550, stored());
             }
         }
 

@@ -140,7 +140,7 @@ namespace GarneMex.Contacts
 		public void get_groupsCompleted(IAsyncResult ar)
 		{
 			try {
-				string result = ProgramManager.WebService.Endget_calls_info(ar);
+				string result = ProgramManager.WebService.Endget_groups(ar);
 				if (result != null) {
 					JsonValue newGroup = JsonValue.Parse(result);
 					ReloadGroups (newGroup);
@@ -877,11 +877,12 @@ namespace GarneMex.Contacts
 				List<string> qPhonebook = new List<string> ();
 				List<string> qPhonebookOwner = new List<string> ();
 				List<string> qFields = new List<string> ();
+				List<string> qUtgon = new List<string> ();
 
 				string PbColumns = "INSERT OR REPLACE INTO phonebook (contact_id, id, extension, number, name, photo_filename)";
 				string PbOwnerColumns = "INSERT OR REPLACE INTO phonebook (contact_id, id, extension, number, name, photo_filename, owner)";
 				string UserColumns = "INSERT OR REPLACE INTO users (contact_id, extension, favorite, name, givenname, surname, notice, statusraw, status, statustext, forwardnumber, lastforward, returntime, parkedcalls, voicemail, followpbx, deviceprofile, photo_filename, settings_profile, profile_name, return_time_epoch)";
-				string qUtgon = "INSERT OR REPLACE INTO user_group_mappings (group_id, extension)";
+				string UtgonColumns = "INSERT OR REPLACE INTO user_group_mappings (group_id, extension)";
 				string FieldsColumns = "INSERT OR REPLACE INTO contact_fields (contact_id, type, label, data)";
 				string DeleteFields = "";
 				string DeleteUsers = "";
@@ -1026,11 +1027,14 @@ namespace GarneMex.Contacts
 
 							foreach (string groupID in oldContact.GroupsID) {
 								if (addR_Utgon == 0)
-									qUtgon = qUtgon + " SELECT '" + ProgramManager.sqlCustomEscape (groupID) + "' AS group_id," +
-										"'" + ProgramManager.sqlCustomEscape (oldContact.Extension) + "' AS extension";
+									qUtgon.Add (UtgonColumns + " SELECT '" + ProgramManager.sqlCustomEscape (groupID) + "' AS group_id," +
+										"'" + ProgramManager.sqlCustomEscape (oldContact.Extension) + "' AS extension");
 								else
-									qUtgon = qUtgon + " UNION SELECT '" + ProgramManager.sqlCustomEscape (groupID) + "','" + ProgramManager.sqlCustomEscape (oldContact.Extension) + "'";
+									qUtgon [qUtgon.Count - 1] = qUtgon [qUtgon.Count - 1] + " UNION SELECT '" + ProgramManager.sqlCustomEscape (groupID) + "','" + ProgramManager.sqlCustomEscape (oldContact.Extension) + "'";
 								addR_Utgon++;
+
+								if (addR_Utgon > 300)
+									addR_Utgon = 0;
 							}
 						}
 						if (newContact.ID.StartsWith ("phonebook") && (RightsToContact (newContact) || update)) {
@@ -1179,11 +1183,11 @@ namespace GarneMex.Contacts
 						}
 					}
 
-					if (addR_Utgon > 0) {
+					foreach (string q in qUtgon) {
 						using (SqliteCommand sqliteText1 = db.CreateCommand ()) {
 							sqliteText1.Connection = db;
 							sqliteText1.Transaction = dbtrans;
-							sqliteText1.CommandText = qUtgon;
+							sqliteText1.CommandText = q;
 							sqliteText1.ExecuteNonQuery ();
 						}
 					}

@@ -89,6 +89,7 @@ namespace GarneMex.Messages
             try
             {
                 Console.WriteLine("send_chatCompleted");
+                ProgramManager.WebService.Endsend_chat(ar);
 
                 lock (WritingConversations)
                 {
@@ -119,6 +120,7 @@ namespace GarneMex.Messages
 			try
 			{
 				Console.WriteLine("send_smsCompleted");
+				ProgramManager.WebService.Endsend_sms(ar);
 
 				lock (WritingConversations)
 				{
