@@ -260,6 +260,8 @@ namespace PeldaTro.Tests
             {
                 OpenCallbackPage(phone);
                 string s = UntilScreen(phone, "TextView \"Order 123\"", "tap infoButtonView#2");
+                for (int i = 0; i < 20 && !s.Contains("TextView \"Support queue\""); i++)   // the queue's name once the queues have loaded
+                    s = UntilScreen(phone, "TextView \"Order 123\"", "back", "wait 500", "tap infoButtonView#2");
                 Assert.Contains("@titleBar \"77\"", s);
                 Assert.Contains("TextView \"Less than  30 min left\"", s);
                 Assert.Contains("TextView \"Missed call in queue\"", s);
