@@ -98,16 +98,7 @@ namespace PeldaTro.Tests
                 // 5 users in 110 groups: more group mappings than one SQLite compound SELECT takes
                 Func<long> stored = () =>
                 {
-                    try
-                    {
-                        using (var db = new SqliteConnection("Data Source=" + Path.Combine(phone.DataDir, "items.db3")))
-                        using (var cmd = db.CreateCommand())
-                        {
-                            db.Open();
-                            cmd.CommandText = "SELECT COUNT(*) FROM user_group_mappings";
-                            return (long)cmd.ExecuteScalar();
-                        }
-                    }
+                    try { return long.Parse(CoreRulesTests.Query(new DbConnectionHelper(Path.Combine(phone.DataDir, "items.db3")), "SELECT COUNT(*) FROM user_group_mappings")[0]); }
                     catch (SqliteException) { return 0; }   // not made yet, or locked by the app
                 };
                 for (int i = 0; i < 60 && stored() < 550; i++) Thread.Sleep(500);

@@ -140,7 +140,7 @@ namespace PeldaTro.Tests
             finally { db.Close(); }
         }
 
-        static List<string> Query(DbConnectionHelper db, string sql)
+        internal static List<string> Query(DbConnectionHelper db, string sql)
         {
             var rows = new List<string>();
             db.Open();
